@@ -7,6 +7,7 @@ using System.Collections.Generic;
 using Microsoft.ML.OnnxRuntime;
 using Microsoft.ML.OnnxRuntime.Tensors;
 using System.Windows.Media.Imaging;
+using System.Windows;
 using System.Windows.Media;
 using TalkRemind_WPF;
 

@@ -61,7 +61,7 @@ public interface IRoomVm : INotifyPropertyChanged
 
     // ---- الأوامر ----
     IAsyncRelayCommand                   SendMemoCommand          { get; }
-    IAsyncRelayCommand<(string, string)> EditMemoCommand          { get; }
+    IAsyncRelayCommand<(string Id, string Content)> EditMemoCommand          { get; }
     IAsyncRelayCommand<string>           DeleteMemoCommand        { get; }
     IAsyncRelayCommand<string>           ToggleCheckCommand       { get; }
     IAsyncRelayCommand<string>           ToggleFavoriteCommand    { get; }

@@ -353,7 +353,7 @@ namespace TalkRemind_WPF.ViewModels
                 {
                     try
                     {
-                        foreach (var id in successIds) _recentlyMovedAwayIds.TryRemove(id, out _);
+                        foreach (var id in successIds) _recentlyMovedAwayIds.TryRemove(id, out byte _);
                     }
                     catch { }
                 });

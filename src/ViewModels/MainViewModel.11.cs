@@ -125,7 +125,7 @@ public partial class MainViewModel : ObservableObject, IRoomVm
             // still ignored. This runs unawaited and its errors are swallowed.
             _ = Task.Delay(TimeSpan.FromSeconds(30)).ContinueWith(_ =>
             {
-                try { foreach (var id in deletedIds) _recentlyMovedAwayIds.TryRemove(id, out _); }
+                try { foreach (var id in deletedIds) _recentlyMovedAwayIds.TryRemove(id, out byte _); }
                 catch { }
             });
         }

@@ -5,10 +5,6 @@ using System.Windows;
 using System.Windows.Controls;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using TalkRemind.Common;
-using TalkRemind.Database;
-using TalkRemind.Models;
-using TalkRemind_WPF.Commands;
 using TalkRemind_WPF.Models;
 using TalkRemind_WPF.Services;
 using TalkRemind_WPF.Views;
@@ -16,11 +12,8 @@ using TalkRemind_WPF.Helpers;
 
 namespace TalkRemind_WPF.ViewModels
 {
-    public partial class MainViewModel : ObservableObject, TalkRemind_WPF.Services.IRoomVm
+    public partial class MainViewModel : ObservableObject, IRoomVm
     {
-        [ObservableProperty]
-        private bool _tagMonitorDropdownOpen;
-
         partial void OnSelectedProjectChanged(Project? value)
         {
             RequestSessionSave?.Invoke();

@@ -6,7 +6,6 @@ using CommunityToolkit.Mvvm.Input;
 using TalkRemind_WPF.Behaviors;
 using TalkRemind_WPF.Models;
 using TalkRemind_WPF.Services;
-using TalkRemind_WPF.Stores;
 
 namespace TalkRemind_WPF.ViewModels;
 

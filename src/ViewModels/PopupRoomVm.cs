@@ -174,7 +174,7 @@ namespace TalkRemind_WPF.ViewModels
         public bool CanUploadFiles => _supabase.IsAdmin;
 
         public IAsyncRelayCommand SendMemoCommand { get; }
-        public IAsyncRelayCommand<(string, string)> EditMemoCommand { get; }
+        public IAsyncRelayCommand<(string Id, string Content)> EditMemoCommand { get; }
         public IAsyncRelayCommand<string> DeleteMemoCommand { get; }
         public IAsyncRelayCommand<string> ToggleCheckCommand { get; }
         public IAsyncRelayCommand<string> ToggleFavoriteCommand { get; }

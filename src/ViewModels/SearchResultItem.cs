@@ -2,8 +2,6 @@ using CommunityToolkit.Mvvm.ComponentModel;
 
 namespace TalkRemind_WPF.ViewModels;
 
-public enum SearchResultKind { Help, Navigation, DateEvent, MonthEvent, YearEvent, AllEvent }
-
 public partial class SearchResultItem : ObservableObject
 {
     public string Title { get; init; } = "";

@@ -2,7 +2,6 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using TalkRemind_WPF.Main.Utils;
 using TalkRemind_WPF.Models;
 using TalkRemind_WPF.ViewModels;
 

@@ -34,7 +34,6 @@ public partial class MainWindow : Window
     private readonly TranslateTransform _adminPageT       = new TranslateTransform();
     private readonly TranslateTransform _calendarPageT    = new TranslateTransform();
     private readonly List<PopupWindowBase> _activePopups = [];
-    private readonly HashSet<string> _firedEventIds    = [];
     private DateTime _lastEscTime = DateTime.MinValue;
     private double _fadeWidthState = -1;
     private readonly List<FrameworkElement> _hiddenTabFeet = [];

@@ -18,7 +18,6 @@ using System.Windows.Threading;
 using TalkRemind_WPF.Models;
 using TalkRemind_WPF.Services;
 using TalkRemind_WPF.Services.Terminal;
-using TalkRemind_WPF.Services.Browser;
 using TalkRemind_WPF.ViewModels;
 
 namespace TalkRemind_WPF.Views

@@ -11,7 +11,6 @@ using System.Windows.Input;
 using System.Windows.Media.Animation;
 using System.Windows.Threading;
 using TalkRemind_WPF.Behaviors;
-using TalkRemind_WPF.Controls;
 using TalkRemind_WPF.Models;
 using TalkRemind_WPF.Services;
 

@@ -4,17 +4,6 @@ using System.Windows.Input;
 namespace TalkRemind_WPF.Views;
 
 /// <summary>
-/// 메모장 열기 다이얼로그의 적절한 모드.
-/// </summary>
-public enum NotepadOpenMode
-{
-    /// <summary>새 메모장 생성.</summary>
-    New,
-    /// <summary>공유 코드로 다른 사용자가 만든 메모장 가져오기.</summary>
-    Import,
-}
-
-/// <summary>
 /// 메모장 열기 — 새로 만들기 또는 공유 코드로 가져오기 둘 중 하나를 선택한다.
 /// </summary>
 public partial class NotepadOpenDialog : Window

@@ -1587,7 +1587,7 @@ public partial class ParserPanelView : UserControl
                     // for the calls.
                     for (int i = 0; i < _restCards.Count; i++)
                     {
-                        _ = Supabase.UpdateRestRequestSortOrderAsync(_restCards[i].Id, i);
+                        Supabase.UpdateRestRequestSortOrderAsync(_restCards[i].Id, i);
                     }
                 },
                 false, true, false, null, card, false, null);

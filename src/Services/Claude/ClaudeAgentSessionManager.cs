@@ -1,3 +1,4 @@
+using System.IO;
 using System.Collections.ObjectModel;
 using TalkRemind_WPF.Models;
 using TalkRemind_WPF.Services.Terminal;
