@@ -101,7 +101,7 @@ namespace TalkRemind_WPF.Services
         public int WeatherNx { get; set; }             // 기상청 격자 NX, 이 기기만
         public int WeatherNy { get; set; }             // 기상청 격자 NY, 이 기기만
         public bool ShowTodayScheduleBar { get; set; } // 오늘의 일정 바 표시, 이 기기만
-        public bool ShowEghisIpBar { get; set; }       // EGHIS IP 바 표시, 이 기기만
+        public bool ShowZentatraIpBar { get; set; }    // Zentatra IP 바 표시, 이 기기만
         public bool ShowTagMonitorBar { get; set; }      // 모니터링 태그 바 표시, 이 기기만
         public bool ShowPerfMonitorBar { get; set; }     // 프로세스 모니터 바 표시, 이 기기만
 

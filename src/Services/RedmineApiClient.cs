@@ -19,8 +19,6 @@ namespace TalkRemind_WPF.Services
         /// </summary>
         public bool IsConfigured => !string.IsNullOrWhiteSpace(_baseUrl) && !string.IsNullOrWhiteSpace(_apiKey);
 
-        public const string BrowserBaseUrl = "https://redmine.example/redmine";
-
         /// <summary>
         /// One 15-second timeout covers every call, downloads included. In methods without a catch,
         /// a timeout surfaces as an exception.
@@ -45,9 +43,9 @@ namespace TalkRemind_WPF.Services
         }
 
         /// <summary>
-        /// Browser links use the constant, not the configured base address.
+        /// Browser links use the configured base address, like the API calls.
         /// </summary>
-        public string IssueUrl(int id) => $"{BrowserBaseUrl}/issues/{id}";
+        public string IssueUrl(int id) => $"{_baseUrl}/issues/{id}";
 
         private HttpRequestMessage Build(string pathWithQuery)
         {
@@ -344,10 +342,10 @@ namespace TalkRemind_WPF.Services
                         isAdd ? "첨부 파일 추가" : "첨부 파일 삭제",
                         null,
                         fileName,
-                        isStatus: true,
-                        fileName: fileName,
-                        imageUrl: urlValue,
-                        isImage: isImg));
+                        IsAttachment: true,
+                        AttachmentName: fileName,
+                        AttachmentUrl: urlValue,
+                        IsImage: isImg));
                 }
                 else if (property == "attr")
                 {
@@ -357,7 +355,7 @@ namespace TalkRemind_WPF.Services
                     string newDisplay = ResolveAttrValue(name, newV);
                     // Empty displays become null so the change shows as set from or cleared to
                     // nothing.
-                    details.Add(new RedmineJournalDetail(label, oldDisplay.Length > 0 ? oldDisplay : null, newDisplay.Length > 0 ? newDisplay : null, false));
+                    details.Add(new RedmineJournalDetail(label, oldDisplay.Length > 0 ? oldDisplay : null, newDisplay.Length > 0 ? newDisplay : null, false, null, null, false));
                 }
             }
             return details;

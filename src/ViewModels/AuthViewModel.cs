@@ -126,6 +126,52 @@ namespace TalkRemind_WPF.ViewModels
             InfoMessage = "회원가입이 완료되었습니다. 로그인해 주세요.";
         }
 
+        private async Task DoLogin()
+        {
+            if (string.IsNullOrWhiteSpace(Username))
+                throw new Exception("아이디를 입력해주세요.");
+            if (string.IsNullOrEmpty(Password))
+                throw new Exception("비밀번호를 입력해주세요.");
+
+            var loginName = Username.Trim();
+            Supabase.Gotrue.Session? session;
+            try
+            {
+                try { session = await _supabase.LoginAsync(FakeEmail(loginName), Password); }
+                catch (Exception ex) when (!loginName.Contains('@')
+                                           && ex.Message.Contains("invalid login credentials", StringComparison.OrdinalIgnoreCase))
+                {
+                    // 예전 도메인으로 가입한 계정
+                    session = await _supabase.LoginAsync(
+                        loginName.ToLowerInvariant().Replace(" ", "_") + $"@{LegacyEmailDomain}", Password);
+                }
+            }
+            catch (Exception ex) when (ex is System.Net.Http.HttpRequestException or TaskCanceledException)
+            {
+                // 오프라인: 자동 로그인 재시도 안내를 띄울 수 있게 표시
+                IsOffline = true;
+                throw;
+            }
+            IsOffline = false;
+
+            if (session?.User == null)
+                throw new Exception("로그인에 실패했습니다.");
+            var userId = session.User.Id!;
+
+            // PIN 키·관리자 여부 등 프로필을 읽고, 비밀번호에서 메모 키를 유도해 보관
+            await _supabase.LoadProfileAsync();
+            var key = await Task.Run(() => CryptoService.DeriveKey(Password, userId));
+            _keyStore.StoreKey(key, userId);
+
+            SettingsService.SaveEmail(RememberEmail, loginName);
+            SettingsService.SaveAutoLogin(AutoLogin);
+            if (AutoLogin) SettingsService.SaveAutoLoginCredentials(loginName, Password);
+            else SettingsService.ClearAutoLoginCredentials();
+
+            Password = "";
+            AuthSuccess?.Invoke(userId, key);
+        }
+
         /// <summary>
         /// Clears only the signup-only fields. Username and Password are kept across the switch.
         /// </summary>

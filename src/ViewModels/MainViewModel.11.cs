@@ -176,9 +176,9 @@ public partial class MainViewModel : ObservableObject, IRoomVm
                     _recentlyMovedAwayIds[row.Id] = 1;
                     // 元の発言の直後に行順で並ぶよう created_at をこちらで決めて書き戻す
                     // (更新できなければサーバ返り値のまま運用=フォールバック)。
-                    var tsStr = FmtServerTs(baseUtc.AddTicks(i * 10));
+                    var tsStr = ToDbTimestamp(baseUtc.AddTicks(i * 10));
                     try { await _supabase.UpdateMemoCreatedAtAsync(row.Id, tsStr); }
-                    catch { tsStr = row.CreatedAt ?? FmtServerTs(baseUtc.AddTicks(i * 10)); }
+                    catch { tsStr = row.CreatedAt ?? ToDbTimestamp(baseUtc.AddTicks(i * 10)); }
                     MirrorSearchCacheUpsert(row.Id, roomId, CryptoService.Encrypt(key, lines[i]),
                         tsStr, false, null, m.Checked);
                     created.Add(new MemoMessage { Id = row.Id, ThreadRoomId = roomId, Content = lines[i], Checked = m.Checked, CreatedAt = tsStr });

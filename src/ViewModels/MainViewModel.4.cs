@@ -288,7 +288,7 @@ namespace TalkRemind_WPF.ViewModels
                     {
                         if (room != null) ThreadRooms.Remove(room);
                         // CloseThreadTabs runs whether or not the room was found locally.
-                        CloseThreadTabs(row.Id);
+                        CloseThreadTabs([row.Id]);
                         OnPropertyChanged(nameof(FolderThreadRoomCount));
                         return;
                     }
@@ -326,7 +326,7 @@ namespace TalkRemind_WPF.ViewModels
                 {
                     var room = ThreadRooms.FirstOrDefault(r => r.Id == row.Id);
                     if (room != null) ThreadRooms.Remove(room);
-                    CloseThreadTabs(row.Id);
+                    CloseThreadTabs([row.Id]);
                     OnPropertyChanged(nameof(FolderThreadRoomCount));
                 });
                 if (IsTrashMode) FireAndForget(LoadTrashAsync(), "StartRealtimeAsync");

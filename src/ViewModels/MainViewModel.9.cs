@@ -427,12 +427,12 @@ public partial class MainViewModel : ObservableObject, IRoomVm
 
         if (!hasFiles)
         {
-            await SendOneMessageAsync(content, key, SelectedThreadRoom!, null, null, null, tagsForSend);
+            await SendMemoAsync(SelectedThreadRoom!, content, null, null, null, tagsForSend, null, key);
             return;
         }
         if (files.Count == 1)
         {
-            await SendOneMessageAsync(content, key, SelectedThreadRoom!, files[0].FilePath, files[0].FileName, files[0].Mime, tagsForSend);
+            await SendMemoAsync(SelectedThreadRoom!, content, files[0].FilePath, files[0].FileName, files[0].Mime, tagsForSend, null, key);
             return;
         }
         await SendMultipleFilesAsync(content, key, SelectedThreadRoom!, files, tagsForSend);
@@ -455,7 +455,7 @@ public partial class MainViewModel : ObservableObject, IRoomVm
             tags = NewMemoTagIds;
             NewMemoTagIds = null;
         }
-        await SendOneMessageAsync(text, key, SelectedThreadRoom!, null, null, null, tags);
+        await SendMemoAsync(SelectedThreadRoom!, text, null, null, null, tags, null, key);
     }
 
     // Reply to a specific message: content + parent_id, no tags, no file.
@@ -467,7 +467,7 @@ public partial class MainViewModel : ObservableObject, IRoomVm
         var key = _keyStore.GetKey();
         if (key == null) return;
 
-        await SendOneMessageAsync(text, key, SelectedThreadRoom!, null, null, null, null, parentId);
+        await SendMemoAsync(SelectedThreadRoom!, text, null, null, null, null, parentId, key);
     }
     #endregion
 }

@@ -28,7 +28,7 @@ public partial class MainViewModel
         var key = _keyStore.GetKey(); if (key == null) return;
 
         if (sendable.Count == 1)
-            await SendOneMessageAsync("", key, room, sendable[0].FilePath, sendable[0].FileName, sendable[0].Mime);
+            await SendMemoAsync(room, "", sendable[0].FilePath, sendable[0].FileName, sendable[0].Mime, null, null, key);
         else
             await SendMultipleFilesAsync("", key, room, sendable);
     }
@@ -60,7 +60,7 @@ public partial class MainViewModel
             if (!_supabase.IsUploadLimitExempt && fileSizes[i] > 52_428_800L)
             {
                 Application.Current.Dispatcher.Invoke(() =>
-                    ConfirmDialog.Alert("업로드 불가", $"'{files[i].FileName}' 파일이 최대 업로드 용량(50 MB)을 초과합니다.", icon: "IconPaperclip"));
+                    ConfirmDialog.Alert("업로드 불가", $"'{files[i].FileName}' 파일이 최대 업로드 용량(50 MB)을 초과합니다.", iconKey: "IconPaperclip"));
                 return;
             }
         }
@@ -79,7 +79,7 @@ public partial class MainViewModel
         if (!_supabase.IsUploadLimitExempt && usedBytes + fileSizes.Sum() > 209_715_200L)
         {
             Application.Current.Dispatcher.Invoke(() =>
-                ConfirmDialog.Alert("스토리지 한도 초과", $"스토리지 한도(200 MB)를 초과합니다.\n현재 사용량: {usedBytes / 1024.0 / 1024.0:F1} MB / 200 MB\n\n스토리지 패널에서 파일을 삭제 후 다시 시도하세요.", icon: "IconDatabase"));
+                ConfirmDialog.Alert("스토리지 한도 초과", $"스토리지 한도(200 MB)를 초과합니다.\n현재 사용량: {usedBytes / 1024.0 / 1024.0:F1} MB / 200 MB\n\n스토리지 패널에서 파일을 삭제 후 다시 시도하세요.", iconKey: "IconDatabase"));
             return;
         }
 
@@ -143,7 +143,7 @@ public partial class MainViewModel
         {
             SendDiag($"  R2 upload failed: quota exceeded");
             Application.Current.Dispatcher.Invoke(() =>
-                ConfirmDialog.Alert("스토리지 한도 초과", "스토리지 한도(200 MB)를 초과했습니다.\n스토리지 패널에서 파일을 삭제 후 다시 시도하세요.", icon: "IconDatabase"));
+                ConfirmDialog.Alert("스토리지 한도 초과", "스토리지 한도(200 MB)를 초과했습니다.\n스토리지 패널에서 파일을 삭제 후 다시 시도하세요.", iconKey: "IconDatabase"));
             RemovePendingUpload(room.Id, tempMsg);
             MemoMessages.Remove(tempMsg);
             RebuildDisplayList();
@@ -154,7 +154,7 @@ public partial class MainViewModel
         {
             SendDiag($"  R2 upload failed: {ex.Message}");
             Application.Current.Dispatcher.Invoke(() =>
-                ConfirmDialog.Alert("업로드 오류", $"'{fileName}' 파일 업로드에 실패했습니다.\n{ex.Message}", icon: "IconPaperclip"));
+                ConfirmDialog.Alert("업로드 오류", $"'{fileName}' 파일 업로드에 실패했습니다.\n{ex.Message}", iconKey: "IconPaperclip"));
             RemovePendingUpload(room.Id, tempMsg);
             MemoMessages.Remove(tempMsg);
             RebuildDisplayList();

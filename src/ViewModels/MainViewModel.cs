@@ -183,7 +183,7 @@ public partial class MainViewModel : ObservableObject, IRoomVm
     public void AttachSearchCache(LocalSearchCache cache) => _searchCache = cache;
 
     private LocalSearchCache? _searchCache;
-    private List<(string Id, string Content, string When, string Folder, string RoomId, bool Checked)>? _searchPlainCache;
+    private List<(string roomId, string memoId, string content, string createdAt, string tagIds, bool isChecked)>? _searchPlainCache;
     private CancellationTokenSource? _prefetchCts;
     private string? _loadedRoomId;
     // Room 페이징: 최근 N건만 로드, 위로 스크롤 시 50건씩 추가

@@ -20,6 +20,10 @@ public partial class UnlockViewModel : ObservableObject
     [ObservableProperty] private bool _isLoading;
     [ObservableProperty] private string _errorMessage = "";
 
+    /// <summary>이 횟수만큼 연속으로 틀리면(이후로도 틀릴 때마다) PinCooldown 동안 PIN 입력을 막는다.</summary>
+    private const int MaxPinFails = 5;
+    private static readonly TimeSpan PinCooldown = TimeSpan.FromSeconds(60);
+
     public event Action<byte[]>? UnlockSuccess;
     public event Action? PinError; // PIN 해제 실패 시 알림
 
@@ -32,6 +36,14 @@ public partial class UnlockViewModel : ObservableObject
     [RelayCommand]
     private async Task UnlockWithPin(string pin)
     {
+        // 연속 실패 후 쿨다운 중에는 시도 자체를 받지 않는다(실패 횟수도 늘지 않음).
+        var wait = SettingsService.LoadPinLockUntil() - DateTime.UtcNow;
+        if (wait > TimeSpan.Zero)
+        {
+            ErrorMessage = $"PIN을 여러 번 틀렸습니다. {Math.Ceiling(wait.TotalSeconds)}초 후 다시 시도해주세요.";
+            PinError?.Invoke();
+            return;
+        }
         ErrorMessage = "";
         IsLoading = true;
         try
@@ -61,7 +73,9 @@ public partial class UnlockViewModel : ObservableObject
             // Every failure gets this same message and adds one to the fail count, including
             // decrypt errors and bad base64.
             ErrorMessage = "PIN이 올바르지 않습니다.";
-            SettingsService.SavePinFailCount(SettingsService.LoadPinFailCount() + 1);
+            var fails = SettingsService.LoadPinFailCount() + 1;
+            SettingsService.SavePinFailCount(fails);
+            if (fails >= MaxPinFails) SettingsService.SavePinLockUntil(DateTime.UtcNow.Add(PinCooldown));
             PinError?.Invoke();
         }
         finally

@@ -238,6 +238,12 @@ namespace TalkRemind_WPF.ViewModels
                 TalkRemind_WPF.ViewModels.MainViewModel.SendDiag("  tempMsg NOT FOUND — recovery path");
             }
         }
+
+        private void ShowFileTooLargeAlert(long fileSize) =>
+            TalkRemind_WPF.Views.ConfirmDialog.Alert(message: $"파일 크기({TalkRemind_WPF.Models.AttachmentInfo.FormatSize(fileSize)})가 한도(50 MB)를 넘습니다.", title: "파일 크기 초과", iconKey: "IconPaperclip");
+
+        private void ShowStorageLimitAlert(long usedBytes) =>
+            TalkRemind_WPF.Views.ConfirmDialog.Alert(message: $"스토리지 한도(200 MB)를 초과합니다. (사용 중: {TalkRemind_WPF.Models.AttachmentInfo.FormatSize(usedBytes)})\n스토리지 패널에서 파일을 삭제 후 다시 시도하세요.", title: "스토리지 한도 초과", iconKey: "IconDatabase");
     }
 
     public partial class PerfMonitorViewModel : CommunityToolkit.Mvvm.ComponentModel.ObservableObject

@@ -21,12 +21,18 @@ public partial class AdminMonitorPanel : UserControl
     private bool _showStorage;
     private List<DailyStat> _growthData = [];
 
+    /// <summary>관리자 페이지를 닫아 달라는 요청(닫기 버튼).</summary>
+    public event EventHandler? CloseRequested;
+
     public AdminMonitorPanel()
     {
         InitializeComponent();
     }
 
-    public async void Refresh()
+    public async void Refresh() => await LoadAsync();
+
+    /// <summary>페이지가 열릴 때: 관리자 통계 세 가지를 불러와 카드·차트를 채운다.</summary>
+    public async Task LoadAsync()
     {
         SetStatus("불러오는 중...", isLoading: true);
 
@@ -316,6 +322,18 @@ public partial class AdminMonitorPanel : UserControl
     private void HideStatus() => StatusBanner.Visibility = Visibility.Collapsed;
 
     private void RefreshBtn_Click(object sender, RoutedEventArgs e) => Refresh();
+
+    private void CloseBtn_Click(object sender, RoutedEventArgs e) => CloseRequested?.Invoke(this, EventArgs.Empty);
+
+    /// <summary>페이지가 닫힐 때: 차트 데이터와 호버 표시를 비운다(다음 열기에 새로 불러온다).</summary>
+    public Task UnloadAsync()
+    {
+        _growthData = [];
+        GrowthCanvas.Children.Clear();
+        HoverLine.Visibility  = Visibility.Collapsed;
+        HoverLabel.Visibility = Visibility.Collapsed;
+        return Task.CompletedTask;
+    }
 
     private void GrowthCanvas_Loaded(object sender, RoutedEventArgs e) => DrawGrowthChart();
 

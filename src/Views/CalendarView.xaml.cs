@@ -1049,7 +1049,7 @@ public partial class CalendarView : UserControl
 
             // 사용자 확인 필요한 경우
             var groups = await LoadGroupsSafeAsync(app);
-            var dialog = new EventDialog(projects, targetDate, title: result.Title, groups: groups)
+            var dialog = new EventDialog(projects, targetDate, preTitle: result.Title, groups: groups)
             {
                 Owner = Window.GetWindow(this)
             };

@@ -118,7 +118,7 @@ public partial class DbIpPanelView : System.Windows.Controls.UserControl
         _drag = ReorderDrag<DbServer>.TryStart(
             ServerListPanel, cards,
             entry.Server, entry.Wrapper,
-            onReorder: (_, newIdx, oldIdx) =>
+            onCommit: (_, newIdx, oldIdx) =>
             {
                 var all = DbIpService.LoadServers();
                 var adjusted = Math.Clamp(newIdx, 0, Math.Max(0, all.Count - 1));

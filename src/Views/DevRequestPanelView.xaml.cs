@@ -382,7 +382,7 @@ public partial class DevRequestPanelView : UserControl
             ? "이 개발요청을 수신함에서 삭제할까요?"
             : $"선택한 개발요청 {targets.Count}개를 삭제할까요?";
 
-        if (!ConfirmDialog.Show("개발요청 삭제", message, "삭제", "IconTrash2", isDanger: true))
+        if (!ConfirmDialog.Show("개발요청 삭제", message, "삭제", "IconTrash2", danger: true))
             return;
 
         // Deletes run one at a time. A failed item stays in the list and is only deselected, with
@@ -485,7 +485,7 @@ public partial class DevRequestPanelView : UserControl
 
     private async Task DeleteAsync(DevRequestItem item)
     {
-        bool ok = ConfirmDialog.Show("개발요청 삭제", "이 개발요청을 수신함에서 삭제할까요?", "삭제", "IconTrash2", isDanger: true);
+        bool ok = ConfirmDialog.Show("개발요청 삭제", "이 개발요청을 수신함에서 삭제할까요?", "삭제", "IconTrash2", danger: true);
         if (!ok) return;
 
         try

@@ -318,7 +318,7 @@ namespace TalkRemind_WPF.Views
                         _items.Move(oldIdx, target);
                         return Task.CompletedTask;
                     },
-                    false, true, false, null, sourceCard, false, null);
+                    sourceCard: sourceCard);
 
                 if (_drag == null) return false;
 

@@ -163,7 +163,7 @@ public partial class FolderPanelView : UserControl
                 $"'{item.Name}' 바로가기를 삭제하시겠습니까?",
                 "삭제",
                 "IconTrash2",
-                destructive: true)) return;
+                danger: true)) return;
 
         _items.Remove(item);
         Persist();
@@ -257,7 +257,7 @@ public partial class FolderPanelView : UserControl
                     if (safe != old) _items.Move(old, safe);
                     return Task.CompletedTask;
                 },
-                sourceWrapper: sourceCard);
+                sourceCard: sourceCard);
 
             if (_drag is null) return false;
             // SubTree capture keeps moves and the release coming to this panel even outside its

@@ -209,9 +209,9 @@ public partial class GroupDialog : Window
         var code = JoinCodeBox.Text.Trim();
         if (string.IsNullOrWhiteSpace(code)) { JoinCodeBox.Focus(); return; }
 
-        var name = TextInputDialog.Show(this, "그룹에서 쓸 이름",
+        var name = PromptDialog.Show("그룹에서 쓸 이름",
             "이 그룹의 그룹원들에게 보일 이름입니다.\n비우면 계정 아이디로 표시됩니다.",
-            "", "그룹에서 쓸 이름", "참여", 20, true);
+            "", 20, requireInput: false, owner: this);
         // Only null means cancel. An empty name is sent as is, and the group then shows the
         // account id.
         if (name == null) return;   // 취소
@@ -245,9 +245,9 @@ public partial class GroupDialog : Window
         if ((sender as FrameworkElement)?.Tag is not GroupMember member) return;
         if (GroupList.SelectedItem is not Group group) return;
 
-        var input = TextInputDialog.Show(this, "이름 변경",
+        var input = PromptDialog.Show("이름 변경",
             $"'{group.Name}' 그룹에서 다른 그룹원에게 보일 이름입니다.\n비우면 계정 아이디로 돌아갑니다.",
-            member.UserName, "그룹에서 쓸 이름", "변경", 20, true);
+            member.UserName, 20, requireInput: false, owner: this);
         if (input == null) return;
 
         SetStatus("이름을 바꾸는 중…");

@@ -445,7 +445,7 @@ public partial class MainWindow : Window
 
         MemoThread.ResumeWebHost();
         // This runs only when the panel closes, after the web host has resumed.
-        Vm.RefreshEghisIp();
+        Vm.RefreshZentatraIp();
     }
 
     private void DbIpDim_MouseLeftButtonDown(object sender, MouseButtonEventArgs e) =>

@@ -368,7 +368,7 @@ public partial class MainWindow : Window
     }
 
     private static void ApplyCornerClip(FrameworkElement el,
-        double r, bool topLeft = true, bool topRight = false, bool bottomRight = false, bool bottomLeft = false)
+        double radius, bool topLeft = true, bool topRight = false, bool bottomRight = false, bool bottomLeft = false)
     {
         var w = Math.Floor(el.ActualWidth);
         var h = Math.Floor(el.ActualHeight);
@@ -376,9 +376,9 @@ public partial class MainWindow : Window
         // instead of collapsing the element to nothing.
         if (w <= 0 || h <= 0) { el.Clip = null; return; }
         // The radius is capped at half the shorter side and rounded so the arc ends land on whole
-        // pixels. With r = 7, w = 100 and h = 9 it is Round(4.5) = 4, because Math.Round rounds
+        // pixels. With radius 7, w = 100 and h = 9 it is Round(4.5) = 4, because Math.Round rounds
         // halves to even.
-        var radius = Math.Round(Math.Min(r, Math.Min(w, h) / 2)); // 좌표 정수화 → 안티앨리어싱 제거
+        radius = Math.Round(Math.Min(radius, Math.Min(w, h) / 2)); // 좌표 정수화 → 안티앨리어싱 제거
         var sg = new StreamGeometry();
         using (var ctx = sg.Open())
         {

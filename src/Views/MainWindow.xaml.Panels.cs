@@ -8,6 +8,7 @@ using System.Windows.Media.Animation;
 using TalkRemind_WPF.Models;
 using TalkRemind_WPF.Services;
 using TalkRemind_WPF.ViewModels;
+using static TalkRemind_WPF.Services.ToolService;
 
 namespace TalkRemind_WPF.Views
 {
@@ -29,7 +30,7 @@ namespace TalkRemind_WPF.Views
                 Menu("URL",               "IconGlobe",          () => _ = ToggleUrlShortcutOverlayAsync()),
                 Menu("스티커메모",         "IconStickyNote",     () => _ = ToggleStickyNoteOverlayAsync()),
                 Menu("타이머/스톱워치",     "IconClock",          () => _ = ToggleTimerOverlayAsync()),
-                Menu("스니펫",            "IconZap",            () => _ = MemoThread.OpenSnippetPopup()),
+                Menu("스니펫",            "IconZap",            () => MemoThread.OpenSnippetPopup()),
                 Vm.RailDbIpActualVisible ? Menu("Zentatra IP", "IconServer",    () => _ = ToggleDbIpOverlayAsync())    : null,
                 Vm.RailRedmineActualVisible  ? Menu("Redmine",  "IconRedmine",   () => _ = ToggleRedminePageAsync())    : null,
                 Menu("일정",              "IconCalendar",       () => _ = ToggleCalendarAsync(true)),
@@ -316,7 +317,7 @@ namespace TalkRemind_WPF.Views
                 }
 
                 _calendarOpen = false;
-                SettingsService.SaveCalendarOpen(open: false);
+                SettingsService.SaveCalendarOpen(false);
                 // The settings save is not awaited, so Escape handling does not wait on the
                 // network. The empty catch only covers exceptions thrown before the call returns
                 // its task.
@@ -527,7 +528,7 @@ namespace TalkRemind_WPF.Views
             MemoThread.ResumeWebHost();
             if (persist)
             {
-                SettingsService.SaveCalendarOpen(open: false);
+                SettingsService.SaveCalendarOpen(false);
                 try { ((App)Application.Current).Supabase.SaveUserSettingsAsync(SettingsService.ToDbRow(LoadThemeName())); } catch { }
             }
         }

@@ -444,14 +444,14 @@ public partial class MainWindow : Window
         UrlShortcutPanel.CloseRequested += async (_, _) => await CloseUrlShortcutOverlayAsync();
         TimerPanel.CloseRequested       += async (_, _) => await CloseTimerOverlayAsync();
         DbIpPanel.CloseRequested        += async (_, _) => await CloseDbIpOverlayAsync();
-        DbIpPanel.IpChanged             += (_, _) => Vm.RefreshEghisIp();
+        DbIpPanel.IpChanged             += (_, _) => Vm.RefreshZentatraIp();
         ShellPanel.CloseRequested       += async (_, _) => await CloseShellOverlayAsync();
 
         // 캘린더 초기화
-        CalendarPanel.CloseRequested += async (_, _) => { if (_calendarOpen) await ToggleCalendarAsync(animate: true); };
+        CalendarPanel.CloseRequested += async (_, _) => { if (_calendarOpen) await ToggleCalendarAsync(persist: true); };
         CalendarPanel.Vm.PropertyChanged += (_, e) =>
         {
-            if (e.PropertyName == nameof(ViewModels.CalendarPanelViewModel.TodayEventCount))
+            if (e.PropertyName == nameof(ViewModels.CalendarViewModel.TodayEventCount))
                 Vm.RefreshTodaySchedule(CalendarPanel.Vm.AllEvents.Where(ev => ev.IsActiveOn(DateTime.Today)));
         };
 
@@ -487,8 +487,8 @@ public partial class MainWindow : Window
         ThreadPanel.Visibility = Visibility.Collapsed;
 
         // 초기 스플리터 선택 상태
-        SetSplitter(Splitter1, Splitter1ColDef, normal: true);
-        SetSplitter(Splitter2, Splitter2ColDef, normal: false);
+        SetSplitter(Splitter1, Splitter1ColDef, visible: true);
+        SetSplitter(Splitter2, Splitter2ColDef, visible: false);
 
         // 창/패널 크기 변경 시 최대 너비 업데이트
         SizeChanged               += (_, _) => UpdateColumnMaxWidths();

@@ -933,7 +933,7 @@ namespace TalkRemind_WPF.Views
             for (int i = 0; i < n; i++)
             {
                 var kind = _mdDiffRows[i].Kind;
-                if (kind == MdDiffKind.Same) continue;
+                if (kind == MdDiffKind.Equal) continue;
                 var mark = new System.Windows.Shapes.Rectangle { Width = 10, Height = markH, RadiusX = 1, RadiusY = 1 };
                 mark.Fill = kind == MdDiffKind.Added ? green : red;
                 Canvas.SetLeft(mark, 2);
@@ -1367,13 +1367,8 @@ namespace TalkRemind_WPF.Views
                         SettingsService.SaveMarkdownEditorDirectories(_mdFolders.Select(f => f.FolderPath).ToList());
                         await Task.CompletedTask;
                     },
-                    true,
-                    true,
-                    false,
-                    null,
-                    sourceCard,
-                    false,
-                    null);
+                    sourceCard: sourceCard,
+                    clampToRows: true);
                 if (_mdFolderDrag == null) return false;
 
                 // SubTree capture keeps move and release events coming to this view while the

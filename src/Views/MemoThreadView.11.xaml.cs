@@ -90,7 +90,7 @@ public partial class MemoThreadView : UserControl
 
     private async void BulkCheck_Click(object sender, RoutedEventArgs e)
     {
-        var selectedMsgs = Vm.Messages.Where(m => m.IsSelected).ToList();
+        var selectedMsgs = Vm.MemoMessages.Where(m => m.IsSelected).ToList();
         // Only the unchecked ones are passed, so already-checked memos are not set again.
         var toCheck = selectedMsgs.Where(m => !m.Checked).ToList();
         // The selection is read into lists before selection mode is switched off.
@@ -100,7 +100,7 @@ public partial class MemoThreadView : UserControl
 
     private async void BulkUncheck_Click(object sender, RoutedEventArgs e)
     {
-        var selectedMsgs = Vm.Messages.Where(m => m.IsSelected).ToList();
+        var selectedMsgs = Vm.MemoMessages.Where(m => m.IsSelected).ToList();
         var toUncheck = selectedMsgs.Where(m => m.Checked).ToList();
         Vm.IsSelectionMode = false;
         await Vm.BulkSetCheckedAsync(toUncheck, false);
@@ -108,7 +108,7 @@ public partial class MemoThreadView : UserControl
 
     private async void BulkDelete_Click(object sender, RoutedEventArgs e)
     {
-        var selectedMsgs = Vm.Messages.Where(m => m.IsSelected).ToList();
+        var selectedMsgs = Vm.MemoMessages.Where(m => m.IsSelected).ToList();
         // An empty selection returns before any confirmation dialog is shown.
         if (selectedMsgs.Count == 0) return;
         if (!ConfirmDialog.Show("선택 삭제", $"선택한 {selectedMsgs.Count}개의 메모를 삭제하시겠습니까?", "삭제", iconKey: "IconTrash2", danger: true))
@@ -127,8 +127,7 @@ public partial class MemoThreadView : UserControl
     private void CopyUrl_Click(object sender, RoutedEventArgs e)
     {
         if ((sender as MenuItem)?.DataContext is not MemoMessage msg) return;
-        // FileUrl takes precedence over the attachment URL.
-        var url = msg.FileUrl ?? msg.Attachment?.Url;
+        var url = msg.Attachment?.Url;
         if (string.IsNullOrEmpty(url)) return;
         Dispatcher.InvokeAsync(() => CopyTextWithToast(url), DispatcherPriority.Background);
     }

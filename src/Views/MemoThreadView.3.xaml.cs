@@ -829,7 +829,7 @@ namespace TalkRemind_WPF.Views
             bool confirmed = ConfirmDialog.Show(
                 "완료 항목 일괄 삭제",
                 $"완료 처리된 항목 {checkedMsgs.Count}개를 모두 삭제하시겠습니까?",
-                confirmText: "삭제", confirmIcon: "IconEraser", danger: true);
+                confirmText: "삭제", iconKey: "IconEraser", danger: true);
             if (!confirmed) return;
 
             // The ids come from the list taken before the dialog, so items checked while it was

@@ -345,7 +345,7 @@ public partial class MemoThreadView : UserControl
             var msg = items[i] switch
             {
                 MemoMessage memo => memo,
-                SeparatorItem separator => Vm.MemoMessages.FirstOrDefault(x => x.Id == separator.Id),
+                SeparatorItem separator => Vm.MemoMessages.FirstOrDefault(x => x.Id == separator.MessageId),
                 _ => null
             };
             if (msg == null) continue;

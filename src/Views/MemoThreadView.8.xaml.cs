@@ -302,73 +302,8 @@ public partial class MemoThreadView : UserControl
             _ => "application/octet-stream",
         };
 
-    // ── Share attachment (샤미 전용, 주별 제한) ────────────────────────────
-    private async void ShareAttachment_Click(object sender, RoutedEventArgs e)
-    {
-        if (sender is not Button btn || btn.Tag is not MemoMessage msg) return;
-        var attachment = msg.Attachment;
-        if (attachment?.StorageKey == null) return;
-
-        string isoDate;
-        // Received messages send their original UTC time. Own messages send local midnight of the
-        // message day converted to UTC, so at UTC+9 local midnight becomes 15:00Z on the previous
-        // day.
-        if (msg.CreatedAtOriginal.HasValue)
-        {
-            // 받은 메시지: 원본 타임스탬프 — 서버가 이 날짜의 월-시작로 round-up
-            isoDate = msg.CreatedAtOriginal.Value.ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ssZ");
-        }
-        else
-        {
-            // 본인 전송: 로컬 "오늘" (= MemoMessage.Timestamp 연/월/날짜) — 조회와 키 일치
-            var localDay = new DateTime(msg.Timestamp.Year, msg.Timestamp.Month, msg.Timestamp.Day);
-            isoDate = DateTime.SpecifyKind(localDay, DateTimeKind.Local)
-                              .ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ssZ");
-        }
-
-        // Disabled during the request so the same card cannot send a second share request while
-        // awaiting.
-        btn.IsEnabled = false;
-        var result = await Services.SupabaseService.Instance.ShareFileAsync(
-            Vm.SelectedThreadRoom?.Id ?? "", attachment.StorageKey, isoDate, msg.Id);
-
-        switch (result.Status)
-        {
-            case Services.ShareFileStatus.Granted:
-                msg.SharedUrl = result.Url;
-                msg.SharedUrlExpiry = result.Expiry;
-                // Saved by message id so RestoreSignedUrl can bring the link back after a reload
-                // until its exp passes.
-                SettingsService.SaveSignedFileUrl(msg.Id, result.Url!);
-                await TalkRemind_WPF.Services.ActionLogger.LogAsync(
-                    "shami_file_share", "share_granted",
-                    router: Vm.SelectedThreadRoom?.Name ?? "",
-                    emoji: "👥", bot: "SHAMI", category: "상호작용",
-                    detail: $"msgId={msg.Id}");
-                break;
-            case Services.ShareFileStatus.Already:
-                CustomMessageBox.Show(
-                    $"이 카드의 링크는 {result.WeekLocal:M월 d일} 주에 이미 만들었습니다.\n" +
-                    $"공개 대화방이므로 참여자 누구나 같은 주에 한 번만 만들 수 있습니다.\n" +
-                    $"다음 주 월요일 0시 이후에 다시 시도해 주세요.",
-                    "공유 링크");
-                break;
-            case Services.ShareFileStatus.NeedFolder:
-                CustomMessageBox.Show("공유할 원본 파일을 찾을 수 없습니다. (기존 방식으로 첨부된 파일은 새 공유 기능을 사용할 수 없어요)", "공유 링크",
-                    icon: CustomMessageBox.MsgIcon.Warning);
-                break;
-            case Services.ShareFileStatus.TooLarge:
-                // Integer division rounds down, e.g. 5242880 bytes shows as 5MB.
-                CustomMessageBox.Show($"작은 파일만 공유할 수 있어요. (최대 {Services.AttachmentService.MaxShareFileBytes / 1048576}MB)", "공유 링크",
-                    icon: CustomMessageBox.MsgIcon.Warning);
-                break;
-            default:
-                CustomMessageBox.Show("공유 링크를 만들지 못했습니다. 잠시 후 다시 시도해 주세요.", "공유 링크",
-                    icon: CustomMessageBox.MsgIcon.Warning);
-                break;
-        }
-        btn.IsEnabled = true;
-    }
+    // ── Share attachment: 말풍선 공유 버튼과 같은 경로(R2UploadService.PresignAsync, 만료 포함) ──
+    private void ShareAttachment_Click(object sender, RoutedEventArgs e) => ShareUrl_Click(sender, e);
 
     private void CopySharedUrl_Click(object sender, RoutedEventArgs e)
     {

@@ -242,8 +242,13 @@ public partial class MemoThreadView
         }
     }
 
-    private void SetCodeMode(bool on, bool applyToVm)
+    /// <summary>keepLanguage: 코드 모드를 끌 때 고른 언어를 그대로 둔다(아니면 기본 "code"로).
+    /// moveFocus: 켠 뒤 코드 입력, 끈 뒤 일반 입력으로 포커스를 옮긴다.</summary>
+    private void SetCodeMode(bool on, bool applyToVm = true, bool keepLanguage = false, bool moveFocus = false)
     {
+        if (!on && !keepLanguage) _codeLanguage = "code";
+        if (moveFocus) Dispatcher.BeginInvoke(() => (on ? CodeInputBox : (UIElement)InputBox).Focus(),
+            System.Windows.Threading.DispatcherPriority.Input);
         // Even when the mode is unchanged, the label is refreshed so that a language change alone
         // shows up.
         if (_codeMode == on) { UpdateCodeLanguageLabel(); return; }

@@ -1460,7 +1460,7 @@ public partial class ParserPanelView : UserControl
         };
         deleteItem.Click += async (_, _) =>
         {
-            if (!ConfirmDialog.Show("요청 삭제", "삭제하시겠습니까?", "삭제", "IconTrash2", destructive: true))
+            if (!ConfirmDialog.Show("요청 삭제", "삭제하시겠습니까?", "삭제", "IconTrash2", danger: true))
                 return;
             await DeleteRestCardAsync(card);
         };
@@ -1590,7 +1590,7 @@ public partial class ParserPanelView : UserControl
                         Supabase.UpdateRestRequestSortOrderAsync(_restCards[i].Id, i);
                     }
                 },
-                false, true, false, null, card, false, null);
+                sourceCard: card);
             if (_restCardDrag == null) return;
             // SubTree capture keeps mouse events flowing to the list and its children until the
             // drag ends.

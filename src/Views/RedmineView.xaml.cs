@@ -507,7 +507,7 @@ namespace TalkRemind_WPF.Views
                         if (to != from) issues.Move(from, to);
                         return Task.CompletedTask;
                     },
-                    false, true, false, null, sourceItem, false, null);
+                    sourceCard: sourceItem);
                 if (_drag == null) return false;
                 Mouse.Capture(this, CaptureMode.SubTree); // 창 밖으로 나가도 이벤트 유지
                 return true;

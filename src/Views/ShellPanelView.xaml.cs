@@ -216,7 +216,7 @@ namespace TalkRemind_WPF.Views
             if (sender is MenuItem mi && mi.Tag is ShellShortcut s)
             {
                 if (!ConfirmDialog.Show("Shell 바로가기 삭제",
-                        "'" + s.Name + "' 바로가기를 삭제하시겠습니까?", "삭제", "IconTrash2", isDanger: true))
+                        "'" + s.Name + "' 바로가기를 삭제하시겠습니까?", "삭제", "IconTrash2", danger: true))
                     return;
                 _items.Remove(s);
                 Persist();
@@ -305,7 +305,7 @@ namespace TalkRemind_WPF.Views
 
                 _drag = ReorderDrag<ShellShortcut>.TryStart(
                     ShortcutList, rows, source, slot,
-                    move: (src, newIdx, _) =>
+                    onCommit: (src, newIdx, _) =>
                     {
                         int i = _items.IndexOf(src);
                         if (i < 0) return System.Threading.Tasks.Task.CompletedTask;
@@ -316,8 +316,7 @@ namespace TalkRemind_WPF.Views
                         _items.Move(i, clamped);
                         return System.Threading.Tasks.Task.CompletedTask;
                     },
-                    horizontal: false, singleColumn: true, carryElevation: false,
-                    tintBackground: null, sourceVisualCard: sourceCard);
+                    sourceCard: sourceCard);
 
                 if (_drag == null) return false;
                 // SubTree capture sends moves and the release to the panel even when the pointer

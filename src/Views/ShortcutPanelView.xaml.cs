@@ -127,7 +127,7 @@ namespace TalkRemind_WPF.Views
         {
             if (sender is not FrameworkElement { Tag: FileShortcut shortcut }) return;
             try { FileShortcutRunner.OpenContainingFolder(shortcut, GetTargetScreen()); }
-            catch (Exception ex) { ConfirmDialog.Alert("폴더 열기 실패", ex.Message, iconName: "IconTriangleAlert"); }
+            catch (Exception ex) { ConfirmDialog.Alert("폴더 열기 실패", ex.Message, iconKey: "IconTriangleAlert"); }
             e.Handled = true;
         }
 
@@ -235,7 +235,7 @@ namespace TalkRemind_WPF.Views
 
                 _drag = ReorderDrag<FileShortcut>.TryStart(
                     ShortcutList, cards, source, item,
-                    reorder: (src, newIdx, _) =>
+                    onCommit: (src, newIdx, _) =>
                     {
                         int old = _items.IndexOf(src);
                         // The source may have been removed from the list since the drag began.
@@ -308,7 +308,7 @@ namespace TalkRemind_WPF.Views
         private void RunShortcut(FileShortcut shortcut)
         {
             try { FileShortcutRunner.Run(shortcut, GetTargetScreen()); }
-            catch (Exception ex) { ConfirmDialog.Alert("파일 열기 실패", ex.Message, iconName: "IconTriangleAlert"); }
+            catch (Exception ex) { ConfirmDialog.Alert("파일 열기 실패", ex.Message, iconKey: "IconTriangleAlert"); }
         }
     }
 }

@@ -542,7 +542,7 @@ public partial class SidebarView : UserControl
                 $"'{p.Name}' 프로젝트를 삭제하시겠습니까?",
                 "삭제",
                 iconKey: "IconTrash2",
-                isDanger: true)) return;
+                danger: true)) return;
         await Vm.DeleteProjectCommand.ExecuteAsync(p.Id);
         RefreshProjectVisuals();
     }
@@ -777,7 +777,7 @@ public partial class SidebarView : UserControl
                 $"'{p.Name}' 프로젝트를 삭제하시겠습니까?",
                 "삭제",
                 iconKey: "IconTrash2",
-                isDanger: true)) return;
+                danger: true)) return;
         await Vm.DeleteProjectCommand.ExecuteAsync(p.Id);
     }
 
@@ -829,7 +829,7 @@ public partial class SidebarView : UserControl
                     $"'{f.Name}' 폴더를 삭제하시겠습니까?",
                     "삭제",
                     iconKey: "IconTrash2",
-                    isDanger: true)) return;
+                    danger: true)) return;
             await Vm.DeleteFolderCommand.ExecuteAsync(f.Id);
             RefreshProjectVisuals();
         }
@@ -1450,7 +1450,7 @@ public partial class SidebarView : UserControl
 
         _archiveDrag = ReorderDrag<Project>.TryStart(
             ArchiveProjectList, items, project, panel,
-            onCommitted: async (src, newIdx, oldIdx) =>
+            onCommit: async (src, newIdx, oldIdx) =>
             {
                 // Rows are read again at commit time. newIdx is a position in the full list,
                 // including the source, and the anchor is picked from the list without the source.
@@ -1470,7 +1470,7 @@ public partial class SidebarView : UserControl
 
                 await Vm.ReorderArchivedProjectAsync(src.Id, anchor.Id, insertBefore);
             },
-            destroyWhenScrolled: true);
+            cancelOnScroll: true);
 
         if (_archiveDrag == null) return false;
         // SubTree capture sends move and release events to this view wherever the cursor goes,
@@ -1528,7 +1528,7 @@ public partial class SidebarView : UserControl
 
         _projectDrag = ReorderDrag<Project>.TryStart(
             ProjectList, items, project, panel,
-            onCommitted: async (src, newIdx, oldIdx) =>
+            onCommit: async (src, newIdx, oldIdx) =>
             {
                 // Same anchor rule as the archive list: an index below others.Count inserts before
                 // others[newIdx], and the last index inserts after the final project.
@@ -1545,7 +1545,7 @@ public partial class SidebarView : UserControl
 
                 await Vm.ReorderProjectAsync(src.Id, anchor.Id, insertBefore);
             },
-            destroyWhenScrolled: true);   // 스크롤 중 끌어당김 방지
+            cancelOnScroll: true);   // 스크롤 중 끌어당김 방지
 
         if (_projectDrag == null) return false;
         Mouse.Capture(this, CaptureMode.SubTree);
@@ -1587,7 +1587,7 @@ public partial class SidebarView : UserControl
 
         _folderDrag = ReorderDrag<Folder>.TryStart(
             ProjectList, items, folder, sourceBtn,
-            onCommitted: async (src, newIdx, oldIdx) =>
+            onCommit: async (src, newIdx, oldIdx) =>
             {
                 // Same anchor rule, limited to the rendered folder rows of the source's project.
                 var ordered = GetFolderRows(src.ProjectId).Select(r => r.folder).ToList();
@@ -1606,7 +1606,7 @@ public partial class SidebarView : UserControl
                 RefreshProjectVisuals();   // 낙관적 트리 갱신
                 await reorder;
             },
-            destroyWhenScrolled: true);
+            cancelOnScroll: true);
 
         if (_folderDrag == null) return false;
         Mouse.Capture(this, CaptureMode.SubTree);

@@ -421,8 +421,7 @@ public partial class SnippetPanelView : UserControl
                     global::TalkRemind_WPF.Services.SnippetService.Reorder(src, newIdx);
                     return Task.CompletedTask;
                 },
-                false, true, false, null,
-                sourceCard, true, null);
+                sourceCard: sourceCard, raiseZIndex: true);
             if (_drag == null) return false;
             // Subtree capture lets the root preview handlers keep getting moves and the button-up
             // even when the pointer leaves the panel.

@@ -421,7 +421,7 @@ public partial class StickyNotePanelView : UserControl
                     }
                     finally { _isLoading = false; }
                 },
-                false, true, false, null, sourceCard, false, null);
+                sourceCard: sourceCard);
 
             if (_drag is null) return false;
             // SubTree capture sends the moves and releases to the panel handlers even when the

@@ -67,6 +67,9 @@ public partial class TableEditorControl : UserControl
         BuildGrid(data);
     }
 
+    /// <summary>빈 기본 표(3x3)로 초기화.</summary>
+    public void LoadRows() => LoadRows(null!);
+
     public bool HighlightRow => _highlightRow;
     public bool HighlightCol => _highlightCol;
 

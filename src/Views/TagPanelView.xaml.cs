@@ -355,7 +355,7 @@ public partial class TagPanelView : UserControl
                     TagService.Reorder(src, newIdx);
                     return Task.CompletedTask;
                 },
-                false, true, false, null, sourceCard, true, null);
+                sourceCard: sourceCard, raiseZIndex: true);
 
             if (_drag == null) return false;
             // Subtree capture sends every move and the release to this control's root handlers,

@@ -687,7 +687,7 @@ namespace TalkRemind_WPF.Views
             string msg = targets.Count == 1
                 ? $"'{targets[0].Title}'을 삭제하시겠습니까?"
                 : $"선택한 {targets.Count}개 채팅방을 삭제하시겠습니까?";
-            var confirm = ConfirmDialog.Show("기록방 삭제", msg, "삭제", "IconTrash2", isDanger: true);
+            var confirm = ConfirmDialog.Show("기록방 삭제", msg, "삭제", "IconTrash2", danger: true);
 
             if (confirm)
             {
@@ -835,9 +835,7 @@ namespace TalkRemind_WPF.Views
                         if (companionIds.Count > 0)
                             await Vm.ReorderThreadRoomsAsync(companionIds, src.Id, false);
                     },
-                    pinBlock: true, siblingBlock: true, folderBlock: false,
-                    folderHitSibling: null,
-                    cardSource: sourceCard, changeZIndex: false,
+                    sourceCard: sourceCard, clampToRows: true,
                     extraDragRows: multi ? companions : null);
 
                 if (_drag == null) return false;

@@ -86,7 +86,7 @@ namespace TalkRemind_WPF.Views
             var result = TimerCardDialog.ShowCreate(win);
             // A null result means the dialog was cancelled.
             if (result == null) return;
-            MultiTimerService.Add(result.Value.name, result.Value.minutes, result.Value.repeat);
+            MultiTimerService.Add(result.Value.Name, result.Value.TotalSeconds, result.Value.IsStopwatch);
         }
 
         // 타이머 팝업 열기 (미니 화면 → 전광판(TimerCardPopup) 팝업)
@@ -102,7 +102,7 @@ namespace TalkRemind_WPF.Views
             var win = Window.GetWindow(this);
             var r = TimerCardDialog.ShowEdit(card, win);
             if (r == null) return;
-            MultiTimerService.Update(card, r.Value.name, r.Value.minutes);
+            MultiTimerService.Update(card, r.Value.Name, r.Value.TotalSeconds);
         }
 
         private void DeleteTimer_Click(object sender, RoutedEventArgs e)
@@ -195,11 +195,7 @@ namespace TalkRemind_WPF.Views
                         MultiTimerService.Reorder(src, newIdx);
                         return System.Threading.Tasks.Task.CompletedTask;
                     },
-                    useGrip: false,
-                    reuseOnFinish: true,
-                    fileBacked: false,
-                    dropTarget: null,
-                    followVisual: sourceCard);
+                    sourceCard: sourceCard);
 
                 if (_drag == null) return false;
                 // SubTree capture routes later moves and the release to this panel even when the

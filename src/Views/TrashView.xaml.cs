@@ -221,7 +221,7 @@ namespace TalkRemind_WPF.Views
                 ? $"'{item.Name}' 프로젝트와 그 하위 모든 폴더 및 채팅방이 즉시 삭제됩니다.\n이 작업은 되돌릴 수 없습니다."
                 : $"'{item.Name}' {item.TypeLabel}을(를) 즉시 삭제하시겠습니까?\n이 작업은 되돌릴 수 없습니다.";
             bool ok = Views.ConfirmDialog.Show("즉시 삭제", message,
-                "즉시 삭제", "IconTrash2", isDanger: true);
+                "즉시 삭제", "IconTrash2", danger: true);
             if (!ok) return;
             // Clear the selection before the item is removed, as in restore.
             if (Vm.SelectedTrashItem == item) Vm.SelectedTrashItem = null;

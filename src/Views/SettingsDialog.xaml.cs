@@ -1,0 +1,337 @@
+using System.Windows;
+using System.Windows.Controls;
+using TalkRemind_WPF.Services;
+using TalkRemind_WPF.ViewModels;
+using WinForms = System.Windows.Forms;
+
+namespace TalkRemind_WPF.Views;
+
+/// <summary>
+/// 설정 화면 (MainWindow.SettingsHost 안). 체크 항목은 누르는 즉시 SettingsService 에 저장하고,
+/// 숫자·단축키 입력란은 포커스를 잃을 때(또는 닫을 때 FlushPendingSave) 저장한다.
+/// Redmine·날씨는 "적용" 버튼으로 MainWindow 가 넘겨 준 훅을 부른다.
+/// </summary>
+public partial class SettingsDialog : UserControl
+{
+    /// <summary>체크박스 Tag → (읽기, 저장).</summary>
+    private static readonly Dictionary<string, (Func<bool> load, Action<bool> save)> Flags = new()
+    {
+        ["UseGpuAcceleration"] = (SettingsService.LoadUseGpuAcceleration, SettingsService.SaveUseGpuAcceleration),
+        ["SendOnEnter"] = (SettingsService.LoadSendOnEnter, SettingsService.SaveSendOnEnter),
+        ["ShowUnreadBadge"] = (SettingsService.LoadShowUnreadBadge, SettingsService.SaveShowUnreadBadge),
+        ["DoubleClickToCheck"] = (SettingsService.LoadDoubleClickToCheck, SettingsService.SaveDoubleClickToCheck),
+        ["EscCloseRoom"] = (SettingsService.LoadEscCloseRoom, SettingsService.SaveEscCloseRoom),
+        ["ChatLeftAlign"] = (SettingsService.LoadChatLeftAlign, SettingsService.SaveChatLeftAlign),
+        ["HideMessageTime"] = (SettingsService.LoadHideMessageTime, SettingsService.SaveHideMessageTime),
+        ["Use12Hour"] = (SettingsService.LoadUse12Hour, SettingsService.SaveUse12Hour),
+        ["UseCodeBlock"] = (SettingsService.LoadUseCodeBlock, SettingsService.SaveUseCodeBlock),
+        ["HideCardPreview"] = (SettingsService.LoadHideCardPreview, SettingsService.SaveHideCardPreview),
+        ["DashSeparator"] = (SettingsService.LoadDashSeparator, SettingsService.SaveDashSeparator),
+        ["UseRoomTab"] = (SettingsService.LoadUseRoomTab, SettingsService.SaveUseRoomTab),
+        ["ShowThreadTabLocation"] = (SettingsService.LoadShowThreadTabLocation, SettingsService.SaveShowThreadTabLocation),
+        ["UseClaudeCodeCli"] = (SettingsService.LoadUseClaudeCodeCli, SettingsService.SaveUseClaudeCodeCli),
+        ["UseOpenCodeCli"] = (SettingsService.LoadUseOpenCodeCli, SettingsService.SaveUseOpenCodeCli),
+        ["ShowTodayScheduleBar"] = (SettingsService.LoadShowTodayScheduleBar, SettingsService.SaveShowTodayScheduleBar),
+        ["ShowTagMonitorBar"] = (SettingsService.LoadShowTagMonitorBar, SettingsService.SaveShowTagMonitorBar),
+        ["ShowPerfMonitorBar"] = (SettingsService.LoadShowPerfMonitorBar, SettingsService.SaveShowPerfMonitorBar),
+        ["ShowZentatraIpBar"] = (SettingsService.LoadShowZentatraIpBar, SettingsService.SaveShowZentatraIpBar),
+        ["AutoLockEnabled"] = (SettingsService.LoadAutoLockEnabled, SettingsService.SaveAutoLockEnabled),
+        ["CloseToTray"] = (SettingsService.LoadCloseToTray, SettingsService.SaveCloseToTray),
+        ["EventNotificationEnabled"] = (SettingsService.LoadEventNotificationEnabled, SettingsService.SaveEventNotificationEnabled),
+        ["BadgeEnabled"] = (SettingsService.LoadBadgeEnabled, SettingsService.SaveBadgeEnabled),
+        ["ClipboardWatcherEnabled"] = (SettingsService.LoadClipboardWatcherEnabled, SettingsService.SaveClipboardWatcherEnabled),
+        ["ClipboardSyncEnabled"] = (SettingsService.LoadClipboardSyncEnabled, SettingsService.SaveClipboardSyncEnabled),
+        ["ColorSyncEnabled"] = (SettingsService.LoadColorSyncEnabled, SettingsService.SaveColorSyncEnabled),
+    };
+
+    private bool _loading;
+
+    public Func<string, string, int, bool, Task>? ApplyRedmineConfig { get; set; }
+    public Func<string, string, Task<bool>>? TestRedmine { get; set; }
+    public Func<Task>? ApplyWeatherConfig { get; set; }
+
+    public event EventHandler? CloseRequested;
+
+    private MainViewModel? Vm => DataContext as MainViewModel;
+    private static App CurrentApp => (App)Application.Current;
+
+    public SettingsDialog()
+    {
+        InitializeComponent();
+    }
+
+    /// <summary>저장된 값으로 모든 입력란을 채운다.</summary>
+    public void LoadCurrentSettings()
+    {
+        _loading = true;
+        try
+        {
+            foreach (var cb in CheckBoxes())
+            {
+                if (cb.Tag is string t && Flags.TryGetValue(t, out var f)) cb.IsChecked = f.load();
+                else if (cb.Tag is string r && r.StartsWith("rail:")) cb.IsChecked = SettingsService.LoadRailMenuVisible(r[5..]);
+            }
+
+            ThemeBox.SelectedItem = ThemeBox.Items.OfType<ComboBoxItem>().FirstOrDefault(i => (string)i.Tag == SettingsService.Current.Theme);
+            FontScaleBox.SelectedIndex = Math.Clamp(SettingsService.LoadFontScale(), 0, 1);
+
+            AutoLockMinutesBox.Text = SettingsService.LoadAutoLockMinutes().ToString();
+            LeadMinutesBox.Text = SettingsService.LoadEventNotificationLeadMinutes().ToString();
+            BadgeSizeBox.Text = SettingsService.LoadBadgeSize().ToString("0");
+            BadgeOpacitySlider.Value = SettingsService.LoadBadgeOpacity();
+
+            MonitorBox.Items.Clear();
+            MonitorBox.Items.Add(new ComboBoxItem { Tag = "", Content = "주 모니터" });
+            foreach (var s in WinForms.Screen.AllScreens)
+                MonitorBox.Items.Add(new ComboBoxItem { Tag = s.DeviceName, Content = $"{s.DeviceName} ({s.Bounds.Width}×{s.Bounds.Height})" });
+            var device = SettingsService.LoadNotificationMonitorDevice();
+            MonitorBox.SelectedItem = MonitorBox.Items.OfType<ComboBoxItem>().FirstOrDefault(i => (string)i.Tag == device) ?? MonitorBox.Items[0];
+
+            QuickNoteHotkeyCheck.IsChecked = SettingsService.LoadQuickNoteHotkeyEnabled();
+            QuickNoteHotkeyBox.Text = SettingsService.LoadQuickNoteHotkey();
+            ActivationHotkeyCheck.IsChecked = SettingsService.LoadActivationHotkeyEnabled();
+            TerminalHotkeyCheck.IsChecked = SettingsService.LoadTerminalHotkeyEnabled();
+            TerminalMod1Box.Text = SettingsService.LoadTerminalHotkeyMod1();
+            TerminalMod2Box.Text = SettingsService.LoadTerminalHotkeyMod2();
+            TerminalKeyTypeBox.SelectedIndex = SettingsService.LoadTerminalHotkeyKeyType() == "F" ? 0 : 1;
+            TerminalArrowTabCheck.IsChecked = SettingsService.LoadTerminalArrowTabEnabled();
+            BlockImeCheck.IsChecked = SettingsService.LoadBlockImeFullShape();
+            UpdateHelperTaskUi();
+
+            RedmineUrlBox.Text = SettingsService.LoadRedmineBaseUrl();
+            RedmineKeyBox.Password = SettingsService.LoadRedmineApiKey();
+            RedminePollingBox.Text = SettingsService.LoadRedminePollingMinutes().ToString();
+            RedmineToastCheck.IsChecked = SettingsService.LoadRedmineToastEnabled();
+
+            WeatherEnabledCheck.IsChecked = SettingsService.LoadWeatherEnabled();
+            WeatherSidoBox.Text = SettingsService.LoadWeatherRegionSido();
+            WeatherNameBox.Text = SettingsService.LoadWeatherRegionName();
+            WeatherNxBox.Text = SettingsService.LoadWeatherNx().ToString();
+            WeatherNyBox.Text = SettingsService.LoadWeatherNy().ToString();
+
+            UpdatePinUi();
+        }
+        finally { _loading = false; }
+    }
+
+    /// <summary>아직 저장되지 않은 입력란 값을 저장하고, 공유 설정을 서버에 올린다.</summary>
+    public void FlushPendingSave()
+    {
+        SavePendingTexts();
+        Vm?.SyncSettingsToDb();
+    }
+
+    /// <summary>적용하지 않은 Redmine 입력이 있으면 확인을 받고 닫는다.</summary>
+    public void TryCloseWithConfirm()
+    {
+        bool redmineDirty = RedmineUrlBox.Text.Trim() != SettingsService.LoadRedmineBaseUrl()
+                            || RedmineKeyBox.Password.Trim() != SettingsService.LoadRedmineApiKey();
+        if (redmineDirty && !ConfirmDialog.Show("Redmine 설정을 적용하지 않았습니다.\n적용하지 않고 닫을까요?", "설정 닫기", "닫기"))
+            return;
+        CloseRequested?.Invoke(this, EventArgs.Empty);
+    }
+
+    private void CloseBtn_Click(object sender, RoutedEventArgs e) => TryCloseWithConfirm();
+
+    private IEnumerable<CheckBox> CheckBoxes() => Descendants(OptionsRoot).OfType<CheckBox>();
+
+    private static IEnumerable<DependencyObject> Descendants(DependencyObject root)
+    {
+        foreach (var child in LogicalTreeHelper.GetChildren(root).OfType<DependencyObject>())
+        {
+            yield return child;
+            foreach (var d in Descendants(child)) yield return d;
+        }
+    }
+
+    // ── 즉시 저장 항목 ────────────────────────────────
+
+    private void Flag_Click(object sender, RoutedEventArgs e)
+    {
+        if (_loading || sender is not CheckBox { Tag: string t } cb || !Flags.TryGetValue(t, out var f)) return;
+        f.save(cb.IsChecked == true);
+        if (t == "AutoLockEnabled") CurrentApp.ResetAutoLockTimer();
+        Vm?.RefreshSettings();
+    }
+
+    private void Rail_Click(object sender, RoutedEventArgs e)
+    {
+        if (_loading) return;
+        var map = RailPanel.Children.OfType<CheckBox>()
+            .ToDictionary(c => ((string)c.Tag)[5..], c => c.IsChecked == true);
+        SettingsService.SaveRailMenuVisible(map);
+        Vm?.ApplyRailMenuSettings();
+    }
+
+    private void ThemeBox_SelectionChanged(object sender, SelectionChangedEventArgs e)
+    {
+        if (_loading || ThemeBox.SelectedItem is not ComboBoxItem { Tag: string id }) return;
+        CurrentApp.SetTheme(id);
+    }
+
+    private void FontScaleBox_SelectionChanged(object sender, SelectionChangedEventArgs e)
+    {
+        if (_loading || FontScaleBox.SelectedItem is not ComboBoxItem { Tag: string s }) return;
+        CurrentApp.SetFontScale(int.Parse(s));
+    }
+
+    private void MonitorBox_SelectionChanged(object sender, SelectionChangedEventArgs e)
+    {
+        if (_loading || MonitorBox.SelectedItem is not ComboBoxItem { Tag: string device }) return;
+        SettingsService.SaveNotificationMonitorDevice(device);
+    }
+
+    private void BadgeOpacitySlider_ValueChanged(object sender, RoutedPropertyChangedEventArgs<double> e)
+    {
+        if (_loading || !IsLoaded) return;
+        SettingsService.SaveBadgeOpacity(e.NewValue);
+    }
+
+    private void PendingText_LostFocus(object sender, RoutedEventArgs e)
+    {
+        if (!_loading) SavePendingTexts();
+    }
+
+    /// <summary>숫자 입력란: 올바른 값만 저장하고, 틀린 값은 저장된 값으로 되돌린다.</summary>
+    private void SavePendingTexts()
+    {
+        if (int.TryParse(AutoLockMinutesBox.Text, out var lockMin) && lockMin > 0)
+        {
+            if (lockMin != SettingsService.LoadAutoLockMinutes())
+            {
+                SettingsService.SaveAutoLockMinutes(lockMin);
+                CurrentApp.ResetAutoLockTimer();
+            }
+        }
+        else AutoLockMinutesBox.Text = SettingsService.LoadAutoLockMinutes().ToString();
+
+        if (int.TryParse(LeadMinutesBox.Text, out var lead) && lead >= 0)
+        {
+            if (lead != SettingsService.LoadEventNotificationLeadMinutes()) SettingsService.SaveEventNotificationLeadMinutes(lead);
+        }
+        else LeadMinutesBox.Text = SettingsService.LoadEventNotificationLeadMinutes().ToString();
+
+        if (double.TryParse(BadgeSizeBox.Text, out var size) && size >= 24 && size <= 200)
+        {
+            if (size != SettingsService.LoadBadgeSize()) SettingsService.SaveBadgeSize(size);
+        }
+        else BadgeSizeBox.Text = SettingsService.LoadBadgeSize().ToString("0");
+    }
+
+    // ── PIN ───────────────────────────────────────────
+
+    private void UpdatePinUi()
+    {
+        bool has = CurrentApp.Supabase.HasPin();
+        PinStatus.Text = has ? "설정됨" : "없음";
+        PinClearBtn.IsEnabled = has;
+    }
+
+    /// <summary>PIN 으로 유도한 키로 메모 키를 암호화해 프로필에 저장한다(잠금 해제 화면이 PIN 으로 풀 수 있게).</summary>
+    private async void PinSet_Click(object sender, RoutedEventArgs e)
+    {
+        var pin = PinBox.Password;
+        if (pin.Length < 4 || !pin.All(char.IsDigit)) { PinStatus.Text = "숫자 4자리 이상"; return; }
+        var supa = CurrentApp.Supabase;
+        var key = CurrentApp.KeyStore.GetKey();
+        if (supa.UserId is not { } userId || key == null) { PinStatus.Text = "로그인 후 설정할 수 있습니다"; return; }
+        try
+        {
+            var pinKey = await Task.Run(() => CryptoService.DeriveKey(pin, userId));
+            await supa.SavePinKeyAsync(CryptoService.Encrypt(pinKey, Convert.ToBase64String(key)));
+            PinBox.Clear();
+            UpdatePinUi();
+        }
+        catch (Exception ex) { PinStatus.Text = "실패: " + ex.Message; }
+    }
+
+    private async void PinClear_Click(object sender, RoutedEventArgs e)
+    {
+        if (!ConfirmDialog.Show("PIN 을 삭제할까요?", "PIN 삭제", "삭제", danger: true)) return;
+        try
+        {
+            await CurrentApp.Supabase.ClearPinKeyAsync();
+            UpdatePinUi();
+        }
+        catch (Exception ex) { PinStatus.Text = "실패: " + ex.Message; }
+    }
+
+    // ── 단축키 ────────────────────────────────────────
+
+    private void Hotkey_Changed(object sender, RoutedEventArgs e)
+    {
+        if (_loading || !IsLoaded) return;
+        SettingsService.SaveQuickNoteHotkey(QuickNoteHotkeyCheck.IsChecked == true, QuickNoteHotkeyBox.Text.Trim());
+        SettingsService.SaveActivationHotkeyEnabled(ActivationHotkeyCheck.IsChecked == true);
+        var keyType = (TerminalKeyTypeBox.SelectedItem as ComboBoxItem)?.Tag as string ?? "F";
+        SettingsService.SaveTerminalHotkey(TerminalMod1Box.Text.Trim(), TerminalMod2Box.Text.Trim(), keyType,
+            TerminalArrowTabCheck.IsChecked == true, TerminalHotkeyCheck.IsChecked == true);
+        SettingsService.SaveBlockImeFullShape(BlockImeCheck.IsChecked == true);
+
+        TerminalTabHotkey.Configure(SettingsService.LoadTerminalHotkeyMod1(), SettingsService.LoadTerminalHotkeyMod2(),
+            SettingsService.LoadTerminalHotkeyKeyType(), SettingsService.LoadTerminalArrowTabEnabled(), SettingsService.LoadTerminalHotkeyEnabled());
+        if (SettingsService.LoadBlockImeFullShape()) ImeFullShapeBlocker.Install();
+        else ImeFullShapeBlocker.Uninstall();
+        CurrentApp.RefreshActivationHotkey();
+        (Window.GetWindow(this) as MainWindow)?.RefreshQuickHotkeyBridge();
+    }
+
+    private void UpdateHelperTaskUi()
+    {
+        bool registered = QuickHotkeyBridge.IsTaskRegistered();
+        HelperTaskStatus.Text = registered ? "관리자 권한 단축키 도우미: 등록됨" : "관리자 권한 단축키 도우미: 없음 (관리자 창에서는 단축키가 안 먹을 수 있음)";
+        HelperTaskBtn.Content = registered ? "등록 해제" : "등록";
+    }
+
+    private void HelperTaskBtn_Click(object sender, RoutedEventArgs e)
+    {
+        if (QuickHotkeyBridge.IsTaskRegistered()) QuickHotkeyBridge.UnregisterTask();
+        else QuickHotkeyBridge.RegisterTask();
+        UpdateHelperTaskUi();
+        (Window.GetWindow(this) as MainWindow)?.RefreshQuickHotkeyBridge();
+    }
+
+    // ── Redmine ───────────────────────────────────────
+
+    private async void RedmineTest_Click(object sender, RoutedEventArgs e)
+    {
+        if (TestRedmine == null) return;
+        RedmineStatus.Text = "확인 중…";
+        try
+        {
+            bool ok = await TestRedmine(RedmineUrlBox.Text.Trim(), RedmineKeyBox.Password.Trim());
+            RedmineStatus.Text = ok ? "연결 성공" : "연결 실패 — 주소와 API 키를 확인하세요";
+        }
+        catch (Exception ex) { RedmineStatus.Text = "연결 실패: " + ex.Message; }
+    }
+
+    private async void RedmineApply_Click(object sender, RoutedEventArgs e)
+    {
+        if (ApplyRedmineConfig == null) return;
+        int minutes = int.TryParse(RedminePollingBox.Text, out var m) && m > 0 ? m : SettingsService.LoadRedminePollingMinutes();
+        try
+        {
+            await ApplyRedmineConfig(RedmineUrlBox.Text.Trim(), RedmineKeyBox.Password.Trim(), minutes, RedmineToastCheck.IsChecked == true);
+            RedminePollingBox.Text = SettingsService.LoadRedminePollingMinutes().ToString();
+            RedmineStatus.Text = "적용함";
+            Vm?.SyncSettingsToDb();
+        }
+        catch (Exception ex) { RedmineStatus.Text = "적용 실패: " + ex.Message; }
+    }
+
+    // ── 날씨 ──────────────────────────────────────────
+
+    private async void WeatherApply_Click(object sender, RoutedEventArgs e)
+    {
+        if (!int.TryParse(WeatherNxBox.Text, out var nx) || !int.TryParse(WeatherNyBox.Text, out var ny))
+        {
+            ConfirmDialog.Alert("격자 X, Y 는 숫자로 입력하세요.", "날씨");
+            return;
+        }
+        SettingsService.SaveWeatherConfig(WeatherEnabledCheck.IsChecked == true, WeatherSidoBox.Text.Trim(), WeatherNameBox.Text.Trim(), nx, ny);
+        if (ApplyWeatherConfig != null)
+        {
+            try { await ApplyWeatherConfig(); } catch { }
+        }
+    }
+}
