@@ -5,11 +5,9 @@ using System.Windows;
 
 namespace TalkRemind_WPF.Services;
 
-// 앱 쪽 연결: 로그인한 App.Supabase 로 확인하고, 설치 파일을 받아 실행한 뒤 앱을 끝낸다.
+// 앱 쪽: 설치 파일을 받아 실행한 뒤 앱을 끝낸다.
 public static partial class UpdateService
 {
-    private static SupabaseService Db => ((App)Application.Current).Supabase;
-
     /// <summary>
     /// 설치 파일을 임시 폴더에 받아(진행률 0–1 보고) 실행하고, 세션을 저장하며 앱을 종료한다.
     /// 설치 프로그램이 끝나면 새 버전을 다시 띄운다. 실패하면 예외를 그대로 올린다(호출자가 브라우저 다운로드를 제안).

@@ -36,6 +36,9 @@ public class AppVersionRow : BaseModel
 /// </summary>
 public static partial class UpdateService
 {
+    /// <summary>로그인한 앱의 백엔드 연결.</summary>
+    private static SupabaseService Db => ((App)System.Windows.Application.Current!).Supabase!;
+
     /// <summary>설치된 앱 버전(어셈블리 버전).</summary>
     private static Version CurrentVersion => Normalize(typeof(UpdateService).Assembly.GetName().Version ?? new Version(0, 0));
 

@@ -240,10 +240,10 @@ namespace TalkRemind_WPF.ViewModels
         }
 
         private void ShowFileTooLargeAlert(long fileSize) =>
-            TalkRemind_WPF.Views.ConfirmDialog.Alert(message: $"파일 크기({TalkRemind_WPF.Models.AttachmentInfo.FormatSize(fileSize)})가 한도(50 MB)를 넘습니다.", title: "파일 크기 초과", iconKey: "IconPaperclip");
+            TalkRemind_WPF.Views.ConfirmDialog.Alert("파일 크기 초과", $"파일 크기({TalkRemind_WPF.Models.AttachmentInfo.FormatSize(fileSize)})가 최대 업로드 용량(50 MB)을 초과합니다.", "확인", "IconPaperclip");
 
         private void ShowStorageLimitAlert(long usedBytes) =>
-            TalkRemind_WPF.Views.ConfirmDialog.Alert(message: $"스토리지 한도(200 MB)를 초과합니다. (사용 중: {TalkRemind_WPF.Models.AttachmentInfo.FormatSize(usedBytes)})\n스토리지 패널에서 파일을 삭제 후 다시 시도하세요.", title: "스토리지 한도 초과", iconKey: "IconDatabase");
+            TalkRemind_WPF.Views.ConfirmDialog.Alert("스토리지 한도 초과", $"스토리지 한도(200 MB)를 초과합니다.\n현재 사용량: {usedBytes / 1024.0 / 1024.0:F1} MB / 200 MB\n\n스토리지 패널에서 파일을 삭제 후 다시 시도하세요.", "확인", "IconDatabase");
     }
 
     public partial class PerfMonitorViewModel : CommunityToolkit.Mvvm.ComponentModel.ObservableObject

@@ -35,7 +35,8 @@ public static class CrossDrag
         _highlight = null;
     }
 
-    public static bool CursorOver(FrameworkElement el) => CursorPointIn(el) is { } p && Inside(el, p);
+    /// <summary>False for a null element (a host window that is not there).</summary>
+    public static bool CursorOver(FrameworkElement? el) => el != null && CursorPointIn(el) is { } p && Inside(el, p);
 
     /// <summary>The cursor in the element's coordinates; null when the element is not on screen.</summary>
     public static Point? CursorPointIn(FrameworkElement el)

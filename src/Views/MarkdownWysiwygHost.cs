@@ -150,7 +150,11 @@ public class MarkdownWysiwygHost : UserControl, IDisposable
         var dpi = VisualTreeHelper.GetDpi(this);
         var bmp = new RenderTargetBitmap((int)Math.Ceiling(ActualWidth * dpi.DpiScaleX), (int)Math.Ceiling(ActualHeight * dpi.DpiScaleY),
             dpi.PixelsPerInchX, dpi.PixelsPerInchY, PixelFormats.Pbgra32);
-        bmp.Render(this);
+        // Drawn through a brush so the control's offset inside its parent does not shift the picture.
+        var dv = new DrawingVisual();
+        using (var dc = dv.RenderOpen())
+            dc.DrawRectangle(new VisualBrush(this), null, new Rect(0, 0, ActualWidth, ActualHeight));
+        bmp.Render(dv);
         bmp.Freeze();
         return Task.FromResult<BitmapSource?>(bmp);
     }

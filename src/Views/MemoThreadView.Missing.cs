@@ -360,14 +360,14 @@ public partial class MemoThreadView : UserControl
     private async void DeleteMemos(List<MemoMessage> msgs)
     {
         if (msgs.Count == 0) return;
-        if (!ConfirmDialog.Show($"선택한 메모 {msgs.Count}개를 삭제하시겠습니까?", "삭제 확인", "삭제", iconKey: "IconTrash2", danger: true)) return;
+        if (!ConfirmDialog.Show("선택 삭제", $"선택한 {msgs.Count}개의 메모를 삭제하시겠습니까?", "삭제", iconKey: "IconTrash2", danger: true)) return;
         Vm.IsSelectionMode = false;
         await Vm.BulkDeleteMemosAsync(msgs.Select(m => m.Id));
     }
 
     private async void DeleteMemo(MemoMessage msg)
     {
-        if (!ConfirmDialog.Show("이 메모를 삭제하시겠습니까?", "삭제 확인", "삭제", iconKey: "IconTrash2", danger: true)) return;
+        if (!ConfirmDialog.Show("삭제 확인", "이 메모를 삭제하시겠습니까?", "삭제", iconKey: "IconTrash2", danger: true)) return;
         await Vm.DeleteMemoCommand.ExecuteAsync(msg.Id);
     }
 

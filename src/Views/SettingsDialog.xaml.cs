@@ -96,7 +96,6 @@ public partial class SettingsDialog : UserControl
             TerminalKeyTypeBox.SelectedIndex = SettingsService.LoadTerminalHotkeyKeyType() == "F" ? 0 : 1;
             TerminalArrowTabCheck.IsChecked = SettingsService.LoadTerminalArrowTabEnabled();
             BlockImeCheck.IsChecked = SettingsService.LoadBlockImeFullShape();
-            UpdateHelperTaskUi();
 
             RedmineUrlBox.Text = SettingsService.LoadRedmineBaseUrl();
             RedmineKeyBox.Password = SettingsService.LoadRedmineApiKey();
@@ -126,7 +125,7 @@ public partial class SettingsDialog : UserControl
     {
         bool redmineDirty = RedmineUrlBox.Text.Trim() != SettingsService.LoadRedmineBaseUrl()
                             || RedmineKeyBox.Password.Trim() != SettingsService.LoadRedmineApiKey();
-        if (redmineDirty && !ConfirmDialog.Show("Redmine 설정을 적용하지 않았습니다.\n적용하지 않고 닫을까요?", "설정 닫기", "닫기"))
+        if (redmineDirty && !ConfirmDialog.Show("설정 닫기", "Redmine 설정을 적용하지 않았습니다.\n적용하지 않고 닫을까요?", "닫기"))
             return;
         CloseRequested?.Invoke(this, EventArgs.Empty);
     }
@@ -151,7 +150,8 @@ public partial class SettingsDialog : UserControl
         if (_loading || sender is not CheckBox { Tag: string t } cb || !Flags.TryGetValue(t, out var f)) return;
         f.save(cb.IsChecked == true);
         if (t == "AutoLockEnabled") CurrentApp.ResetAutoLockTimer();
-        Vm?.RefreshSettings();
+        // 나머지 화면 반영은 닫을 때 MainWindow 가 RefreshSettings 로 한다. CPU/RAM 칩만 따로 갱신한다.
+        if (t == "ShowPerfMonitorBar") Vm?.RefreshPerfMonitorBar();
     }
 
     private void Rail_Click(object sender, RoutedEventArgs e)
@@ -247,7 +247,7 @@ public partial class SettingsDialog : UserControl
 
     private async void PinClear_Click(object sender, RoutedEventArgs e)
     {
-        if (!ConfirmDialog.Show("PIN 을 삭제할까요?", "PIN 삭제", "삭제", danger: true)) return;
+        if (!ConfirmDialog.Show("PIN 삭제", "PIN 을 삭제할까요?", "삭제", danger: true)) return;
         try
         {
             await CurrentApp.Supabase.ClearPinKeyAsync();
@@ -273,21 +273,6 @@ public partial class SettingsDialog : UserControl
         if (SettingsService.LoadBlockImeFullShape()) ImeFullShapeBlocker.Install();
         else ImeFullShapeBlocker.Uninstall();
         CurrentApp.RefreshActivationHotkey();
-        (Window.GetWindow(this) as MainWindow)?.RefreshQuickHotkeyBridge();
-    }
-
-    private void UpdateHelperTaskUi()
-    {
-        bool registered = QuickHotkeyBridge.IsTaskRegistered();
-        HelperTaskStatus.Text = registered ? "관리자 권한 단축키 도우미: 등록됨" : "관리자 권한 단축키 도우미: 없음 (관리자 창에서는 단축키가 안 먹을 수 있음)";
-        HelperTaskBtn.Content = registered ? "등록 해제" : "등록";
-    }
-
-    private void HelperTaskBtn_Click(object sender, RoutedEventArgs e)
-    {
-        if (QuickHotkeyBridge.IsTaskRegistered()) QuickHotkeyBridge.UnregisterTask();
-        else QuickHotkeyBridge.RegisterTask();
-        UpdateHelperTaskUi();
         (Window.GetWindow(this) as MainWindow)?.RefreshQuickHotkeyBridge();
     }
 
@@ -325,7 +310,7 @@ public partial class SettingsDialog : UserControl
     {
         if (!int.TryParse(WeatherNxBox.Text, out var nx) || !int.TryParse(WeatherNyBox.Text, out var ny))
         {
-            ConfirmDialog.Alert("격자 X, Y 는 숫자로 입력하세요.", "날씨");
+            ConfirmDialog.Alert("날씨", "격자 X, Y 는 숫자로 입력하세요.");
             return;
         }
         SettingsService.SaveWeatherConfig(WeatherEnabledCheck.IsChecked == true, WeatherSidoBox.Text.Trim(), WeatherNameBox.Text.Trim(), nx, ny);

@@ -7,6 +7,7 @@
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
+using Microsoft.AspNetCore.Http.Features;
 using Microsoft.AspNetCore.StaticFiles;
 
 namespace StandIn;
@@ -37,7 +38,10 @@ public static class ObjectStoreRoutes
             var key = $"{user}/{room}/{Guid.NewGuid():N}{ext}";
             var path = Path.Combine(Root, key);
             Directory.CreateDirectory(Path.GetDirectoryName(path)!);
-            await using (var f = File.Create(path)) await ctx.Request.Body.CopyToAsync(f);
+            // One file can't be larger than the whole quota (Kestrel answers 413 past this).
+            if (ctx.Features.Get<IHttpMaxRequestBodySizeFeature>() is { IsReadOnly: false } limit) limit.MaxRequestBodySize = QuotaBytes;
+            try { await using var f = File.Create(path); await ctx.Request.Body.CopyToAsync(f); }
+            catch { File.Delete(path); throw; }
             var used = new DirectoryInfo(userDir).EnumerateFiles("*", SearchOption.AllDirectories).Sum(fi => fi.Length);
             if (used > QuotaBytes)
             {

@@ -1,6 +1,6 @@
 // Stand-in for the user's issue-tracker server (its REST API, JSON flavour), for the tracker page,
 // panel, detail and change toasts. Data lives in memory for the life of the process.
-// Reads: GET /users/current.json, /issues/{id}.json?include=children,relations,journals,attachments,
+// Reads: GET /issues/{id} (the issue's page for the browser, no key), /users/current.json, /issues/{id}.json?include=children,relations,journals,attachments,
 // /issues.json (issue_id=1,2 | subject=~text | status_id=open|closed|*, limit, offset, sort=updated_on:desc),
 // /issue_statuses.json, /enumerations/issue_priorities.json, /trackers.json, /attachments/download/{id}/{name}.
 // Writes, as the real API has them (how tests and people add or change issues):
@@ -82,6 +82,20 @@ public static class TrackerRoutes
                     : Results.NotFound();
         }));
         app.MapGet("/issues.json", (HttpContext ctx) => Authed(ctx, _ => ListIssues(ctx)));
+        // The page the app opens in the browser (no key: a browser sends none).
+        app.MapGet("/issues/{id:int}", (int id) =>
+        {
+            lock (Gate)
+            {
+                if (!Issues.TryGetValue(id, out var i)) return Results.NotFound();
+                static string H(string s) => System.Net.WebUtility.HtmlEncode(s);
+                var journals = string.Concat(i.Journals.Select(j =>
+                    $"<li>{H(UserName(j.UserId))} · {j.CreatedOn:yyyy-MM-dd HH:mm}<br>{H(j.Notes)}</li>"));
+                return Results.Content($"<!doctype html><meta charset=utf-8><title>#{id} {H(i.Subject)}</title>" +
+                    $"<h1>#{id} {H(i.Subject)}</h1><p>{H(Statuses.First(x => x.Id == i.StatusId).Name)} · {i.DoneRatio}%</p>" +
+                    $"<pre>{H(i.Description)}</pre><ul>{journals}</ul>", "text/html; charset=utf-8");
+            }
+        });
         app.MapPost("/issues.json", (Func<HttpContext, Task<IResult>>)(ctx => AuthedAsync(ctx, async u =>
         {
             var f = await ReadAsync(ctx, "issue");
