@@ -15,17 +15,17 @@ public static class StandInServer
             ?? throw new InvalidOperationException("PostgreSQL connection string missing (--pg)");
         var port = int.Parse(cfg["port"] ?? "54321");
         var schema = cfg["schema"];
-        var app = await StartAsync(conn, port, schema);
+        var app = await StartAsync(conn, port, schema, args);
         Console.WriteLine($"Stand-in backend on http://127.0.0.1:{port}");
         await app.WaitForShutdownAsync();
     }
 
     /// <summary>Starts the server in-process; loads the schema file first when a path is given.</summary>
-    public static async Task<WebApplication> StartAsync(string connString, int port, string? schemaPath)
+    public static async Task<WebApplication> StartAsync(string connString, int port, string? schemaPath, string[]? args = null)
     {
         Backend.ConnectionString = connString;
         await Backend.SetUpAsync(string.IsNullOrEmpty(schemaPath) ? null : File.ReadAllText(schemaPath));
-        var builder = WebApplication.CreateBuilder(new WebApplicationOptions { ContentRootPath = AppContext.BaseDirectory });
+        var builder = WebApplication.CreateBuilder(new WebApplicationOptions { Args = args, ContentRootPath = AppContext.BaseDirectory });
         builder.WebHost.UseUrls($"http://127.0.0.1:{port}");
         builder.WebHost.ConfigureKestrel(k => { k.Limits.MaxRequestLineSize = 1 << 20; k.Limits.MaxRequestHeadersTotalSize = 1 << 20; k.Limits.MaxRequestBufferSize = 1 << 21; });
         builder.Logging.ClearProviders();

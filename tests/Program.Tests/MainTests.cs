@@ -62,7 +62,17 @@ public class UpdateCheckTests(BackendFixture fx)
     [Fact]
     public async Task Update_is_offered_only_for_a_newer_release_and_keeps_its_urgency()
     {
+        var previous = System.Windows.Application.Current;
         System.Windows.Application.Current = new App { Supabase = await fx.NewUserAsync() };
+        try
+        {
+            await CheckReleasesAsync();
+        }
+        finally { System.Windows.Application.Current = previous; }
+    }
+
+    private async Task CheckReleasesAsync()
+    {
         var installed = typeof(UpdateService).Assembly.GetName().Version!;
 
         await PublishAsync($"{installed.Major}.{installed.Minor}.{Math.Max(installed.Build, 0)}", urgent: false);
