@@ -231,7 +231,7 @@ public partial class SettingsDialog : UserControl
     private async void PinSet_Click(object sender, RoutedEventArgs e)
     {
         var pin = PinBox.Password;
-        if (pin.Length < 4 || !pin.All(char.IsDigit)) { PinStatus.Text = "숫자 4자리 이상"; return; }
+        if (pin.Length != 4 || !pin.All(char.IsDigit)) { PinStatus.Text = "숫자 4자리"; return; }
         var supa = CurrentApp.Supabase;
         var key = CurrentApp.KeyStore.GetKey();
         if (supa.UserId is not { } userId || key == null) { PinStatus.Text = "로그인 후 설정할 수 있습니다"; return; }
