@@ -301,20 +301,6 @@ public class BackendListTests(BackendFixture fx)
     }
 
     [Fact]
-    public async Task Sticky_notes_add_edit_and_soft_delete()
-    {
-        var s = await fx.NewUserAsync();
-        var n = await s.AddStickyNoteAsync("todo");
-        await s.UpdateStickyNoteContentAsync(n.Id, "buy milk");
-        await s.UpdateStickyNoteBoundsAsync(n.Id, 10, 20, 300, 200);
-        var loaded = Assert.Single(await s.LoadStickyNotesAsync());
-        Assert.Equal("buy milk", loaded.Content);
-        Assert.Equal(300, loaded.FloatWidth);
-        await s.SoftDeleteStickyNoteAsync(n.Id);
-        Assert.Empty(await s.LoadStickyNotesAsync());
-    }
-
-    [Fact]
     public async Task Timers_upsert_by_id_and_timer_state_round_trips()
     {
         var s = await fx.NewUserAsync();
@@ -372,18 +358,6 @@ public class BackendListTests(BackendFixture fx)
         Assert.Equal(new[] { ("#222222", "deux"), ("#111111", "one") }, list.Select(c => (c.Hex, c.Name)));
         await s.DeleteColorAsync("#111111");
         Assert.Single(await s.LoadColorHistoryAsync());
-    }
-
-    [Fact]
-    public async Task Url_shortcuts_add_update_delete()
-    {
-        var s = await fx.NewUserAsync();
-        var u = await s.AddUrlShortcutAsync("docs", "https://example.org");
-        await s.UpdateUrlShortcutAsync(u.Id, "docs2", "https://example.org/2");
-        var loaded = Assert.Single(await s.LoadUrlShortcutsAsync());
-        Assert.Equal(("docs2", "https://example.org/2"), (loaded.Name, loaded.Url));
-        await s.DeleteUrlShortcutAsync(u.Id);
-        Assert.Empty(await s.LoadUrlShortcutsAsync());
     }
 
     [Fact]

@@ -149,6 +149,7 @@ public class RoomsBackendTests(BackendFixture fx)
 
         await supa.UpdateStickyNoteContentAsync(a.Id, "본문\n둘째 줄");
         await supa.UpdateStickyNoteTitleAsync(b.Id, "renamed");
+        await supa.UpdateStickyNoteBoundsAsync(a.Id, 10, 20, 300, 200);
         // As StickyNoteService.ReorderAsync does: every note's sort_order becomes its position.
         await supa.UpdateStickyNoteSortOrderAsync(b.Id, 0);
         await supa.UpdateStickyNoteSortOrderAsync(a.Id, 1);
@@ -159,24 +160,7 @@ public class RoomsBackendTests(BackendFixture fx)
         Assert.Equal([b.Id, a.Id], rows.Select(r => r.Id));
         Assert.Equal("renamed", rows[0].Title);
         Assert.Equal("본문\n둘째 줄", rows[1].Content);
-    }
-
-    [Fact]
-    public async Task Timer_state_is_one_row_per_user_replaced_by_each_upsert()
-    {
-        var supa = await fx.NewUserAsync();
-        Assert.Null(await supa.FetchTimerStateAsync());
-
-        await supa.UpsertTimerStateAsync(300, 1_900_000_000, 300, paused: false, done: false, deviceId: "device-a");
-        await supa.UpsertTimerStateAsync(300, null, 120.5, paused: true, done: false, deviceId: "device-b");
-
-        var row = await supa.FetchTimerStateAsync();
-        Assert.NotNull(row);
-        Assert.Equal(300, row!.TotalSeconds);
-        Assert.Null(row.EndEpoch);
-        Assert.Equal(120.5, row.RemainingSeconds);
-        Assert.True(row.Paused);
-        Assert.Equal("device-b", row.DeviceId);
+        Assert.Equal(300, rows[1].FloatWidth);
     }
 }
 
