@@ -28,6 +28,18 @@ public class BasicsTests
     }
 
     [Fact]
+    public void Code_block_formats_then_parses_back_and_leaves_other_fences_as_text()
+    {
+        var text = CodeBlockParser.Format("SQL", "SELECT 1\n\n");
+        Assert.Equal("```sql\nSELECT 1\n```", text);
+        Assert.Equal(new CodeBlockParser.ParseResult(true, "sql", "SELECT 1"), CodeBlockParser.TryParse(text));
+        Assert.Equal("code", CodeBlockParser.TryParse("```python\nprint(1)\n```").Language);
+        Assert.False(CodeBlockParser.TryParse("```sheet\na\tb\n```").IsCode);
+        Assert.Equal("[sql] SELECT 1", CodeBlockParser.ToPreviewText(text));
+        Assert.Equal("a\tb", CodeBlockParser.ToClipboardText(TableBlockParser.Format([["a", "b"]])));
+    }
+
+    [Fact]
     public void Markdown_diff_aligns_changed_lines_between_equal_ones()
     {
         var rows = MdLineDiff.Compute("a\nb\nc", "a\nx\nc\nd");
