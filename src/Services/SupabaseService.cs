@@ -34,7 +34,7 @@ namespace TalkRemind_WPF.Services
         /// <summary>
         /// Used as the name of the project, folder and room created by `EnsureStorageRoomAsync`.
         /// </summary>
-        private const string StorageMarker = "__devez_storage__";
+        private const string StorageMarker = "__tellator_storage__";
         private Supabase.Realtime.Interfaces.IRealtimeChannel _eventChannel;
         private Supabase.Realtime.Interfaces.IRealtimeChannel _timerChannel;
         // ── 그룹 캐시 ───────────────────────────────────────────

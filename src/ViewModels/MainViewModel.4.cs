@@ -50,7 +50,7 @@ namespace TalkRemind_WPF.ViewModels
                         // 활성 프로젝트에 추가 (아카이브 여부에 따라 분기)
                         var newProj = MapProject(row);
                         // Rows with this name are never shown in either list.
-                        if (newProj.Name == "__devez_storage__") return;
+                        if (newProj.Name == "__tellator_storage__") return;
                         var target = newProj.ArchivedAt != null ? ArchivedProjects : Projects;
                         target.Add(newProj);
                         SortCollectionInPlace(target, p => p.CreatedAt);
@@ -130,7 +130,7 @@ namespace TalkRemind_WPF.ViewModels
                         var newProj = MapProject(row);
                         // An update for a project not held locally is treated like an insert, so a
                         // row this client has not seen is still shown.
-                        if (newProj.Name != "__devez_storage__")
+                        if (newProj.Name != "__tellator_storage__")
                         {
                             var target = newProj.ArchivedAt != null ? ArchivedProjects : Projects;
                             target.Add(newProj);

@@ -836,8 +836,9 @@ namespace TalkRemind_WPF.ViewModels
             RebuildDisplayList();
         }
 
+        // 메인 경로는 메인 목록에 없는 메모를 저장하지 않으므로 이 Vm 의 체크 경로를 쓴다.
         public Task BulkSetCheckedAsync(List<MemoMessage> msgs, bool value)
-            => _mainVm.BulkSetCheckedAsync(msgs, value);
+            => Task.WhenAll(msgs.Where(m => m.Checked != value).Select(m => ToggleCheckAsync(m.Id)).ToList());
 
         // ── 한 줄씩 분할 — 첫 줄은 원본에 남기고 나머지 줄을 새 메모로 추가한다 ──
         public async Task SplitMemoByLinesAsync(string messageId)

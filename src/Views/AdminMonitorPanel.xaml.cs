@@ -42,9 +42,10 @@ public partial class AdminMonitorPanel : UserControl
             var statsTask  = supa.GetAdminStatsAsync();
             var growthTask = supa.GetAdminGrowthStatsAsync();
             var activeTask = supa.GetAdminActiveUsersAsync();
-            // The three requests run concurrently. WhenAll rethrows a failure, which the catch
+            var profilesTask = supa.GetAllProfilesAsync();
+            // The requests run concurrently. WhenAll rethrows a failure, which the catch
             // turns into the status message.
-            await Task.WhenAll(statsTask, growthTask, activeTask);
+            await Task.WhenAll(statsTask, growthTask, activeTask, profilesTask);
 
             var stats = statsTask.Result;
             // Only missing stats abort before any card is updated. Missing growth or user data is
@@ -58,6 +59,10 @@ public partial class AdminMonitorPanel : UserControl
             ApplyStats(stats);
             ApplyGrowthStats(growthTask.Result);
             ApplyActiveUsers(activeTask.Result);
+            // 전체 계정: 이름(없으면 id)과 관리자·테스터 표시
+            ProfilesList.ItemsSource = profilesTask.Result
+                .Select(p => (p.Name is { Length: > 0 } n ? n : p.Id) + (p.IsAdmin ? " · 관리자" : "") + (p.IsTester ? " · 테스터" : ""))
+                .ToList();
             HideStatus();
             LastUpdatedText.Text = $"업데이트: {DateTime.Now:HH:mm:ss}";
         }

@@ -449,7 +449,7 @@ public partial class CalendarView : UserControl
         var newEnd = targetDate.Date.AddDays(ev.DurationDays - 1) + ev.EndAt.TimeOfDay;
 
         var app = (App)Application.Current;
-        await app.Supabase.UpdateEventAsync(ev.Id, ev.Title, ev.Content, newStart, newEnd, ev.ProjectId, ev.Notify, ev.NotifyOnStart, ev.NotifyDaily, ev.NotifyOnEnd, ev.RepeatType, ev.RepeatDays, ev.RepeatDayOfMonth);
+        await app.Supabase.UpdateEventAsync(ev.Id, ev.Title, ev.Content, newStart, newEnd, ev.ProjectId, ev.Notify, ev.NotifyOnStart, ev.NotifyDaily, ev.NotifyOnEnd, ev.RepeatType, ev.RepeatDays, ev.RepeatDayOfMonth, ev.GroupId);
         Vm.SelectedDate = targetDate;
         await ReloadAsync();
     }
@@ -594,7 +594,7 @@ public partial class CalendarView : UserControl
         await ((App)Application.Current).Supabase.UpdateEventAsync(
             ev.Id, ev.Title, ev.Content, ev.StartAt, ev.EndAt,
             ev.ProjectId, ev.Notify, ev.NotifyOnStart, ev.NotifyDaily, ev.NotifyOnEnd,
-            ev.RepeatType, ev.RepeatDays, ev.RepeatDayOfMonth);
+            ev.RepeatType, ev.RepeatDays, ev.RepeatDayOfMonth, ev.GroupId);
     }
 
     private void EventSearch_TextChanged(object sender, System.Windows.Controls.TextChangedEventArgs e)

@@ -454,6 +454,8 @@ public partial class MainWindow : Window
             if (e.PropertyName == nameof(ViewModels.CalendarViewModel.TodayEventCount))
                 Vm.RefreshTodaySchedule(CalendarPanel.Vm.AllEvents.Where(ev => ev.IsActiveOn(DateTime.Today)));
         };
+        // 달력을 열지 않아도 오늘 일정 칩이 채워지도록 시작 시 한 번 일정을 불러온다.
+        Loaded += async (_, _) => { try { await CalendarPanel.ReloadAsync(); } catch { } };
 
         // Redmine 고정 페이지 닫기 요청
         RedmineView.CloseRequested  += async (_, _) => { if (_redmineOpen) await ToggleRedminePageAsync(); };

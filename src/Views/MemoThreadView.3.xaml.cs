@@ -486,6 +486,8 @@ namespace TalkRemind_WPF.Views
                 WirePrependCallbacks(newVm);
                 // 팝업 창도 리치 텍스트 복사 핸들러 부착 (TextView 패턴)
                 WireSharedListBehaviors(newVm);
+                // 팝업 목록에도 완료 숨김·검색 필터를 건다.
+                ApplyFilterBinding();
                 // 빠른 메모 팝업: 헤더 버튼 숨김 + 입력바 항상 표시
                 if ((newVm.SelectedThreadRoom?.IsQuickNotes ?? false) && !IsInputOnlyMode)
                     ApplyQuickNotesMode();

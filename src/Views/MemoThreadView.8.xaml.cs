@@ -238,8 +238,8 @@ public partial class MemoThreadView : UserControl
         if (IsSpecialRoom()) return;
 
         e.Handled = true;
-        // Drops are handled only when the DataContext is a MainViewModel.
-        if (DataContext is not MainViewModel vm) return;
+        // 메인 창과 팝업 창 모두 자기 방으로 보낸다 (IRoomVm.SendDroppedFilesAsync).
+        if (DataContext is not IRoomVm vm) return;
         if (e.Data.GetData(DataFormats.FileDrop) is not string[] paths) return;
 
         // The limit of 10 is applied before the image-only filter below, so fewer than 10 entries

@@ -74,7 +74,7 @@ public partial class RepeatEventDialog : Window
                 editDlg.ResultStart,
                 editDlg.ResultProject?.Id,
                 true, true, false, false,
-                editDlg.ResultRepeatType, editDlg.ResultRepeatDays, editDlg.ResultRepeatDayOfMonth);
+                editDlg.ResultRepeatType, editDlg.ResultRepeatDays, editDlg.ResultRepeatDayOfMonth, ev.GroupId);
 
             ev.Title             = editDlg.ResultTitle;
             ev.StartAt           = editDlg.ResultStart;

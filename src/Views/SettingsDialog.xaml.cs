@@ -17,7 +17,6 @@ public partial class SettingsDialog : UserControl
     private static readonly Dictionary<string, (Func<bool> load, Action<bool> save)> Flags = new()
     {
         ["UseGpuAcceleration"] = (SettingsService.LoadUseGpuAcceleration, SettingsService.SaveUseGpuAcceleration),
-        ["SendOnEnter"] = (SettingsService.LoadSendOnEnter, SettingsService.SaveSendOnEnter),
         ["ShowUnreadBadge"] = (SettingsService.LoadShowUnreadBadge, SettingsService.SaveShowUnreadBadge),
         ["DoubleClickToCheck"] = (SettingsService.LoadDoubleClickToCheck, SettingsService.SaveDoubleClickToCheck),
         ["EscCloseRoom"] = (SettingsService.LoadEscCloseRoom, SettingsService.SaveEscCloseRoom),
@@ -26,7 +25,6 @@ public partial class SettingsDialog : UserControl
         ["Use12Hour"] = (SettingsService.LoadUse12Hour, SettingsService.SaveUse12Hour),
         ["UseCodeBlock"] = (SettingsService.LoadUseCodeBlock, SettingsService.SaveUseCodeBlock),
         ["HideCardPreview"] = (SettingsService.LoadHideCardPreview, SettingsService.SaveHideCardPreview),
-        ["DashSeparator"] = (SettingsService.LoadDashSeparator, SettingsService.SaveDashSeparator),
         ["UseRoomTab"] = (SettingsService.LoadUseRoomTab, SettingsService.SaveUseRoomTab),
         ["ShowThreadTabLocation"] = (SettingsService.LoadShowThreadTabLocation, SettingsService.SaveShowThreadTabLocation),
         ["UseClaudeCodeCli"] = (SettingsService.LoadUseClaudeCodeCli, SettingsService.SaveUseClaudeCodeCli),
@@ -109,6 +107,7 @@ public partial class SettingsDialog : UserControl
             WeatherNyBox.Text = SettingsService.LoadWeatherNy().ToString();
 
             UpdatePinUi();
+            UpdateTesterUi();
         }
         finally { _loading = false; }
     }
@@ -254,6 +253,44 @@ public partial class SettingsDialog : UserControl
             UpdatePinUi();
         }
         catch (Exception ex) { PinStatus.Text = "실패: " + ex.Message; }
+    }
+
+    // ── 테스터 ────────────────────────────────────────
+
+    private void UpdateTesterUi()
+    {
+        var supa = CurrentApp.Supabase;
+        TesterStatus.Text = supa.IsTester ? $"등록됨 ({supa.GetTesterKey()})" : "없음";
+        TesterUnregisterBtn.IsEnabled = supa.IsTester;
+    }
+
+    /// <summary>사용 중인 테스터 키인지 확인한 뒤 프로필에 테스터로 등록한다.</summary>
+    private async void TesterRegister_Click(object sender, RoutedEventArgs e)
+    {
+        var code = TesterKeyBox.Text.Trim();
+        if (code.Length == 0) { TesterStatus.Text = "키를 입력하세요"; return; }
+        var supa = CurrentApp.Supabase;
+        try
+        {
+            if (!await supa.ValidateTesterKeyAsync(code)) { TesterStatus.Text = "올바르지 않은 키입니다"; return; }
+            await supa.RegisterTesterAsync(code);
+            TesterKeyBox.Clear();
+            Vm?.RefreshTesterStatus();
+            UpdateTesterUi();
+        }
+        catch (Exception ex) { TesterStatus.Text = "실패: " + ex.Message; }
+    }
+
+    private async void TesterUnregister_Click(object sender, RoutedEventArgs e)
+    {
+        if (!ConfirmDialog.Show("테스터 해제", "테스터 등록을 해제할까요?", "해제", danger: true)) return;
+        try
+        {
+            await CurrentApp.Supabase.UnregisterTesterAsync();
+            Vm?.RefreshTesterStatus();
+            UpdateTesterUi();
+        }
+        catch (Exception ex) { TesterStatus.Text = "실패: " + ex.Message; }
     }
 
     // ── 단축키 ────────────────────────────────────────

@@ -283,7 +283,7 @@ namespace TalkRemind_WPF.Views
             vm.PropertyChanged += (_, e) =>
             {
                 if (e.PropertyName == nameof(MainViewModel.SelectedFolder)) UpdateThreadList();
-                else if (e.PropertyName is nameof(MainViewModel.ThreadRooms) or nameof(MainViewModel.HideChecked))
+                else if (e.PropertyName is nameof(MainViewModel.ThreadRooms) or nameof(MainViewModel.FolderThreadRoomCount) or nameof(MainViewModel.HideChecked))
                     UpdateThreadList();
             };
 

@@ -80,6 +80,32 @@ public class BackendAuthTests(BackendFixture fx)
         Assert.Empty(await user.LoadDevRequestsAsync());
         Assert.Single(await user.GetAllProfilesAsync());
     }
+
+    [Fact]
+    public async Task Tester_key_registers_only_when_active_and_unregisters()
+    {
+        var s = await fx.NewUserAsync();
+        var code = "T" + Guid.NewGuid().ToString("N")[..8];
+        await using (var c = new Npgsql.NpgsqlConnection(fx.ConnectionString))
+        {
+            await c.OpenAsync();
+            await using var cmd = new Npgsql.NpgsqlCommand("insert into public.tester_keys (code) values ($1)", c);
+            cmd.Parameters.AddWithValue(code);
+            await cmd.ExecuteNonQueryAsync();
+        }
+        Assert.False(await s.ValidateTesterKeyAsync("NO-SUCH-KEY"));
+        Assert.True(await s.ValidateTesterKeyAsync(" " + code + " "));
+
+        await s.RegisterTesterAsync(code);
+        await s.LoadProfileAsync(throwOnError: true);
+        Assert.True(s.IsTester);
+        Assert.Equal(code, s.GetTesterKey());
+
+        await s.UnregisterTesterAsync();
+        await s.LoadProfileAsync(throwOnError: true);
+        Assert.False(s.IsTester);
+        Assert.Null(s.GetTesterKey());
+    }
 }
 
 /// <summary>Projects, folders, rooms, trash and memos.</summary>
@@ -119,6 +145,32 @@ public class BackendWorkspaceTests(BackendFixture fx)
         Assert.Single(await s.LoadThreadRoomsAsync());
         await s.PermanentDeleteFolderAsync(f.Id);
         Assert.Empty(await s.LoadTrashAsync());
+    }
+
+    [Fact]
+    public async Task Archive_lock_reorder_move_pin_and_favourite_persist()
+    {
+        var s = await fx.NewUserAsync();
+        var p1 = await s.AddProjectAsync("A");
+        var p2 = await s.AddProjectAsync("B");
+        var f = await s.AddFolderAsync(p1.Id, "F");
+        var f2 = await s.AddFolderAsync(p2.Id, "G");
+        var r = await s.AddThreadRoomAsync(p1.Id, f.Id, "R");
+        await s.SetProjectArchivedAsync(p1.Id, true);
+        await s.SetProjectLockedAsync(p2.Id, true);
+        await s.SetProjectCreatedAtAsync(p2.Id, new DateTime(2000, 1, 1, 0, 0, 0, DateTimeKind.Utc));
+        var ps = await s.LoadProjectsAsync();
+        Assert.Equal(new[] { "B", "A" }, ps.Select(x => x.Name));
+        Assert.NotNull(ps[1].ArchivedAt);
+        Assert.True(ps[0].IsLocked);
+
+        await s.MoveFolderToProjectAsync(f.Id, p2.Id, DateTime.UtcNow);
+        await s.MoveThreadRoomToFolderAsync(r.Id, p2.Id, f2.Id, DateTime.UtcNow);
+        await s.SetThreadRoomPinnedAsync(r.Id, true);
+        await s.SetThreadRoomFavoriteAsync(r.Id, true);
+        Assert.All(await s.LoadFoldersAsync(), x => Assert.Equal(p2.Id, x.ProjectId));
+        var room = Assert.Single(await s.LoadThreadRoomsAsync());
+        Assert.Equal((f2.Id, p2.Id, true, true), (room.FolderId, room.ProjectId, room.Pinned, room.Favorite));
     }
 
     [Fact]
