@@ -30,21 +30,7 @@ public static class DbIpService
     /// <summary>
     /// appsettings.json의 DbIp:HostName. Read once; an empty string means none is configured.
     /// </summary>
-    private static string HostName
-    {
-        get
-        {
-            if (_hostName is not null) return _hostName;
-            try
-            {
-                using var doc = JsonDocument.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "appsettings.json")));
-                _hostName = doc.RootElement.TryGetProperty("DbIp", out var d)
-                            && d.TryGetProperty("HostName", out var h) ? (h.GetString() ?? "").Trim() : "";
-            }
-            catch { _hostName = ""; }
-            return _hostName;
-        }
-    }
+    private static string HostName => _hostName ??= AppSettingsFile.Get("DbIp", "HostName");
 
     public static string GetCurrentIp() => ReadCurrentIp(HostsPath, HostName);
 

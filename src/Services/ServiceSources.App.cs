@@ -1,7 +1,3 @@
-using System;
-using System.IO;
-using System.Text.Json;
-
 namespace TalkRemind_WPF.Services;
 
 // 정적 서비스들이 쓰는 백엔드 연결: 앱에서는 로그인한 App.Supabase 와 appsettings.json.
@@ -14,19 +10,5 @@ public static partial class R2UploadService
     private static string? Token => ((App)System.Windows.Application.Current).Supabase.AccessToken;
 
     /// <summary>appsettings.json 의 ObjectStore:Url (파일 저장소 주소). 한 번 읽어 둔다.</summary>
-    private static string BaseUrl
-    {
-        get
-        {
-            if (_baseUrl is not null) return _baseUrl;
-            try
-            {
-                using var doc = JsonDocument.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "appsettings.json")));
-                _baseUrl = doc.RootElement.TryGetProperty("ObjectStore", out var o)
-                           && o.TryGetProperty("Url", out var u) ? u.GetString() ?? "" : "";
-            }
-            catch { _baseUrl = ""; }
-            return _baseUrl;
-        }
-    }
+    private static string BaseUrl => _baseUrl ??= AppSettingsFile.Get("ObjectStore", "Url");
 }
