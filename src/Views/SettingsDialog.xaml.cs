@@ -1,3 +1,5 @@
+using System.Collections.ObjectModel;
+using System.Text.RegularExpressions;
 using System.Windows;
 using System.Windows.Controls;
 using TalkRemind_WPF.Services;
@@ -108,6 +110,7 @@ public partial class SettingsDialog : UserControl
 
             UpdatePinUi();
             UpdateTesterUi();
+            _ = LoadPaletteAsync();
         }
         finally { _loading = false; }
     }
@@ -291,6 +294,78 @@ public partial class SettingsDialog : UserControl
             UpdateTesterUi();
         }
         catch (Exception ex) { TesterStatus.Text = "실패: " + ex.Message; }
+    }
+
+    // ── 팔레트 ────────────────────────────────────────
+
+    private readonly ObservableCollection<ColorEntry> _palette = [];
+
+    /// <summary>도구 > 컬러 피커처럼 로컬 기록을 먼저 보여 주고, 서버 기록이 있으면 그것으로 바꾼다.</summary>
+    private async Task LoadPaletteAsync()
+    {
+        PaletteList.ItemsSource = _palette;
+        _palette.Clear();
+        SettingsService.LoadColorEntries().ForEach(_palette.Add);
+        try
+        {
+            var remote = await CurrentApp.Supabase.LoadColorHistoryAsync();
+            if (remote.Count == 0) return;
+            _palette.Clear();
+            remote.ForEach(_palette.Add);
+            SavePaletteLocal();
+        }
+        catch { /* 오프라인: 로컬 기록 유지 */ }
+    }
+
+    private void SavePaletteLocal() => SettingsService.SaveColorHistory(_palette.ToList());
+
+    private async void PaletteName_LostFocus(object sender, RoutedEventArgs e)
+    {
+        if (sender is not TextBox { DataContext: ColorEntry entry } box) return;
+        var name = box.Text.Trim();
+        if (name == (entry.Name ?? "")) return;
+        entry.Name = name;
+        SavePaletteLocal();
+        try { await CurrentApp.Supabase.RenameColorAsync(entry.Hex, name); } catch { }
+    }
+
+    /// <summary>16진수 코드 편집: #RRGGBB 만 받고(틀리면 되돌림), 같은 색이 이미 있으면 그 항목은 없앤다.</summary>
+    private async void PaletteHex_LostFocus(object sender, RoutedEventArgs e)
+    {
+        if (sender is not TextBox { DataContext: ColorEntry entry } box) return;
+        var hex = box.Text.Trim().ToUpperInvariant();
+        if (!Regex.IsMatch(hex, "^#[0-9A-F]{6}$") || string.Equals(hex, entry.Hex, StringComparison.OrdinalIgnoreCase)) { box.Text = entry.Hex; return; }
+        var dup = _palette.FirstOrDefault(c => string.Equals(c.Hex, hex, StringComparison.OrdinalIgnoreCase));
+        if (dup != null) _palette.Remove(dup);
+        _palette[_palette.IndexOf(entry)] = new ColorEntry { Hex = hex, Name = entry.Name };
+        SavePaletteLocal();
+        try { await CurrentApp.Supabase.ChangeColorAsync(entry.Hex, hex); } catch { }
+    }
+
+    private async void PaletteMove_Click(object sender, RoutedEventArgs e)
+    {
+        if (sender is not Button { DataContext: ColorEntry entry, Tag: string step }) return;
+        int from = _palette.IndexOf(entry), to = from + int.Parse(step);
+        if (to < 0 || to >= _palette.Count) return;
+        _palette.Move(from, to);
+        SavePaletteLocal();
+        try { await CurrentApp.Supabase.ReorderColorsAsync(_palette.Select(c => c.Hex).ToList()); } catch { }
+    }
+
+    private async void PaletteDelete_Click(object sender, RoutedEventArgs e)
+    {
+        if (sender is not Button { DataContext: ColorEntry entry }) return;
+        _palette.Remove(entry);
+        SavePaletteLocal();
+        try { await CurrentApp.Supabase.DeleteColorAsync(entry.Hex); } catch { }
+    }
+
+    private async void PaletteClear_Click(object sender, RoutedEventArgs e)
+    {
+        if (_palette.Count == 0 || !ConfirmDialog.Show("팔레트 비우기", "저장한 색을 모두 지울까요?", "비우기", danger: true)) return;
+        _palette.Clear();
+        SavePaletteLocal();
+        try { await CurrentApp.Supabase.ClearColorsAsync(); } catch { }
     }
 
     // ── 단축키 ────────────────────────────────────────

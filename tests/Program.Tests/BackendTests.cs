@@ -413,6 +413,16 @@ public class BackendListTests(BackendFixture fx)
     }
 
     [Fact]
+    public async Task Colour_hex_change_onto_existing_colour_leaves_one_row()
+    {
+        var s = await fx.NewUserAsync();
+        await s.AddColorAsync("#111111", "one");
+        await s.AddColorAsync("#222222", "two");
+        await s.ChangeColorAsync("#111111", "#222222");
+        Assert.Equal(new[] { ("#222222", "one") }, (await s.LoadColorHistoryAsync()).Select(c => (c.Hex, c.Name)));
+    }
+
+    [Fact]
     public async Task Share_code_is_kept_per_room_and_readable_by_another_user()
     {
         var s = await fx.NewUserAsync();
