@@ -2453,6 +2453,8 @@ namespace TalkRemind_WPF.Services
             {
                 var existing = await _client.From<MemoShareCodeRow>()
                     .Filter("room_id", Postgrest.Constants.Operator.Equals, roomId)
+                    // Codes are readable by everyone (import by code), so only my own code for the room is reused.
+                    .Filter("user_id", Postgrest.Constants.Operator.Equals, _userId)
                     .Select("code,room_id,content,title,expires_at")
                     .Get();
                 // A room that already has a code keeps it. Only content, title and expiry change,

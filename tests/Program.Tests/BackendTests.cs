@@ -433,6 +433,11 @@ public class BackendListTests(BackendFixture fx)
         var got = await other.LoadMemoShareCodeAsync(code);
         Assert.Equal(("{\\rtf1 v2}", "notes 2"), (got!.Content, got.Title));
         Assert.Null(await other.LoadMemoShareCodeAsync("NOPE2345"));
+        // Another user sharing with the same room id (none selected: "") gets a code of their own, not mine.
+        var mine = await s.UpsertMemoShareCodeAsync("", "{\\rtf1 a}", "a");
+        var theirs = await other.UpsertMemoShareCodeAsync("", "{\\rtf1 b}", "b");
+        Assert.NotEqual(mine, theirs);
+        Assert.Equal("{\\rtf1 b}", (await s.LoadMemoShareCodeAsync(theirs))?.Content);
     }
 
     [Fact]
