@@ -20,10 +20,7 @@ namespace Supabase.Gotrue.Interfaces
 namespace Supabase.Gotrue.Exceptions
 {
     /// <summary>An auth request the server refused; Message is the response body.</summary>
-    public class GotrueException(string message, int status) : Exception(message)
-    {
-        public int StatusCode { get; } = status;
-    }
+    public class GotrueException(string message) : Exception(message);
 }
 
 namespace Supabase.Gotrue
@@ -76,7 +73,7 @@ namespace Supabase.Gotrue
         private async Task<Session?> StartSessionAsync(string path, string email, string password)
         {
             var (status, body) = await SendAsync(path, new { email, password });
-            if (status is < 200 or > 299) throw new GotrueException(body, status);
+            if (status is < 200 or > 299) throw new GotrueException(body);
             var session = JsonSerializer.Deserialize<Session>(body);
             if (string.IsNullOrEmpty(session?.AccessToken)) return null;
             SetSession(session);

@@ -57,10 +57,7 @@ namespace Postgrest
     }
 
     /// <summary>A non-2xx answer of the REST API; Message is the response body.</summary>
-    public class PostgrestException(string message, int status) : Exception(message)
-    {
-        public int StatusCode { get; } = status;
-    }
+    public class PostgrestException(string message) : Exception(message);
 
     /// <summary>Where and as whom requests go (shared by the query builders of one client).</summary>
     internal sealed class RestConnection(string url, string apiKey, Func<string?> token, HttpClient http)
@@ -77,7 +74,7 @@ namespace Postgrest
             if (body != null) req.Content = new StringContent(body.ToJsonString(), Encoding.UTF8, "application/json");
             using var resp = await http.SendAsync(req);
             var text = await resp.Content.ReadAsStringAsync();
-            if (!resp.IsSuccessStatusCode) throw new PostgrestException(text, (int)resp.StatusCode);
+            if (!resp.IsSuccessStatusCode) throw new PostgrestException(text);
             return text;
         }
     }

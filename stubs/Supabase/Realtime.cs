@@ -12,7 +12,7 @@ using Supabase.Realtime.PostgresChanges;
 
 namespace Supabase.Realtime.Constants
 {
-    public enum SocketState { Open, Close, Reconnect, Error }
+    public enum SocketState { Open, Reconnect, Error }
 }
 
 namespace Supabase.Realtime.PostgresChanges

@@ -99,7 +99,6 @@ public sealed class TerminalSession
     private readonly object _writeLock = new();
     private volatile bool _disposed;
 
-    public string RoomId { get; }
     /// <summary>리더 스레드에서 발생한다 — UI는 직접 디스패처로 넘길 것.</summary>
     public event Action<string>? Output;
     /// <summary>프로세스가 스스로 끝났을 때(Dispose로 닫은 경우 제외).</summary>
@@ -107,9 +106,8 @@ public sealed class TerminalSession
 
     public bool IsAlive => !_disposed && _proc is { HasExited: false };
 
-    private TerminalSession(string roomId, IntPtr hpc, IntPtr attrList, FileStream input, FileStream output, Process? proc)
+    private TerminalSession(IntPtr hpc, IntPtr attrList, FileStream input, FileStream output, Process? proc)
     {
-        RoomId = roomId;
         _hpc = hpc;
         _attrList = attrList;
         _input = input;
@@ -173,7 +171,7 @@ public sealed class TerminalSession
         catch (ArgumentException) { } // 이미 끝난 프로세스 — IsAlive가 false가 된다
         CloseHandle(pi.hProcess);
 
-        var session = new TerminalSession(roomId, hpc, attrList,
+        var session = new TerminalSession(hpc, attrList,
             new FileStream(inWrite, FileAccess.Write), new FileStream(outRead, FileAccess.Read), proc);
         if (proc != null)
             proc.Exited += (_, _) => { if (!session._disposed) session.Exited?.Invoke(); };
