@@ -662,7 +662,3 @@ begin
     execute format('grant execute on function public.%s to authenticated', f);
   end loop;
 end $$;
-
--- ── seed ────────────────────────────────────────────────────────────────────
--- One active invite code so sign-up works on a fresh project.
-insert into public.invite_codes (code, is_active) values ('WELCOME', true) on conflict (code) do nothing;

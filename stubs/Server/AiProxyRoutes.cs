@@ -3,7 +3,8 @@
 // with plain rules, in the JSON shape the app's service parses:
 //   /spellcheck {text} → {corrected, summary}: a small list of common misspellings.
 //   /parse-schedule {text} → {title, date, dates?, time, has_time, duration_minutes, confidence, repeat?}:
-//       date/time/duration/repeat phrases found by regular expressions, the rest is the title.
+//       date/time/duration/repeat phrases found by regular expressions (a …부터 …까지 range lists every day in it),
+//       the rest is the title.
 //   /md-edit {content, instruction} → {ok, content} or {ok:false, reason}: replace / delete / add-at-start-or-end
 //       instructions only.
 //   /ocr-fix {text} → {corrected}: digit look-alikes inside numbers, hyphenated line breaks, doubled spaces.
@@ -105,14 +106,22 @@ public static class AiProxyRoutes
         }
 
         var dates = new List<DateTime>();
+        // "…부터 …까지": the dates that end in 부터 / 까지 bound a range; every day in it is listed.
+        DateTime? from = null, to = null;
+        void Bound(Match m, DateTime d)
+        {
+            if (m.Value.TrimEnd().EndsWith("부터")) from = d;
+            else if (m.Value.TrimEnd().EndsWith("까지")) to = d;
+        }
         foreach (Match m in FullDate.Matches(rest).Reverse())
-            if (TryDate(int.Parse(m.Groups[1].Value), int.Parse(m.Groups[2].Value), int.Parse(m.Groups[3].Value), out var d)) { dates.Insert(0, d); Cut(m); }
+            if (TryDate(int.Parse(m.Groups[1].Value), int.Parse(m.Groups[2].Value), int.Parse(m.Groups[3].Value), out var d)) { dates.Insert(0, d); Bound(m, d); Cut(m); }
         foreach (var rx in new[] { MonthDay, SlashDate })
             foreach (Match m in rx.Matches(rest).Reverse())
                 if (TryDate(today.Year, int.Parse(m.Groups[1].Value), int.Parse(m.Groups[2].Value), out var d))
                 {
                     // A month and day already past this year mean next year's.
                     dates.Insert(0, d < today ? d.AddYears(1) : d);
+                    Bound(m, dates[0]);
                     Cut(m);
                 }
         if (RelativeDay.Match(rest) is { Success: true } rel)
@@ -165,6 +174,8 @@ public static class AiProxyRoutes
         title = Regex.Replace(title, @"\s+", " ").Trim(' ', ',', '.');
         if (title.Length == 0) return Error(422, "일정 제목을 찾을 수 없습니다.");
 
+        if (from is { } f && to is { } t)
+            for (var d = f.AddDays(1); d < t; d = d.AddDays(1)) dates.Add(d);
         dates = dates.Distinct().Order().ToList();
         var first = dates.Count > 0 ? dates[0] : today;
         // Sure when a day (or a repetition) was named; a bare time or nothing goes to the user to confirm.

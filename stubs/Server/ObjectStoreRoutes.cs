@@ -1,6 +1,7 @@
 // Stand-in for the attachment object store (the app's R2UploadService talks to it).
 // Files live on disk under ObjectStore:Root (default <temp>/standin-objects), one folder per user.
 //   POST   /storage/upload?room=&name=   body = file, Bearer token → {"url"}; over the per-user quota → 413
+//          (not for an "uploadadmin" account, which the app exempts)
 //   POST   /storage/presign {"url"}      Bearer token (owner) → {"url": object url + ?exp=<unix>&sig=<hmac>}
 //   GET    /storage/o/{user}/{room}/{file}  plain url: served; signed url: served until exp
 //   DELETE /storage/o/{user}/{room}/{file}  Bearer token (owner) → 204
@@ -38,12 +39,14 @@ public static class ObjectStoreRoutes
             var key = $"{user}/{room}/{Guid.NewGuid():N}{ext}";
             var path = Path.Combine(Root, key);
             Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+            // The app exempts accounts whose ID is "uploadadmin" from its limits; the store does the same.
+            var exempt = await IsUploadLimitExemptAsync(user);
             // One file can't be larger than the whole quota (Kestrel answers 413 past this).
-            if (ctx.Features.Get<IHttpMaxRequestBodySizeFeature>() is { IsReadOnly: false } limit) limit.MaxRequestBodySize = QuotaBytes;
+            if (ctx.Features.Get<IHttpMaxRequestBodySizeFeature>() is { IsReadOnly: false } limit) limit.MaxRequestBodySize = exempt ? null : QuotaBytes;
             try { await using var f = File.Create(path); await ctx.Request.Body.CopyToAsync(f); }
             catch { File.Delete(path); throw; }
             var used = new DirectoryInfo(userDir).EnumerateFiles("*", SearchOption.AllDirectories).Sum(fi => fi.Length);
-            if (used > QuotaBytes)
+            if (!exempt && used > QuotaBytes)
             {
                 File.Delete(path);
                 return Results.Json(new { error = "quota_exceeded", used, quota = QuotaBytes }, statusCode: 413);
@@ -87,6 +90,16 @@ public static class ObjectStoreRoutes
             File.Delete(path);
             return Results.NoContent();
         });
+    }
+
+    /// <summary>The app's rule (SupabaseService.IsUploadLimitExempt): the e-mail's local part is "uploadadmin", any case.</summary>
+    private static async Task<bool> IsUploadLimitExemptAsync(string user)
+    {
+        await using var c = await Backend.OpenAsync();
+        await using var cmd = Backend.Command(c, null, "select email from auth.users where id = $1::uuid", [user]);
+        var email = await cmd.ExecuteScalarAsync() as string;
+        var at = email?.IndexOf('@') ?? -1;
+        return at > 0 && string.Equals(email![..at], "uploadadmin", StringComparison.OrdinalIgnoreCase);
     }
 
     private static string ObjectUrl(HttpContext ctx, string key) =>

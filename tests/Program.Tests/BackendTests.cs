@@ -89,11 +89,14 @@ public class BackendAuthTests(BackendFixture fx)
         await using (var c = new Npgsql.NpgsqlConnection(fx.ConnectionString))
         {
             await c.OpenAsync();
-            await using var cmd = new Npgsql.NpgsqlCommand("insert into public.tester_keys (code) values ($1)", c);
+            // One active key, and one switched off.
+            await using var cmd = new Npgsql.NpgsqlCommand("insert into public.tester_keys (code, is_active) values ($1, true), ($2, false)", c);
             cmd.Parameters.AddWithValue(code);
+            cmd.Parameters.AddWithValue(code + "-OFF");
             await cmd.ExecuteNonQueryAsync();
         }
         Assert.False(await s.ValidateTesterKeyAsync("NO-SUCH-KEY"));
+        Assert.False(await s.ValidateTesterKeyAsync(code + "-OFF"));
         Assert.True(await s.ValidateTesterKeyAsync(" " + code + " "));
 
         await s.RegisterTesterAsync(code);

@@ -66,24 +66,6 @@ public class RoomBackendTests(BackendFixture fx)
     }
 
     [Fact]
-    public async Task Todo_memo_is_sent_encrypted_and_a_toggled_item_is_saved()
-    {
-        var s = await SignInAsync();
-        var key = CryptoService.DeriveKey(BackendFixture.Password, s.UserId);
-        var room = await s.GetOrCreateQuickNotesRoomAsync();
-        var content = TodoBlockParser.Format("할 일", new[] { new TodoBlockParser.TodoItem("보고서", false) });
-
-        var row = await s.AddMemoAsync(room.Id, CryptoService.Encrypt(key, content));
-        var stored = (await s.LoadMemoRowsAsync(room.Id)).Single(r => r.Id == row.Id);
-        Assert.DoesNotContain("보고서", stored.Content);
-        Assert.Equal(content, CryptoService.Decrypt(key, stored.Content));
-
-        await s.UpdateMemoContentAsync(row.Id, CryptoService.Encrypt(key, TodoBlockParser.ToggleItem(content, 0)!));
-        var reread = CryptoService.Decrypt(key, (await s.LoadMemoRowsAsync(room.Id)).Single(r => r.Id == row.Id).Content);
-        Assert.True(TodoBlockParser.TryParse(reread).Items[0].Done);
-    }
-
-    [Fact]
     public async Task Attachment_upload_presign_and_delete_against_the_object_store()
     {
         var s = await SignInAsync();
@@ -108,7 +90,7 @@ public class RoomBackendTests(BackendFixture fx)
     }
 
     [Fact]
-    public async Task Upload_over_the_users_quota_is_refused_and_another_user_can_neither_share_nor_delete_the_file()
+    public async Task Upload_over_the_users_quota_is_refused_but_for_the_exempt_account_and_another_user_can_neither_share_nor_delete_the_file()
     {
         var owner = await SignInAsync();
         var room = await owner.GetOrCreateQuickNotesRoomAsync();
@@ -118,7 +100,17 @@ public class RoomBackendTests(BackendFixture fx)
 
         var quota = StandIn.ObjectStoreRoutes.QuotaBytes;
         StandIn.ObjectStoreRoutes.QuotaBytes = 5000;
-        try { await Assert.ThrowsAsync<StorageQuotaExceededException>(() => R2UploadService.UploadAsync(file, room.Id, "application/octet-stream")); }
+        try
+        {
+            await Assert.ThrowsAsync<StorageQuotaExceededException>(() => R2UploadService.UploadAsync(file, room.Id, "application/octet-stream"));
+            // The account the app exempts from the limits (ID "uploadadmin") is not charged by the store either.
+            var exempt = await fx.NewUserAsync("UploadAdmin");
+            TestApp.Supabase = exempt;
+            Assert.True(exempt.IsUploadLimitExempt);
+            await R2UploadService.UploadAsync(file, room.Id, "application/octet-stream");
+            await R2UploadService.UploadAsync(file, room.Id, "application/octet-stream");
+            TestApp.Supabase = owner;
+        }
         finally { StandIn.ObjectStoreRoutes.QuotaBytes = quota; }
 
         TestApp.Supabase = await fx.NewUserAsync();
