@@ -96,6 +96,7 @@ public partial class SettingsDialog : UserControl
             TerminalKeyTypeBox.SelectedIndex = SettingsService.LoadTerminalHotkeyKeyType() == "F" ? 0 : 1;
             TerminalArrowTabCheck.IsChecked = SettingsService.LoadTerminalArrowTabEnabled();
             BlockImeCheck.IsChecked = SettingsService.LoadBlockImeFullShape();
+            UpdateHotkeyHelperUi();
 
             RedmineUrlBox.Text = SettingsService.LoadRedmineBaseUrl();
             RedmineKeyBox.Password = SettingsService.LoadRedmineApiKey();
@@ -385,6 +386,35 @@ public partial class SettingsDialog : UserControl
         if (SettingsService.LoadBlockImeFullShape()) ImeFullShapeBlocker.Install();
         else ImeFullShapeBlocker.Uninstall();
         CurrentApp.RefreshActivationHotkey();
+        (Window.GetWindow(this) as MainWindow)?.RefreshQuickHotkeyBridge();
+    }
+
+    private void UpdateHotkeyHelperUi()
+    {
+        bool registered = QuickHotkeyBridge.IsTaskRegistered();
+        HotkeyHelperStatus.Text = registered ? "등록됨" : "없음";
+        HotkeyHelperRegisterBtn.IsEnabled = !registered;
+        HotkeyHelperRemoveBtn.IsEnabled = registered;
+    }
+
+    /// <summary>헬퍼 예약 작업 등록/해제(관리자 권한 요청) 뒤 메인 창이 브리지를 켜거나 끄고 자체 훅으로 돌아간다.</summary>
+    private async void HotkeyHelperRegister_Click(object sender, RoutedEventArgs e)
+    {
+        HotkeyHelperStatus.Text = "등록 중…";
+        if (!await Task.Run(QuickHotkeyBridge.RegisterTask))
+        {
+            HotkeyHelperStatus.Text = "등록 실패 — 관리자 권한 요청을 확인하세요";
+            return;
+        }
+        UpdateHotkeyHelperUi();
+        (Window.GetWindow(this) as MainWindow)?.RefreshQuickHotkeyBridge();
+    }
+
+    private async void HotkeyHelperRemove_Click(object sender, RoutedEventArgs e)
+    {
+        HotkeyHelperStatus.Text = "해제 중…";
+        await Task.Run(QuickHotkeyBridge.UnregisterTask);
+        UpdateHotkeyHelperUi();
         (Window.GetWindow(this) as MainWindow)?.RefreshQuickHotkeyBridge();
     }
 
