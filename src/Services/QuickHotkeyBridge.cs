@@ -14,6 +14,8 @@ public sealed class QuickHotkeyBridge : IDisposable
 {
     public event Action? Triggered;
     public event Action? Activated;
+    /// <summary>헬퍼가 받은 터미널 단축키의 번호(TAB n).</summary>
+    public event Action<int>? TerminalTab;
     public event Action? Connected;
     public event Action? Disconnected;
 
@@ -164,12 +166,13 @@ public sealed class QuickHotkeyBridge : IDisposable
                 Connected?.Invoke();
 
                 string? line;
-                // A null line means the helper closed its end; lines other than TRIGGER and
-                // ACTIVATE are ignored.
+                // A null line means the helper closed its end; lines other than TRIGGER,
+                // ACTIVATE and TAB n are ignored.
                 while (!ct.IsCancellationRequested && (line = await reader.ReadLineAsync(ct)) != null)
                 {
                     if (line == "TRIGGER") Triggered?.Invoke();
                     else if (line == "ACTIVATE") Activated?.Invoke();
+                    else if (line.StartsWith("TAB ") && int.TryParse(line[4..], out var n)) TerminalTab?.Invoke(n);
                 }
             }
             catch (OperationCanceledException) { break; }

@@ -84,6 +84,7 @@ public static class QuickHotkeyHelper
             case "TT":
                 // "enabled|mod1|mod2|keyType|arrowTab" (MainWindow.BuildTerminalCfgLine)
                 var f = arg.Split('|');
+                TerminalTabHotkey.Forward = n => Send("TAB " + n);
                 if (f.Length >= 5) TerminalTabHotkey.Configure(f[1], f[2], f[3], f[4] == "1", f[0] == "1");
                 break;
             case "IME":

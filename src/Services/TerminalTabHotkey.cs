@@ -21,6 +21,9 @@ public static class TerminalTabHotkey
 
     public static bool ExternalActive { get; set; }
 
+    /// <summary>헬퍼 프로세스에서는 방을 열 앱이 없으므로, 눌린 번호를 파이프로 앱에 넘긴다(QuickHotkeyHelper).</summary>
+    public static Action<int>? Forward { get; set; }
+
     /// <summary>
     /// arrowTabEnabled(터미널 창↔선택 목록 화살표/Tab 이동)는 터미널 화면 안의 키 처리라 이 훅과는 무관하다.
     /// </summary>
@@ -62,14 +65,15 @@ public static class TerminalTabHotkey
             int n = _functionKeys ? vk - 0x70 + 1 : vk - '0';   // F1=0x70, '1'=0x31
             if (n is >= 1 and <= 9 && _mods.All(m => (ToolService.GetAsyncKeyState(m) & 0x8000) != 0))
             {
-                Application.Current?.Dispatcher.BeginInvoke(() => _ = OpenTerminalTabAsync(n));
+                if (Forward != null) Forward(n);
+                else Application.Current?.Dispatcher.BeginInvoke(() => _ = OpenTerminalTabAsync(n));
                 return 1; // 원본 키 차단
             }
         }
         return ToolService.CallNextHookEx(_hook, nCode, wParam, lParam);
     }
 
-    private static async Task OpenTerminalTabAsync(int n)
+    public static async Task OpenTerminalTabAsync(int n)
     {
         if (Application.Current is not App { MainVm: { } vm } app) return;
         var rooms = vm.OpenThreadTabs.Where(r => SettingsService.IsCodingAgentRoomUsable(r.Id)).ToList();
