@@ -20,6 +20,7 @@ public class CalendarCell : INotifyPropertyChanged
     private string _holidayText = "";
     private List<string> _dotColors = new();
     private List<CellEvent> _dayEvents = new();
+    private List<Event> _events = new();
     private int _hiddenDayEventCount;
     private string _hiddenDayEventTooltip = "";
     /// <summary>
@@ -79,6 +80,12 @@ public class CalendarCell : INotifyPropertyChanged
     {
         get => _dayEvents;
         set { _dayEvents = value; OnChanged(); }
+    }
+    /// <summary>The shown day events themselves; the chips carry them in Tag for drag and menu.</summary>
+    public List<Event> Events
+    {
+        get => _events;
+        set { _events = value; OnChanged(); }
     }
 
     public int HiddenDayEventCount
@@ -479,6 +486,7 @@ public class CalendarViewModel : INotifyPropertyChanged
             cell.HolidayText     = _holidays.TryGetValue(cellDate.Date, out var holiday) ? holiday : "";
             cell.DotColors       = dots;
             cell.DayEvents       = dayEventItems;
+            cell.Events          = dayEvents.Take(visibleEventCount).ToList();
             cell.HiddenDayEventCount = hiddenEventCount;
             cell.HiddenDayEventTooltip = hiddenEventCount > 0
                 ? string.Join(Environment.NewLine,

@@ -314,6 +314,8 @@ public partial class CalendarView : UserControl
     private async void DayCell_DoubleClick(object sender, MouseButtonEventArgs e)
     {
         if (sender is not Button b || b.Tag is not CalendarCell c) return;
+        // A double-click on an event chip opens that event's editor instead (EventCard_MouseDown).
+        if (e.OriginalSource is FrameworkElement { DataContext: TalkRemind_WPF.Models.Event }) return;
         // Marked handled so the double-click does not also reach parent handlers. The date is
         // selected before the dialog opens.
         e.Handled = true;
@@ -345,6 +347,9 @@ public partial class CalendarView : UserControl
             _dragEvent = ev;
             _dragStartPoint = e.GetPosition(null);
             _dragStarted = false;
+            // Handled so the day cell's Button does not capture the mouse, which would keep
+            // MouseMove from reaching the chip and the drag from starting.
+            e.Handled = true;
         }
     }
 
