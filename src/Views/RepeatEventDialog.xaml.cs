@@ -128,25 +128,12 @@ public partial class RepeatEventDialog : Window
         if (dlg.ShowDialog() != true) return;
 
         var app = (App)Application.Current;
-        await app.Supabase.AddEventAsync(
+        var newEv = await app.Supabase.AddEventAsync(
             dlg.ResultProject?.Id,
             dlg.ResultTitle, dlg.ResultContent,
             dlg.ResultStart, dlg.ResultStart,
             true, true, false, false,
             dlg.ResultRepeatType, dlg.ResultRepeatDays, dlg.ResultRepeatDayOfMonth);
-
-        // This card gets a locally generated Id; the stored row is picked up only when the owner
-        // reloads.
-        var newEv = new Event
-        {
-            Id                  = Guid.NewGuid().ToString(),
-            Title               = dlg.ResultTitle,
-            StartAt             = dlg.ResultStart,
-            EndAt               = dlg.ResultStart,
-            RepeatType          = dlg.ResultRepeatType,
-            RepeatDays          = dlg.ResultRepeatDays,
-            RepeatDayOfMonth    = dlg.ResultRepeatDayOfMonth,
-        };
         _items.Add(newEv);
         NeedsReload = true;
         UpdateEmptyState();
