@@ -443,7 +443,8 @@ $$;
 
 create or replace function public.is_group_member(p_group_id uuid) returns boolean language sql stable
 security definer set search_path = public as $$
-  select exists (select 1 from group_members where group_id = p_group_id and user_id = auth.uid() and left_at is null)
+  select exists (select 1 from group_members gm join groups g on g.id = gm.group_id
+                 where gm.group_id = p_group_id and gm.user_id = auth.uid() and gm.left_at is null and g.deleted_at is null)
 $$;
 
 create or replace function public.is_group_owner(p_group_id uuid) returns boolean language sql stable

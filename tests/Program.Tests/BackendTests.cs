@@ -307,6 +307,20 @@ public class BackendGroupTests(BackendFixture fx)
     }
 
     [Fact]
+    public async Task Disbanded_group_events_are_hidden_from_members()
+    {
+        var owner = await fx.NewUserAsync();
+        var member = await fx.NewUserAsync();
+        var g = (await owner.CreateGroupAsync("crew", "#0000ff"))!;
+        await member.JoinGroupByCodeAsync(g.JoinCode);
+        var start = DateTime.Now.AddDays(1);
+        await owner.AddEventAsync("", "review", "", start, start.AddHours(1), groupId: g.Id);
+        Assert.Single(await member.LoadEventsAsync());
+        await owner.DisbandGroupAsync(g.Id);
+        Assert.Empty(await member.LoadEventsAsync());
+    }
+
+    [Fact]
     public async Task Group_owner_rules_for_remove_and_transfer()
     {
         var owner = await fx.NewUserAsync();
