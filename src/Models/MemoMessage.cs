@@ -431,6 +431,7 @@ namespace TalkRemind_WPF.Models
             OnPropertyChanged(nameof(IsTableBlock));
             OnPropertyChanged(nameof(IsTodoBlock));
             OnPropertyChanged(nameof(IsTimerBlock));
+            OnPropertyChanged(nameof(IsBlockContent));
             OnPropertyChanged(nameof(Attachment));
             OnPropertyChanged(nameof(IsAttachment));
             OnPropertyChanged(nameof(AttachmentCaption));
