@@ -109,6 +109,16 @@ namespace TalkRemind_WPF.ViewModels
         // 코드블록 사용 여부는 메인 설정을 따른다.
         public bool UseCodeBlock => _mainVm.UseCodeBlock;
 
+        // 말풍선 정렬·시간·링크 카드 설정도 메인 설정을 따른다. 메인 Vm 의 변경 통지를 같은 이름으로 다시 올린다.
+        public bool ChatLeftAlign => _mainVm.ChatLeftAlign;
+        public bool HideMessageTime => _mainVm.HideMessageTime;
+        public bool HideCardPreview => _mainVm.HideCardPreview;
+        private void MainVm_PropertyChanged(object sender, PropertyChangedEventArgs e)
+        {
+            if (e.PropertyName is nameof(ChatLeftAlign) or nameof(HideMessageTime) or nameof(HideCardPreview))
+                OnPropertyChanged(e.PropertyName);
+        }
+
         // 선택 모드 — 해제 시 모든 메모의 선택/우클릭 강조를 지운다.
         private bool _isSelectionMode;
         public bool IsSelectionMode
@@ -194,6 +204,7 @@ namespace TalkRemind_WPF.ViewModels
             _supabase = supabase;
             _keyStore = keyStore;
             _mainVm = mainVm;
+            _mainVm.PropertyChanged += MainVm_PropertyChanged;
             SendMemoCommand = new AsyncRelayCommand(SendMemoAsync);
             EditMemoCommand = new AsyncRelayCommand<(string Id, string Content)>(args => EditMemoAsync(args.Id, args.Content));
             DeleteMemoCommand = new AsyncRelayCommand<string>(DeleteMemoAsync);
@@ -1063,10 +1074,10 @@ namespace TalkRemind_WPF.ViewModels
         }
 
         /// <summary>
-        /// There is nothing to release: the only handlers wired in the constructor are on this
-        /// instance's own collections.
+        /// Releases the main view model's PropertyChanged handler wired in the constructor; the
+        /// other handlers are on this instance's own collections.
         /// </summary>
-        public void Dispose() { }
+        public void Dispose() => _mainVm.PropertyChanged -= MainVm_PropertyChanged;
 
         /// <summary>
         /// The time is converted to UTC and written with six fractional digits and a literal +00:00
