@@ -220,7 +220,9 @@ public partial class MainWindow : Window
         GlobalSearch.IsVisibleChanged += (_, e) =>
         {
             // The web host is suspended for as long as the search overlay is visible and resumed
-            // when it hides. The update popup uses the same pairing.
+            // when it hides. The update popup uses the same pairing. IsGlobalSearchOpen lets open
+            // results refresh when rooms change.
+            Vm.IsGlobalSearchOpen = (bool)e.NewValue;
             if ((bool)e.NewValue)
                 MemoThread.SuspendWebHost();
             else
