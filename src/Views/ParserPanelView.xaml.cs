@@ -104,6 +104,8 @@ public partial class ParserPanelView : UserControl
     {
         InitializeComponent();
         Loaded += OnLoaded;
+        // The spell-check tab's own ✕ closes the page like the parser's ✕.
+        EmbeddedSpell.CloseRequested += (_, _) => CloseRequested?.Invoke(this, EventArgs.Empty);
         // Registered with handledEventsToo because text boxes and scroll viewers mark wheel events
         // handled before they bubble here.
         AddHandler(PreviewMouseWheelEvent, new MouseWheelEventHandler(Parser_PreviewMouseWheel), true);
