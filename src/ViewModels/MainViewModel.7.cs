@@ -311,7 +311,7 @@ public partial class MainViewModel : ObservableObject, IRoomVm
         }
     }
 
-    private static string NormalizeName(string? name)
+    internal static string NormalizeName(string? name)
     {
         var trimmed = (name ?? string.Empty).Trim();
         // The name is trimmed before it is truncated. A whitespace-only name becomes empty, and

@@ -403,9 +403,10 @@ namespace TalkRemind_WPF.Views
             if (result == null) return;
             var (title, dir) = result.Value;
             await Vm!.AddThreadRoomCommand.ExecuteAsync((project.Id, folder.Id, title));
-            // The new room is found by folder and title, because the add command yields no id.
-            // With duplicate titles, the newest CreatedAt is picked.
-            var room = Vm.ThreadRooms.Where(t => t.FolderId == folder.Id && t.Title == title)
+            // The new room is found by folder and title, because the add command yields no id. The
+            // title is cut as the command stores it. With duplicate titles, the newest CreatedAt is
+            // picked.
+            var room = Vm.ThreadRooms.Where(t => t.FolderId == folder.Id && t.Title == MainViewModel.NormalizeName(title))
                 .OrderByDescending(t => t.CreatedAt).FirstOrDefault();
             if (room == null) return;
             SettingsService.SaveClaudeCodeRoomDir(room.Id, dir);
@@ -435,7 +436,7 @@ namespace TalkRemind_WPF.Views
             if (result == null) return;
             var (title, dir) = result.Value;
             await Vm!.AddThreadRoomCommand.ExecuteAsync((project.Id, folder.Id, title));
-            var room = Vm.ThreadRooms.Where(t => t.FolderId == folder.Id && t.Title == title)
+            var room = Vm.ThreadRooms.Where(t => t.FolderId == folder.Id && t.Title == MainViewModel.NormalizeName(title))
                 .OrderByDescending(t => t.CreatedAt).FirstOrDefault();
             if (room == null) return;
             SettingsService.SaveOpenCodeRoomDir(room.Id, dir);
@@ -459,7 +460,7 @@ namespace TalkRemind_WPF.Views
             if (result == null) return;
             var (title, dir) = result.Value;
             await Vm!.AddThreadRoomCommand.ExecuteAsync((project.Id, folder.Id, title));
-            var room = Vm.ThreadRooms.Where(t => t.FolderId == folder.Id && t.Title == title)
+            var room = Vm.ThreadRooms.Where(t => t.FolderId == folder.Id && t.Title == MainViewModel.NormalizeName(title))
                 .OrderByDescending(t => t.CreatedAt).FirstOrDefault();
             if (room == null) return;
             SettingsService.SaveAiChatRoomDir(room.Id, dir);
@@ -484,7 +485,7 @@ namespace TalkRemind_WPF.Views
             if (result == null) return;
             var (title, url) = result.Value;
             await Vm!.AddThreadRoomCommand.ExecuteAsync((project.Id, folder.Id, title));
-            var room = Vm.ThreadRooms.Where(t => t.FolderId == folder.Id && t.Title == title)
+            var room = Vm.ThreadRooms.Where(t => t.FolderId == folder.Id && t.Title == MainViewModel.NormalizeName(title))
                 .OrderByDescending(t => t.CreatedAt).FirstOrDefault();
             if (room == null) return;
             SettingsService.SaveBrowserRoomUrl(room.Id, url);
@@ -531,7 +532,7 @@ namespace TalkRemind_WPF.Views
             }
 
             await Vm!.AddThreadRoomCommand.ExecuteAsync((project.Id, folder.Id, title));
-            var room = Vm.ThreadRooms.Where(t => t.FolderId == folder.Id && t.Title == title)
+            var room = Vm.ThreadRooms.Where(t => t.FolderId == folder.Id && t.Title == MainViewModel.NormalizeName(title))
                 .OrderByDescending(t => t.CreatedAt).FirstOrDefault();
             if (room == null) return;
             SettingsService.SaveNotepadRoom(room.Id);
