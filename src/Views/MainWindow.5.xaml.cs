@@ -209,6 +209,9 @@ public partial class MainWindow : Window
         // The width is kept in a field rather than applied to the column here.
         if (s.ThreadWidth is { } tw && tw >= 100 && tw <= 800)
             _restoredThreadWidth = tw;
+        // 세션 복원이 창보다 먼저 폴더를 골라 두어 SelectedFolder 변경을 듣지 못했으니, 방 목록을 여기서 저장된 너비로 연다.
+        if (Vm.SelectedFolder != null)
+            ShowThreadPanel();
 
         // 오버레이 패널 — 고정폭
         ApplyFixedOverlayPanelWidths();
