@@ -122,6 +122,11 @@ public partial class MainWindow : Window
             _stickyNoteService?.EndModalTopmostSuppression();
         var stickyNotePanelVm = new ViewModels.StickyNotePanelViewModel(_stickyNoteService);
         StickyNotePanel.Initialize(stickyNotePanelVm);
+        // 지난 종료 때 떠 있던 스티커메모 창을 다시 띄운다(목록을 먼저 불러와야 어느 메모가 떠 있었는지 안다).
+        Loaded += async (_, _) =>
+        {
+            try { await StickyNotePanel.LoadAsync(); _stickyNoteService.RestoreFloatingWindows(); } catch { }
+        };
         StickyNotePanel.CloseRequested += async (_, _) =>
         {
             if (_stickyNoteOpen) await ToggleStickyNoteOverlayAsync();
