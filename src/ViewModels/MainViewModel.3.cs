@@ -184,16 +184,16 @@ public partial class MainViewModel : ObservableObject, IRoomVm
         FireAndForget(ClipboardHistoryService.RefreshFromDbAsync(), "LoadAllDataAsync");
         FireAndForget(MultiTimerService.RefreshFromDbAsync(), "LoadAllDataAsync");
 
-        // Realtime is awaited before prefetch, tracker and weather start.
+        // Realtime is awaited before prefetch and weather start.
         await StartRealtimeAsync();
 
         // Background favorites memo prefetch
         _prefetchCts ??= new CancellationTokenSource();
         FireAndForget(PrefetchFavoritesMemosAsync(_prefetchCts.Token), "LoadAllDataAsync");
 
-        // Redmine tracker: start from saved settings
+        // Redmine tracker: load saved settings. Polling starts in MainWindow once it listens for toasts,
+        // so the first poll's changes (made while the app was closed) are shown.
         RedmineTracker.LoadFromSettings();
-        FireAndForget(RedmineTracker.StartIfConfiguredAsync(), "LoadAllDataAsync");
 
         // 날씨: 저장된 설정으로 시작
         Weather.LoadFromSettings();

@@ -465,9 +465,9 @@ public partial class MainWindow : Window
         // Redmine 고정 페이지 닫기 요청
         RedmineView.CloseRequested  += async (_, _) => { if (_redmineOpen) await ToggleRedminePageAsync(); };
 
-        // Redmine 담당 알림 팝업
-        Vm.RedmineTracker.ToastRequested += (parentId, targetId, title, content) =>
-            ShowRedmineNotification(parentId, targetId, title, content);
+        // Redmine 담당 알림 팝업 — 구독한 뒤에 폴링을 시작해야 첫 폴링의 변경도 알림으로 뜬다.
+        Vm.RedmineTracker.ToastRequested += ShowRedmineNotification;
+        _ = Vm.RedmineTracker.StartIfConfiguredAsync();
 
         // 프로젝트 외관 변경 시 캘린더 새로고침
         Vm.ProjectVisualChanged += async () => { if (_calendarOpen) await CalendarPanel.ReloadAsync(); };
