@@ -119,6 +119,8 @@ public partial class WeatherService : ObservableObject
         await PollNowAsync();
     }
 
+    public void Stop() => _timer.Stop();
+
     /// <summary>
     /// Polling needs the feature on, a service key, and both grid coordinates above zero.
     /// </summary>

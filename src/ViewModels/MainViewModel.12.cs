@@ -16,6 +16,8 @@ public partial class MainViewModel : ObservableObject, IRoomVm
     public async Task LogoutAsync()
     {
         StopRealtime();
+        RedmineTracker.Stop();                         // Redmine のポーリングと天気タイマーも止める
+        Weather.Stop();
         Views.TimerPopup.ResetDbSync();
         await _supabase.LogoutAsync();
         _keyStore.ClearKey();

@@ -101,11 +101,19 @@ public partial class MainWindow : Window
         win.BeginAnimation(OpacityProperty, fade);
     }
 
-    /// <summary>로그아웃 전용 — 위치·크기를 다시 저장하지 않고 즉시 종료합니다.</summary>
+    /// <summary>로그아웃 전용 — 위치·크기를 다시 저장하지 않고, 로그인 창 말고 남은 창을 모두 닫고 종료합니다.</summary>
     public void CloseForLogout()
     {
         // The flag is set before Close, so PrepareExit returns early and the session is not saved.
         _isExiting = true;
+        // 떠 있는 스티커메모는 종료 때처럼 표시를 남겨 다음 로그인에 다시 뜨게 한다.
+        _stickyNoteService?.NotifyShuttingDown();
+        // PrepareExit를 건너뛰므로 이전 사용자의 팝업 방·스티커메모·타이머 창을 여기서 닫는다(방금 띄운 로그인 창은 남긴다).
+        foreach (var win in Application.Current.Windows.Cast<Window>()
+            .Where(w => w != this && w is not AuthWindow && w.IsLoaded).ToList())
+        {
+            try { win.Close(); } catch { }
+        }
         Close();
     }
 

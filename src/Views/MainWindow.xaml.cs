@@ -466,7 +466,9 @@ public partial class MainWindow : Window
         RedmineView.CloseRequested  += async (_, _) => { if (_redmineOpen) await ToggleRedminePageAsync(); };
 
         // Redmine 담당 알림 팝업 — 구독한 뒤에 폴링을 시작해야 첫 폴링의 변경도 알림으로 뜬다.
+        // 창이 닫히면(로그아웃) 구독을 끊어, 늦게 끝난 폴링의 알림이 닫힌 창으로 오지 않게 한다.
         Vm.RedmineTracker.ToastRequested += ShowRedmineNotification;
+        Closed += (_, _) => vm.RedmineTracker.ToastRequested -= ShowRedmineNotification;
         _ = Vm.RedmineTracker.StartIfConfiguredAsync();
 
         // 프로젝트 외관 변경 시 캘린더 새로고침
