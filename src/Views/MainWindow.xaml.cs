@@ -122,6 +122,11 @@ public partial class MainWindow : Window
             _stickyNoteService?.EndModalTopmostSuppression();
         var stickyNotePanelVm = new ViewModels.StickyNotePanelViewModel(_stickyNoteService);
         StickyNotePanel.Initialize(stickyNotePanelVm);
+        // 지난 종료 때 떠 있던 스티커메모 창을 다시 띄운다(목록을 먼저 불러와야 어느 메모가 떠 있었는지 안다).
+        Loaded += async (_, _) =>
+        {
+            try { await StickyNotePanel.LoadAsync(); _stickyNoteService.RestoreFloatingWindows(); } catch { }
+        };
         StickyNotePanel.CloseRequested += async (_, _) =>
         {
             if (_stickyNoteOpen) await ToggleStickyNoteOverlayAsync();
@@ -462,9 +467,11 @@ public partial class MainWindow : Window
         // Redmine 고정 페이지 닫기 요청
         RedmineView.CloseRequested  += async (_, _) => { if (_redmineOpen) await ToggleRedminePageAsync(); };
 
-        // Redmine 담당 알림 팝업
-        Vm.RedmineTracker.ToastRequested += (parentId, targetId, title, content) =>
-            ShowRedmineNotification(parentId, targetId, title, content);
+        // Redmine 담당 알림 팝업 — 구독한 뒤에 폴링을 시작해야 첫 폴링의 변경도 알림으로 뜬다.
+        // 창이 닫히면(로그아웃) 구독을 끊어, 늦게 끝난 폴링의 알림이 닫힌 창으로 오지 않게 한다.
+        Vm.RedmineTracker.ToastRequested += ShowRedmineNotification;
+        Closed += (_, _) => vm.RedmineTracker.ToastRequested -= ShowRedmineNotification;
+        _ = Vm.RedmineTracker.StartIfConfiguredAsync();
 
         // 프로젝트 외관 변경 시 캘린더 새로고침
         Vm.ProjectVisualChanged += async () => { if (_calendarOpen) await CalendarPanel.ReloadAsync(); };
