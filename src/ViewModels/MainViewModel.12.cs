@@ -16,7 +16,7 @@ public partial class MainViewModel : ObservableObject, IRoomVm
     public async Task LogoutAsync()
     {
         StopRealtime();
-        RedmineTracker.Stop();                         // Redmine のポーリングと天気タイマーも止める
+        RedmineTracker.Stop();                         // Redmine 폴링과 날씨 타이머도 멈춘다
         Weather.Stop();
         Views.TimerPopup.ResetDbSync();
         await _supabase.LogoutAsync();

@@ -44,6 +44,8 @@ namespace TalkRemind_WPF.Views
 
             MultiTimerService.Items.CollectionChanged += (_, _) => UpdateCounter();
             MultiTimerService.Completed += OnTimerCompleted;   // 만기 → 미니창 + 소리
+            // 로그아웃으로 창이 닫히면 구독을 끊는다(다음 로그인의 새 패널과 알림이 겹치지 않게).
+            Loaded += (_, _) => { if (Window.GetWindow(this) is { } w) w.Closed += (_, _) => MultiTimerService.Completed -= OnTimerCompleted; };
             UpdateCounter();
 
             // 카드 드래그 재정렬: 삽입선 방식 (Reorder 팝업 창 분리 후 인라인화)
