@@ -37,6 +37,8 @@ public static class QuickHotkeyHelper
     {
         var d = app.Dispatcher;
         void Quit() => d.BeginInvoke(() => app.Shutdown());
+        // 이 프로세스에는 열 방이 없으므로 터미널 단축키의 번호는 앱에 넘긴다.
+        TerminalTabHotkey.Forward = n => Send("TAB " + n);
         _ = Task.Run(async () =>
         {
             try
@@ -84,7 +86,6 @@ public static class QuickHotkeyHelper
             case "TT":
                 // "enabled|mod1|mod2|keyType|arrowTab" (MainWindow.BuildTerminalCfgLine)
                 var f = arg.Split('|');
-                TerminalTabHotkey.Forward = n => Send("TAB " + n);
                 if (f.Length >= 5) TerminalTabHotkey.Configure(f[1], f[2], f[3], f[4] == "1", f[0] == "1");
                 break;
             case "IME":

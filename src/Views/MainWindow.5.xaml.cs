@@ -109,11 +109,7 @@ public partial class MainWindow : Window
         // 떠 있는 스티커메모는 종료 때처럼 표시를 남겨 다음 로그인에 다시 뜨게 한다.
         _stickyNoteService?.NotifyShuttingDown();
         // PrepareExit를 건너뛰므로 이전 사용자의 팝업 방·스티커메모·타이머 창을 여기서 닫는다(방금 띄운 로그인 창은 남긴다).
-        foreach (var win in Application.Current.Windows.Cast<Window>()
-            .Where(w => w != this && w is not AuthWindow && w.IsLoaded).ToList())
-        {
-            try { win.Close(); } catch { }
-        }
+        CloseOtherWindows(keep: w => w is AuthWindow);
         Close();
     }
 
@@ -180,9 +176,14 @@ public partial class MainWindow : Window
         // The tray icon is disposed so it does not stay in the notification area after exit.
         _notifyIcon?.Dispose();
 
-        // 남아 있는 다른 창(이 창 제외, 로드된 창)을 일괄 닫기.
+        CloseOtherWindows();
+    }
+
+    /// <summary>남아 있는 다른 창(이 창 제외, 로드된 창, keep 이 고른 창 제외)을 일괄 닫기.</summary>
+    private void CloseOtherWindows(Func<Window, bool>? keep = null)
+    {
         foreach (var win in Application.Current.Windows.Cast<Window>()
-            .Where(w => w != this && w.IsLoaded).ToList())
+            .Where(w => w != this && w.IsLoaded && keep?.Invoke(w) != true).ToList())
         {
             // One window failing to close does not stop the others.
             try { win.Close(); } catch { }

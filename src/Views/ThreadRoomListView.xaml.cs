@@ -390,6 +390,18 @@ namespace TalkRemind_WPF.Views
             await CreateChatRoomAsync();
         }
 
+        /// <summary>
+        /// Adds a room and returns it. The new room is found by folder and title, because the add command
+        /// yields no id; the title is cut as the command stores it. With duplicate titles, the newest
+        /// CreatedAt is picked.
+        /// </summary>
+        private async Task<ThreadRoom?> AddThreadRoomAsync(string projectId, string folderId, string title)
+        {
+            await Vm!.AddThreadRoomCommand.ExecuteAsync((projectId, folderId, title));
+            return Vm.ThreadRooms.Where(t => t.FolderId == folderId && t.Title == MainViewModel.NormalizeName(title))
+                .OrderByDescending(t => t.CreatedAt).FirstOrDefault();
+        }
+
         private async void AddClaudeCodeMenu_Click(object sender, RoutedEventArgs e)
         {
             var folder = Vm.SelectedFolder;
@@ -402,12 +414,7 @@ namespace TalkRemind_WPF.Views
             var result = ClaudeCodeRoomDialog.Show();
             if (result == null) return;
             var (title, dir) = result.Value;
-            await Vm!.AddThreadRoomCommand.ExecuteAsync((project.Id, folder.Id, title));
-            // The new room is found by folder and title, because the add command yields no id. The
-            // title is cut as the command stores it. With duplicate titles, the newest CreatedAt is
-            // picked.
-            var room = Vm.ThreadRooms.Where(t => t.FolderId == folder.Id && t.Title == MainViewModel.NormalizeName(title))
-                .OrderByDescending(t => t.CreatedAt).FirstOrDefault();
+            var room = await AddThreadRoomAsync(project.Id, folder.Id, title);
             if (room == null) return;
             SettingsService.SaveClaudeCodeRoomDir(room.Id, dir);
             // Each new Claude Code room starts with a fresh session id.
@@ -435,9 +442,7 @@ namespace TalkRemind_WPF.Views
             var result = ClaudeCodeRoomDialog.Show();
             if (result == null) return;
             var (title, dir) = result.Value;
-            await Vm!.AddThreadRoomCommand.ExecuteAsync((project.Id, folder.Id, title));
-            var room = Vm.ThreadRooms.Where(t => t.FolderId == folder.Id && t.Title == MainViewModel.NormalizeName(title))
-                .OrderByDescending(t => t.CreatedAt).FirstOrDefault();
+            var room = await AddThreadRoomAsync(project.Id, folder.Id, title);
             if (room == null) return;
             SettingsService.SaveOpenCodeRoomDir(room.Id, dir);
             try { _ = ((App)Application.Current).Supabase.SaveUserSettingsAsync(SettingsService.ToDbRow(SettingsService.Current.Theme)); }
@@ -459,9 +464,7 @@ namespace TalkRemind_WPF.Views
             var result = ClaudeCodeRoomDialog.Show();
             if (result == null) return;
             var (title, dir) = result.Value;
-            await Vm!.AddThreadRoomCommand.ExecuteAsync((project.Id, folder.Id, title));
-            var room = Vm.ThreadRooms.Where(t => t.FolderId == folder.Id && t.Title == MainViewModel.NormalizeName(title))
-                .OrderByDescending(t => t.CreatedAt).FirstOrDefault();
+            var room = await AddThreadRoomAsync(project.Id, folder.Id, title);
             if (room == null) return;
             SettingsService.SaveAiChatRoomDir(room.Id, dir);
             SettingsService.SaveAiChatRoomSession(room.Id, Guid.NewGuid().ToString());
@@ -484,9 +487,7 @@ namespace TalkRemind_WPF.Views
             var result = BrowserRoomDialog.Show();
             if (result == null) return;
             var (title, url) = result.Value;
-            await Vm!.AddThreadRoomCommand.ExecuteAsync((project.Id, folder.Id, title));
-            var room = Vm.ThreadRooms.Where(t => t.FolderId == folder.Id && t.Title == MainViewModel.NormalizeName(title))
-                .OrderByDescending(t => t.CreatedAt).FirstOrDefault();
+            var room = await AddThreadRoomAsync(project.Id, folder.Id, title);
             if (room == null) return;
             SettingsService.SaveBrowserRoomUrl(room.Id, url);
             try { _ = ((App)Application.Current).Supabase.SaveUserSettingsAsync(SettingsService.ToDbRow(SettingsService.Current.Theme)); }
@@ -531,9 +532,7 @@ namespace TalkRemind_WPF.Views
                 importedRtf = loaded.Content;
             }
 
-            await Vm!.AddThreadRoomCommand.ExecuteAsync((project.Id, folder.Id, title));
-            var room = Vm.ThreadRooms.Where(t => t.FolderId == folder.Id && t.Title == MainViewModel.NormalizeName(title))
-                .OrderByDescending(t => t.CreatedAt).FirstOrDefault();
+            var room = await AddThreadRoomAsync(project.Id, folder.Id, title);
             if (room == null) return;
             SettingsService.SaveNotepadRoom(room.Id);
             try { _ = ((App)Application.Current).Supabase.SaveUserSettingsAsync(SettingsService.ToDbRow(SettingsService.Current.Theme)); }

@@ -95,9 +95,7 @@ public static class ObjectStoreRoutes
     /// <summary>The app's rule (SupabaseService.IsUploadLimitExempt): the e-mail's local part is "uploadadmin", any case.</summary>
     private static async Task<bool> IsUploadLimitExemptAsync(string user)
     {
-        await using var c = await Backend.OpenAsync();
-        await using var cmd = Backend.Command(c, null, "select email from auth.users where id = $1::uuid", [user]);
-        var email = await cmd.ExecuteScalarAsync() as string;
+        var email = await Auth.EmailAsync(user);
         var at = email?.IndexOf('@') ?? -1;
         return at > 0 && string.Equals(email![..at], "uploadadmin", StringComparison.OrdinalIgnoreCase);
     }
