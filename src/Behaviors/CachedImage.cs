@@ -52,7 +52,7 @@ namespace TalkRemind_WPF.Behaviors
                 Directory.CreateDirectory(CacheDir);
                 // The cache key is only the URL's last segment, so any two URLs ending in the same
                 // name share one cached file.
-                var cachePath = Path.Combine(CacheDir, Path.GetFileName(url));
+                var cachePath = Path.Combine(CacheDir, Path.GetFileName(new Uri(url).AbsolutePath));
                 if (!File.Exists(cachePath))
                 {
                     var bytes = await _http.GetByteArrayAsync(url);
@@ -107,7 +107,7 @@ namespace TalkRemind_WPF.Behaviors
             try
             {
                 Directory.CreateDirectory(CacheDir);
-                var cachePath = Path.Combine(CacheDir, Path.GetFileName(url));
+                var cachePath = Path.Combine(CacheDir, Path.GetFileName(new Uri(url).AbsolutePath));
                 if (!File.Exists(cachePath))
                 {
                     var bytes = await _http.GetByteArrayAsync(url);
