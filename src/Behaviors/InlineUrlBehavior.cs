@@ -51,7 +51,7 @@ public static class InlineUrlBehavior
         // inside it.
         string label    = @"[^\s,;:!<>""'\(\)\[\]{}]+";            // 한글 포함 임의 문자
         string labelOpt = @"[^\s,;:!<>""'\(\)\[\]{}]*";            // 0회도 허용
-        // 포트는 1~5자리(65535까지).
+        // 포트는 1~5자리. 65535 를 넘으면 Uri 로 만들 수 없어 링크 없이 글자로 둔다.
         string qualifier = @"(?::\d{1,5})?(?:/" + labelOpt + @")?";
         // Dots are escaped so "co.kr" only matches a literal dot, not any character.
         string multiTld  = string.Join("|", MultiTlds).Replace(".", @"\.");
@@ -193,11 +193,18 @@ public static class InlineUrlBehavior
                 string raw  = m.Value;
                 string href = ToHref(raw);
 
+                if (!Uri.TryCreate(href, UriKind.Absolute, out Uri? uri))
+                {
+                    tb.Inlines.Add(new Run(raw));
+                    processed = m.Index + m.Length;
+                    continue;
+                }
+
                 // The visible text keeps the raw match, while navigation and the tooltip use the
                 // scheme-qualified href.
                 var link = new Hyperlink(new Run(raw))
                 {
-                    NavigateUri = new Uri(href),
+                    NavigateUri = uri,
                     ToolTip     = href,
                 };
                 // A resource reference, not a fixed brush, so the link colour follows runtime
