@@ -68,10 +68,16 @@ public class UrlAwareTextBlock : TextBlock
                 var url = m.Value;
                 var href = InlineUrlBehavior.ToHref(url);
 
-                // new Uri throws if href is not an absolute URI; finally still clears the flag.
+                // A token that is not a valid absolute URI is shown as plain text.
+                if (!Uri.TryCreate(href, UriKind.Absolute, out var navUri))
+                {
+                    tb.Inlines.Add(new Run(url));
+                    lastIndex = m.Index + m.Length;
+                    continue;
+                }
                 var link = new Hyperlink(new Run(url))
                 {
-                    NavigateUri = new Uri(href),
+                    NavigateUri = navUri,
                     ToolTip = href
                 };
                 link.SetResourceReference(ForegroundProperty, "LinkBrush");
