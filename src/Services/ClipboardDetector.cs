@@ -26,11 +26,11 @@ public static class ClipboardDetector
         if (string.IsNullOrEmpty(text) || text.Length > MaxTextLength) return null;
 
         // ── JWT : header.payload.signature ──
-        // 점으로 나뉜 세 조각이고 각 조각이 base64url 문자로만 돼 있으면 JWT 로 본다.
+        // 점으로 나뉜 세 조각이 base64url 문자로만 돼 있고 첫 조각이 JSON 객체 헤더로 풀리면 JWT 로 본다.
         var parts = text.Split('.');
-        // JWT is checked first. Any three non-empty dot-separated pieces of allowed characters
-        // match, e.g. "abc.def.ghi".
-        if (parts.Length == 3 && parts.All(p => p.Length > 0 && IsBase64Url(p)))
+        // JWT is checked first. Three non-empty dot-separated pieces of allowed characters match
+        // only when the first piece decodes to a JSON object header.
+        if (parts.Length == 3 && parts.All(p => p.Length > 0 && IsBase64Url(p)) && IsJsonObjectSegment(parts[0]))
             return new DetectionResult("JWT", text);
 
         // ── JSON : { … } 또는 […] 이고 실제로 파싱돼야 함 ──
@@ -59,6 +59,14 @@ public static class ClipboardDetector
             if (!char.IsLetterOrDigit(c) && c is not ('-' or '_' or '+' or '/' or '=')) return false;
         }
         return true;
+    }
+
+    // base64url 조각을 디코딩해 JSON 객체인지 확인한다 (JWT 헤더)
+    private static bool IsJsonObjectSegment(string s)
+    {
+        var b64 = s.Replace('-', '+').Replace('_', '/').TrimEnd('=');
+        b64 = b64.PadRight(b64.Length + (4 - b64.Length % 4) % 4, '=');
+        return TryDecodeBase64(b64, out var json) && json.TrimStart().StartsWith('{') && TryParseJson(json);
     }
 
     private static bool TryParseJson(string text)
