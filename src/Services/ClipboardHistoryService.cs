@@ -99,14 +99,18 @@ public static class ClipboardHistoryService
         if (supa is not { IsLoggedIn: true }) return;
         try
         {
+            var started = DateTime.Now;
             var items = await supa.LoadClipboardHistoryAsync();
 
             // Items is an ObservableCollection, so changes go through the UI dispatcher. The
-            // database list replaces the local list entirely before it is pruned and saved.
+            // database list replaces the local list, except entries copied while the fetch was
+            // in flight, before it is pruned and saved.
             await Application.Current.Dispatcher.InvokeAsync(() =>
             {
+                var pending = Items.Where(l => l.CopiedAt >= started).ToList();
                 Items.Clear();
-                foreach (var it in items) Items.Add(it);
+                foreach (var it in pending) Items.Add(it);
+                foreach (var it in items) if (!pending.Any(p => p.Text == it.Text)) Items.Add(it);
                 Prune(save: false);
                 Save();
                 Changed?.Invoke();
