@@ -48,7 +48,7 @@ public static class ClipboardTextService
             {
                 try
                 {
-                    CBClipboard.SetDataObject(normalized, copy: false);
+                    CBClipboard.SetDataObject(normalized, copy: true);
                     // The copy is recorded before the history is updated, so IsRecentAppCopy can
                     // tell the app's own copy from an outside clipboard change.
                     RememberAppCopy(normalized);
