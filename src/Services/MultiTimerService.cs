@@ -263,12 +263,13 @@ namespace TalkRemind_WPF.Services
         {
             if (!card.IsRunning || card.IsDone) return;
             var epochNow = (long)(DateTime.UtcNow - DateTime.UnixEpoch).TotalSeconds;
+            var elapsed = card.CurrentElapsed;
             card.IsPaused = !card.IsPaused;
             if (card.IsStopwatch)
             {
                 // Pausing folds the time since the last resume into RemainingSeconds. Resuming
                 // restarts that clock at now.
-                if (card.IsPaused) card.RemainingSeconds = card.CurrentElapsed;
+                if (card.IsPaused) card.RemainingSeconds = elapsed;
                 else card.EndEpoch = epochNow;
             }
             else if (card.IsPaused)

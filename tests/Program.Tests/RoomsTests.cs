@@ -71,4 +71,19 @@ public class RoomsTimerTests
             MultiTimerService.Remove(card);
         }
     }
+
+    [Fact]
+    public void Pausing_a_stopwatch_keeps_the_time_since_its_last_resume()
+    {
+        var card = MultiTimerService.Add("", 0, isStopwatch: true);
+        try
+        {
+            MultiTimerService.Start(card);
+            card.EndEpoch -= 30; // started 30 s ago
+            MultiTimerService.TogglePause(card);
+            Assert.True(card.IsPaused);
+            Assert.InRange(card.RemainingSeconds, 30, 40);
+        }
+        finally { MultiTimerService.Remove(card); }
+    }
 }
