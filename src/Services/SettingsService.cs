@@ -138,7 +138,11 @@ public static class SettingsService
                     return s;
                 }
             }
-            catch { }
+            catch
+            {
+                // Keeps a copy of the unreadable file before it is replaced below.
+                try { File.Copy(file, file + ".bak", overwrite: true); } catch { }
+            }
         }
         // 로컬에 파일 없음 → 레지스트리에서 이전 설정 마이그레이션
         var migrated = MigrateFromRegistry();
@@ -728,6 +732,27 @@ public static class SettingsService
         s.ToolboxPreviewFontSize = localToolboxPreviewFontSize;
         s.ParserFontSize = localParserFontSize;
         s.ShellHideCommands = localShellHideCommands;
+        // Values kept only on this PC are copied back from the previous cache object.
+        foreach (var kv in current.AiChatRoomModel)
+            s.AiChatRoomModel[kv.Key] = kv.Value;
+        foreach (var kv in current.AiChatRoomEffort)
+            s.AiChatRoomEffort[kv.Key] = kv.Value;
+        foreach (var kv in current.AiChatRoomAgent)
+            s.AiChatRoomAgent[kv.Key] = kv.Value;
+        foreach (var kv in current.StickyNoteStates)
+            s.StickyNoteStates[kv.Key] = kv.Value;
+        s.ColorHistory = current.ColorHistory;
+        s.ColorNames = current.ColorNames;
+        s.ExportFormat = current.ExportFormat;
+        s.ExportNumberLines = current.ExportNumberLines;
+        s.ExportIncludeChecked = current.ExportIncludeChecked;
+        s.ExportMarkChecked = current.ExportMarkChecked;
+        s.ExportIncludeDateTime = current.ExportIncludeDateTime;
+        s.ExportIncludeBlocks = current.ExportIncludeBlocks;
+        s.ExportIncludeAttachments = current.ExportIncludeAttachments;
+        s.ChatInputMinHeight = current.ChatInputMinHeight;
+        s.ParserJwtSplitWidth = current.ParserJwtSplitWidth;
+        s.OpenPopupRoomIds = current.OpenPopupRoomIds;
 
         // Replaces the cache wholesale. Lists handed out earlier by Load methods that return live
         // collections now point at the discarded object.
