@@ -105,7 +105,8 @@ public class StickyNoteService
         var cts = new CancellationTokenSource();
         _titleDebounce[note.Id] = cts;
         // Delays are 500 ms for title, bounds and font size, 1000 ms for content and 300 ms for
-        // colour. The continuation runs on the thread pool, and save errors are ignored.
+        // colour. The continuation runs on the thread pool, and save errors are ignored except for
+        // content, whose failed save is scheduled again.
         _ = Task.Delay(500, cts.Token).ContinueWith(async t =>
         {
             if (t.IsCanceled) return;
@@ -121,7 +122,16 @@ public class StickyNoteService
         _ = Task.Delay(1000, cts.Token).ContinueWith(async t =>
         {
             if (t.IsCanceled) return;
-            try { await _supabase.UpdateStickyNoteContentAsync(note.Id, content); } catch { }
+            try { await _supabase.UpdateStickyNoteContentAsync(note.Id, content); }
+            catch
+            {
+                // Scheduled again unless a newer edit or a delete has replaced this save.
+                Application.Current?.Dispatcher.InvokeAsync(() =>
+                {
+                    if (_contentDebounce.TryGetValue(note.Id, out var cur) && cur == cts)
+                        ScheduleContentSave(note, content);
+                });
+            }
         }, TaskScheduler.Default);
     }
 
