@@ -706,20 +706,28 @@ namespace TalkRemind_WPF.Services
         {
             var q = _client.From<MemoMessageRow>()
                 .Filter("thread_room_id", Postgrest.Constants.Operator.Equals, threadRoomId);
-            // The bound is inclusive. If beforeCreatedAt is the oldest created_at of the previous
-            // page, that row and any others with the same timestamp come back again and have to be
-            // deduplicated by id. Null created_at never satisfies the comparison, so such rows
-            // appear only on the first, unbounded page.
+            // The bound is strict, and every row sharing the beforeCreatedAt timestamp is appended
+            // below, so rows already shown come back again and have to be deduplicated by id.
+            // Null created_at never satisfies the comparison, so such rows appear only on the
+            // first, unbounded page.
             if (!string.IsNullOrEmpty(beforeCreatedAt))
-                q = q.Filter("created_at", Postgrest.Constants.Operator.LessThanOrEqual, beforeCreatedAt);
+                q = q.Filter("created_at", Postgrest.Constants.Operator.LessThan, beforeCreatedAt);
             var res = await q
                 .Order("created_at", Postgrest.Constants.Ordering.Descending)
                 .Limit(limit)
                 .Get();
-            // Descending plus Limit takes the newest `limit` rows at or before the cursor. The
+            // Descending plus Limit takes the newest `limit` rows before the cursor. The
             // reverse restores oldest-first within the page.
             var all = res.Models;
             all.Reverse(); // back to ascending (oldest first) within the page
+            if (!string.IsNullOrEmpty(beforeCreatedAt))
+            {
+                var ties = await _client.From<MemoMessageRow>()
+                    .Filter("thread_room_id", Postgrest.Constants.Operator.Equals, threadRoomId)
+                    .Filter("created_at", Postgrest.Constants.Operator.Equals, beforeCreatedAt)
+                    .Get();
+                all.AddRange(ties.Models);
+            }
             var untimestamped = all.Where(m => string.IsNullOrEmpty(m.CreatedAt)).ToList();
             if (untimestamped.Count > 0)
             {
@@ -1851,7 +1859,13 @@ namespace TalkRemind_WPF.Services
             // Null, empty or whitespace input stores a null display name instead of "".
             if (string.IsNullOrEmpty(trimmed))
             {
-                await query.Set(x => x.DisplayName, null).Update();
+                var token = _client.Auth.CurrentSession?.AccessToken ?? _anonKey;
+                using var http = new System.Net.Http.HttpClient();
+                http.DefaultRequestHeaders.Add("apikey", _anonKey);
+                http.DefaultRequestHeaders.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", token);
+                var content = new System.Net.Http.StringContent("{\"display_name\":null}", Encoding.UTF8, "application/json");
+                var resp = await http.PatchAsync($"{_url}/rest/v1/group_members?group_id=eq.{groupId}&user_id=eq.{_userId}", content);
+                resp.EnsureSuccessStatusCode();
             }
             else
             {

@@ -217,6 +217,20 @@ public class BackendWorkspaceTests(BackendFixture fx)
     }
 
     [Fact]
+    public async Task Memo_pages_move_past_a_full_page_of_rows_sharing_one_created_at()
+    {
+        var s = await fx.NewUserAsync();
+        var room = await s.GetOrCreateQuickNotesRoomAsync();
+        await s.AddMemoAsync(room.Id, "old");
+        var tied = new[] { await s.AddMemoAsync(room.Id, "t1"), await s.AddMemoAsync(room.Id, "t2"), await s.AddMemoAsync(room.Id, "t3") };
+        foreach (var t in tied) await s.UpdateMemoCreatedAtAsync(t.Id, tied[2].CreatedAt!);
+
+        var page = await s.LoadMemoRowsPagedAsync(room.Id, null, 2);
+        var older = await s.LoadMemoRowsPagedAsync(room.Id, page[0].CreatedAt, 2);
+        Assert.Equal(new[] { "old", "t1", "t2", "t3" }, page.Concat(older).Select(m => m.Content).Distinct().OrderBy(c => c));
+    }
+
+    [Fact]
     public async Task Deleting_a_room_for_good_deletes_its_memos_with_tombstones()
     {
         var s = await fx.NewUserAsync();
