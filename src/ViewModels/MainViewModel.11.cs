@@ -165,6 +165,7 @@ public partial class MainViewModel : ObservableObject, IRoomVm
                 ? ts : DateTimeOffset.UtcNow;
 
             var created = new List<MemoMessage>();
+            var kept = new List<string> { lines[0] };
             for (var i = 1; i < lines.Count; i++)
             {
                 try
@@ -183,7 +184,7 @@ public partial class MainViewModel : ObservableObject, IRoomVm
                         tsStr, false, null, m.Checked);
                     created.Add(new MemoMessage { Id = row.Id, ThreadRoomId = roomId, Content = lines[i], Checked = m.Checked, CreatedAt = tsStr });
                 }
-                catch { /* 1行の作成失敗は飛ばして次の行へ */ }
+                catch { kept.Add(lines[i]); /* 1行の作成失敗は元の発言に残して次の行へ */ }
             }
             // No new row was created, so the original memo is left untouched. IsSplitting is still
             // reset by finally.
@@ -191,14 +192,15 @@ public partial class MainViewModel : ObservableObject, IRoomVm
 
             // The original is rewritten only after at least one new row exists. If this fails,
             // rows already inserted are not added locally, and only their suppression is released.
-            try { await _supabase.UpdateMemoContentAsync(m.Id, CryptoService.Encrypt(key, lines[0]), false); }
+            var head = string.Join("\n", kept);
+            try { await _supabase.UpdateMemoContentAsync(m.Id, CryptoService.Encrypt(key, head), false); }
             catch
             {
                 foreach (var nm in created) _recentlyMovedAwayIds.TryRemove(nm.Id, out _);
                 return;
             }
-            m.Content = lines[0];
-            MirrorSearchCacheUpsert(m.Id, m.ThreadRoomId, CryptoService.Encrypt(key, lines[0]),
+            m.Content = head;
+            MirrorSearchCacheUpsert(m.Id, m.ThreadRoomId, CryptoService.Encrypt(key, head),
                 m.CreatedAt, m.IsAttachment, m.TagIds, m.Checked);
 
             foreach (var nm in created)
