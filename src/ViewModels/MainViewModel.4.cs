@@ -145,7 +145,7 @@ namespace TalkRemind_WPF.ViewModels
             projectsChannel.AddPostgresChangeHandler(Supabase.Realtime.PostgresChanges.PostgresChangesOptions.ListenType.Deletes,
             (_, e) =>
             {
-                var row = e.Model<ProjectRow>();
+                var row = e.OldModel<ProjectRow>();
                 if (row is null) return;
                 Application.Current.Dispatcher.Invoke(() =>
                 {
@@ -233,7 +233,7 @@ namespace TalkRemind_WPF.ViewModels
             foldersChannel.AddPostgresChangeHandler(Supabase.Realtime.PostgresChanges.PostgresChangesOptions.ListenType.Deletes,
             (_, e) =>
             {
-                var row = e.Model<FolderRow>();
+                var row = e.OldModel<FolderRow>();
                 if (row is null) return;
                 Application.Current.Dispatcher.Invoke(() =>
                 {
@@ -320,7 +320,7 @@ namespace TalkRemind_WPF.ViewModels
             threadRoomsChannel.AddPostgresChangeHandler(Supabase.Realtime.PostgresChanges.PostgresChangesOptions.ListenType.Deletes,
             (_, e) =>
             {
-                var row = e.Model<ThreadRoomRow>();
+                var row = e.OldModel<ThreadRoomRow>();
                 if (row is null) return;
                 Application.Current.Dispatcher.Invoke(() =>
                 {
