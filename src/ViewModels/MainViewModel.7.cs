@@ -241,9 +241,12 @@ public partial class MainViewModel : ObservableObject, IRoomVm
         });
 
         // 팝업도 같은 방을 보고 있으면 갱신
-        foreach (var popupVm in _popupWindows.Values.Select(w => w.DataContext as PopupRoomVm)
-                                                    .Where(vm => vm?.SelectedThreadRoom?.Id == row.ThreadRoomId))
-            popupVm.ApplyRemoteInsert(row);
+        Application.Current.Dispatcher.Invoke(() =>
+        {
+            foreach (var popupVm in _popupWindows.Values.Select(w => w.DataContext as PopupRoomVm)
+                                                        .Where(vm => vm?.SelectedThreadRoom?.Id == row.ThreadRoomId))
+                popupVm.ApplyRemoteInsert(row);
+        });
     }
 
     // UPDATE: 다른 기기에서 메모 내용/체크 변경
@@ -279,9 +282,12 @@ public partial class MainViewModel : ObservableObject, IRoomVm
             RefreshTagMonitorIfShown();
         });
 
-        foreach (var popupVm in _popupWindows.Values.Select(w => w.DataContext as PopupRoomVm)
-                                                    .Where(vm => vm?.SelectedThreadRoom?.Id == row.ThreadRoomId))
-            popupVm.ApplyRemoteUpdate(row);
+        Application.Current.Dispatcher.Invoke(() =>
+        {
+            foreach (var popupVm in _popupWindows.Values.Select(w => w.DataContext as PopupRoomVm)
+                                                        .Where(vm => vm?.SelectedThreadRoom?.Id == row.ThreadRoomId))
+                popupVm.ApplyRemoteUpdate(row);
+        });
     }
 
     // DELETE: 다른 기기에서 메모 삭제
@@ -295,8 +301,11 @@ public partial class MainViewModel : ObservableObject, IRoomVm
             RefreshTagMonitorIfShown();
         });
         // Every popup receives the delete regardless of room, because only the id is known here.
-        foreach (var popupVm in _popupWindows.Values.Select(w => w.DataContext as PopupRoomVm).Where(v => v != null))
-            popupVm!.ApplyRemoteDelete(id);
+        Application.Current.Dispatcher.Invoke(() =>
+        {
+            foreach (var popupVm in _popupWindows.Values.Select(w => w.DataContext as PopupRoomVm).Where(v => v != null))
+                popupVm!.ApplyRemoteDelete(id);
+        });
     }
 
     private static void SortCollectionInPlace<T>(ObservableCollection<T> col, Func<T, string> key)
