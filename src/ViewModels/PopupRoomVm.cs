@@ -460,7 +460,7 @@ namespace TalkRemind_WPF.ViewModels
                 if (string.IsNullOrEmpty(row.CreatedAt))
                     row.CreatedAt = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ss.ffffffZ");
                 ConnectivityService.Instance.ReportSuccess();
-                await _supabase.TouchThreadRoomAsync(_room.Id);
+                try { await _supabase.TouchThreadRoomAsync(_room.Id); } catch { }
             }
             catch (Exception ex)
             {
@@ -872,6 +872,7 @@ namespace TalkRemind_WPF.ViewModels
                     baseUtc = DateTimeOffset.UtcNow;
 
                 var created = new List<MemoMessage>();
+                var keep = new List<string> { lines[0] };
                 for (int i = 1; i < lines.Count; i++)
                 {
                     try
@@ -890,15 +891,16 @@ namespace TalkRemind_WPF.ViewModels
                             CreatedAt = ts
                         });
                     }
-                    catch { }
+                    catch { keep.Add(lines[i]); }
                 }
                 // If none of the extra lines were saved, the original memo is left whole.
                 if (created.Count == 0) return;
 
-                // 원본 메모를 첫 줄만 남기도록 갱신.
-                try { await _supabase.UpdateMemoContentAsync(msg.Id, CryptoService.Encrypt(key, lines[0]), false); }
+                // 원본 메모를 첫 줄과 저장되지 않은 줄만 남기도록 갱신.
+                var remaining = string.Join("\n", keep);
+                try { await _supabase.UpdateMemoContentAsync(msg.Id, CryptoService.Encrypt(key, remaining), false); }
                 catch { return; }
-                msg.Content = lines[0];
+                msg.Content = remaining;
                 foreach (var nm in created)
                     if (!MemoMessages.Any(x => x.Id == nm.Id)) MemoMessages.Add(nm);
                 RebuildDisplayList();
