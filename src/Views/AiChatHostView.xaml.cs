@@ -56,6 +56,7 @@ namespace TalkRemind_WPF.Views
         /// </summary>
         private readonly Dictionary<string, ClaudeAgentSession> _wired = new();
         private readonly Dictionary<string, ClaudeTurnStats> _lastStats = new();
+        private readonly HashSet<string> _pendingRestart = new();
         /// <summary>
         /// Reset times for each room, keyed by limit type, in Unix seconds. The static map below
         /// holds the app-wide values from the one-off probe.
@@ -287,7 +288,7 @@ namespace TalkRemind_WPF.Views
         {
             var count = list.Items.Count;
             if (count == 0) return;
-            var current = list.ItemContainerGenerator.IndexFromContainer(null);
+            var current = -1;
             if (list is ListBox lb)
             {
                 current = lb.SelectedIndex;
@@ -303,9 +304,9 @@ namespace TalkRemind_WPF.Views
         private void AcceptSlash(string cmd)
         {
             HideSlashMenu();
+            InputBox.Clear();
             if (TryHandleLocalSlash(cmd))
             {
-                InputBox.Clear();
                 return;
             }
             // The trailing space leaves room for arguments and also closes the menu, because the
@@ -368,12 +369,16 @@ namespace TalkRemind_WPF.Views
 
             // Local commands are checked before any session is created, so they work without a
             // live CLI.
+            var raw = InputBox.Text;
+            var caret = InputBox.CaretIndex;
+            InputBox.Clear();
+            HideSlashMenu();
             if (TryHandleLocalSlash(text))
             {
-                InputBox.Clear();
-                HideSlashMenu();
                 return;
             }
+            InputBox.Text = raw;
+            InputBox.CaretIndex = caret;
 
             var session = EnsureSession(roomId);
             if (session == null) return;
@@ -595,6 +600,7 @@ namespace TalkRemind_WPF.Views
                 _streaming.Remove(roomId);
             }
             Manager.SaveTranscript(roomId);
+            if (_pendingRestart.Remove(roomId)) Manager.RestartRoom(roomId);
             // _sending tracks only the active room. A background room finishing leaves it
             // unchanged.
             if (roomId == _activeRoom) { SetSending(false); ScrollToBottom(); }
@@ -900,6 +906,7 @@ namespace TalkRemind_WPF.Views
             // A running turn should not restart the CLI. The switch takes effect
             // on the next prompt after the user finishes or interrupts.
             if (!_sending) Manager.RestartRoom(_activeRoom);
+            else _pendingRestart.Add(_activeRoom);
         }
 
         /// <summary>Render simple option lists through the slash overlay.
