@@ -143,8 +143,10 @@ public partial class BrowserHostView : System.Windows.Controls.UserControl
             // Follows the container state: while content is suspended, the newly active view stays
             // collapsed until ResumeContent.
             var vis = BrowserContent.Visibility == Visibility.Visible ? Visibility.Visible : Visibility.Collapsed;
+            foreach (var tb in BrowserContent.Children.OfType<System.Windows.Controls.TextBlock>().ToList())
+                BrowserContent.Children.Remove(tb);
             // 활성 방의 WebView2만 보이게 하고 나머지는 숨김
-            foreach (var (key, v) in _views) { v.Visibility = key == roomId ? vis : Visibility.Collapsed; }
+            foreach (var (key, v) in _views) { v.Visibility = key == _activeRoomId ? vis : Visibility.Collapsed; }
 
             SyncToolbar();
         }
@@ -152,8 +154,9 @@ public partial class BrowserHostView : System.Windows.Controls.UserControl
         {
             // On any failure, including a missing WebView2 runtime, the panel is replaced by an
             // error message.
-            BrowserContent.Children.Clear();
+            if (_views.TryGetValue(roomId, out var failed)) BrowserContent.Children.Remove(failed);
             _views.Remove(roomId);
+            foreach (var other in _views.Values) other.Visibility = Visibility.Collapsed;
             BrowserContent.Children.Add(new System.Windows.Controls.TextBlock
             {
                 Text = $"브라우저를 시작할 수 없습니다.\nWebView2 런타임이 필요합니다.\n\n{ex.Message}",
