@@ -1026,7 +1026,10 @@ public partial class CalendarView : UserControl
                 // A repeating entry never starts in the past. Its start is moved to today at
                 // 00:00.
                 if (!string.IsNullOrEmpty(repeatType) && start < DateTime.Today)
+                {
+                    endSpan += DateTime.Today - start;
                     start = DateTime.Today;
+                }
 
                 // 여러 날 일정: 각 날짜별로 생성
                 if (result.Dates is { Length: > 1 })
