@@ -114,6 +114,7 @@ public partial class DbIpPanelView : System.Windows.Controls.UserControl
         // Forces a layout pass so the wrapper's size is current before the drag reads it.
         entry.Wrapper.UpdateLayout();
         var cards = _cardEntries.Select(en => (en.Server, (FrameworkElement)en.Wrapper));
+        var shown = _cardEntries.Select(en => en.Server).ToList();
 
         _drag = ReorderDrag<DbServer>.TryStart(
             ServerListPanel, cards,
@@ -121,6 +122,13 @@ public partial class DbIpPanelView : System.Windows.Controls.UserControl
             onCommit: (_, newIdx, oldIdx) =>
             {
                 var all = DbIpService.LoadServers();
+                // The drag reports positions among the shown rows; they are mapped onto the full list.
+                if (oldIdx < 0 || oldIdx >= shown.Count) return Task.CompletedTask;
+                var moved = shown[oldIdx];
+                var target = shown[Math.Clamp(newIdx, 0, shown.Count - 1)];
+                oldIdx = all.FindIndex(s => s.Ip == moved.Ip && s.Name == moved.Name);
+                newIdx = all.FindIndex(s => s.Ip == target.Ip && s.Name == target.Name);
+                if (oldIdx < 0 || newIdx < 0) return Task.CompletedTask;
                 var adjusted = Math.Clamp(newIdx, 0, Math.Max(0, all.Count - 1));
                 // Math.Max keeps the upper bound at 0 or more, because Math.Clamp throws when min
                 // exceeds max; with 3 servers a newIdx of 5 becomes 2. oldIdx is checked against a
