@@ -242,7 +242,9 @@ public partial class FolderPanelView : UserControl
             // Layout is forced so that the card positions GetCardRows reads are current.
             nmfe.UpdateLayout();
 
-            var pairs = GetCardRows().Select(r => (r.shortcut, r.visual));
+            var rows = GetCardRows();
+            var pairs = rows.Select(r => (r.shortcut, r.visual));
+            var visible = rows.Select(r => r.shortcut).ToList();
 
             _drag = ReorderDrag<FolderShortcut>.TryStart(
                 ShortcutList, pairs, source, nmfe,
@@ -251,9 +253,21 @@ public partial class FolderPanelView : UserControl
                     var old = _items.IndexOf(src);
                     // Returns here if the item was removed during the drag.
                     if (old < 0) return Task.CompletedTask;
+                    // newIdx counts visible rows only, so it is turned into a place in the full
+                    // list next to the visible neighbour the item was dropped by.
+                    var others = visible.Where(s => !ReferenceEquals(s, src)).ToList();
+                    var target = old;
+                    if (others.Count > 0)
+                    {
+                        var at = Math.Clamp(newIdx, 0, others.Count);
+                        var anchor = _items.IndexOf(at < others.Count ? others[at] : others[^1]);
+                        if (anchor < 0) return Task.CompletedTask;
+                        if (at < others.Count) target = anchor > old ? anchor - 1 : anchor;
+                        else target = anchor < old ? anchor + 1 : anchor;
+                    }
                     // Math.Max keeps the upper bound from going below the lower one. For example,
-                    // with 5 items, newIdx 7 becomes 4.
-                    var safe = Math.Clamp(newIdx, 0, Math.Max(0, _items.Count - 1));
+                    // with 5 items, a target of 7 becomes 4.
+                    var safe = Math.Clamp(target, 0, Math.Max(0, _items.Count - 1));
                     if (safe != old) _items.Move(old, safe);
                     return Task.CompletedTask;
                 },
