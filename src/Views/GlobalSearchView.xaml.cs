@@ -343,9 +343,9 @@ namespace TalkRemind_WPF.Views
                 top    = newTop;
             }
             if (tag.Contains('R'))
-                width  = Math.Clamp(width  + e.HorizontalChange, minW, maxX - left);
+                width  = Math.Clamp(width  + e.HorizontalChange, minW, Math.Max(minW, maxX - left));
             if (tag.Contains('B'))
-                height = Math.Clamp(height + e.VerticalChange,   minH, maxY - top);
+                height = Math.Clamp(height + e.VerticalChange,   minH, Math.Max(minH, maxY - top));
 
             CardBorder.Width  = width;
             CardBorder.Height = height;
