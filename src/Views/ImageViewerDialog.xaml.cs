@@ -131,10 +131,20 @@ public partial class ImageViewerDialog : Window
 
             bmp.UriSource = File.Exists(_cachePath) ? new Uri(_cachePath) : netUri;
 
+            int loadIndex = _index;
+            bmp.DownloadFailed += (_, _) =>
+            {
+                Dispatcher.Invoke(() =>
+                {
+                    if (loadIndex != _index) return;
+                    Opacity = 1;
+                });
+            };
             bmp.DownloadCompleted += (_, _) =>
             {
                 Dispatcher.Invoke(() =>
                 {
+                    if (loadIndex != _index) return;
                     // The bitmap is frozen only after its data has arrived.
                     bmp.Freeze();
                     BigImage.Source = bmp;
@@ -156,6 +166,7 @@ public partial class ImageViewerDialog : Window
         catch
         {
             // 이미지 로드 실패 시 빈 창 유지
+            Opacity = 1;
         }
     }
 
