@@ -341,10 +341,18 @@ namespace TalkRemind_WPF.Views
             MdEmptyState.Visibility = _mdFiles.Count == 0 ? Visibility.Visible : Visibility.Collapsed;
 
             // If the open file lives in another folder than the one just loaded, the editor is
-            // cleared; a file from a different folder cannot stay open.
+            // cleared after the unsaved-changes prompt; Cancel or a failed save keeps the file open.
             if (_mdCurrentFilePath != null &&
                 !string.Equals(Path.GetDirectoryName(_mdCurrentFilePath), dir, StringComparison.OrdinalIgnoreCase))
+            {
+                if (_mdDirty)
+                {
+                    var c = MdConfirmSaveBeforeSwitch();
+                    if (c == ConfirmChoice.Cancel) return;
+                    if (c == ConfirmChoice.Primary) { MdSave(); if (_mdDirty) return; }
+                }
                 MdClearEditor();
+            }
         }
 
         /// <summary>
@@ -522,7 +530,7 @@ namespace TalkRemind_WPF.Views
             {
                 var c = MdConfirmSaveBeforeSwitch();
                 if (c == ConfirmChoice.Cancel) return;
-                if (c == ConfirmChoice.Primary) MdSave();
+                if (c == ConfirmChoice.Primary) { MdSave(); if (_mdDirty) return; }
             }
             try { File.WriteAllText(path, ""); }
             catch (Exception ex)
@@ -645,7 +653,7 @@ namespace TalkRemind_WPF.Views
             {
                 var c = MdConfirmSaveBeforeSwitch();
                 if (c == ConfirmChoice.Cancel) return;
-                if (c == ConfirmChoice.Primary) MdSave();
+                if (c == ConfirmChoice.Primary) { MdSave(); if (_mdDirty) return; }
             }
             foreach (var f in _mdFiles) f.IsSelected = f == item;
             MdOpenFile(item.FilePath);
@@ -661,7 +669,14 @@ namespace TalkRemind_WPF.Views
             _mdDirty = false;
             MdFileNameLabel.Text = Path.GetFileName(path);
             MdFileNameLabel.SetResourceReference(TextBlock.ForegroundProperty, "TextBrush");
-            string text = File.Exists(path) ? File.ReadAllText(path) : "";
+            string text;
+            try { text = File.Exists(path) ? File.ReadAllText(path) : ""; }
+            catch (Exception ex)
+            {
+                MdClearEditor();
+                ConfirmDialog.Alert("오류", "파일 열기 실패: " + ex.Message, iconKey: "IconMessageSquare");
+                return;
+            }
             _mdOriginalText = text;
             _mdCurrentMarkdown = text;
             _mdDiskText = text;
@@ -751,13 +766,18 @@ namespace TalkRemind_WPF.Views
             string instruction = MdAiBox.Text?.Trim() ?? "";
             if (string.IsNullOrWhiteSpace(instruction)) { MdAiBox.Focus(); return; }
 
+            string aiPath = _mdCurrentFilePath;
             _mdAiCts = new System.Threading.CancellationTokenSource();
             MdSetAiBusy(true);
             bool applyOk = false;
             try
             {
                 var edit = await MarkdownAiService.EditAsync(_mdCurrentMarkdown, instruction, _mdAiCts.Token);
-                if (edit.Ok)
+                if (!string.Equals(aiPath, _mdCurrentFilePath, StringComparison.OrdinalIgnoreCase))
+                {
+                    MdSetAiStatus("취소됨", false);
+                }
+                else if (edit.Ok)
                 {
                     // A successful reply with no content becomes an empty document.
                     _mdCurrentMarkdown = edit.Content ?? "";
@@ -881,11 +901,16 @@ namespace TalkRemind_WPF.Views
         private void MdSave()
         {
             if (_mdCurrentFilePath is null) return;
-            File.WriteAllText(_mdCurrentFilePath, _mdCurrentMarkdown);
+            try { File.WriteAllText(_mdCurrentFilePath, _mdCurrentMarkdown); }
+            catch (Exception ex)
+            {
+                ConfirmDialog.Alert("오류", "저장 실패: " + ex.Message, iconKey: "IconMessageSquare");
+                return;
+            }
             _mdOriginalText = _mdCurrentMarkdown;
             // Recording the written text as the disk text makes the watcher's Changed event for
-            // this write a no-op in MdHandleExternalEdit. Write errors are not caught here and
-            // reach the caller.
+            // this write a no-op in MdHandleExternalEdit. Write errors are shown in an alert and
+            // leave the file dirty.
             _mdDiskText = _mdCurrentMarkdown;
             _mdDirty = false;
             MdSaveBtn.IsEnabled = false;
@@ -1224,7 +1249,7 @@ namespace TalkRemind_WPF.Views
             {
                 var c = MdConfirmSaveBeforeSwitch();
                 if (c == ConfirmChoice.Cancel) return true;
-                if (c == ConfirmChoice.Primary) MdSave();
+                if (c == ConfirmChoice.Primary) { MdSave(); if (_mdDirty) return true; }
             }
             MdClearEditor();
             return true;
