@@ -219,6 +219,7 @@ namespace TalkRemind_WPF.Views
             if (_terminalVisible)
             {
                 BitmapSource? snap = await TerminalHost.CaptureSnapshotAsync();
+                if (!_webHostSuspended) return;
                 if (snap != null)
                 {
                     WebHostSnapshot.Source = snap;
@@ -228,6 +229,7 @@ namespace TalkRemind_WPF.Views
                     // briefly reveals the chat underneath. One Background-priority yield lets
                     // the snapshot be laid out and rendered first, then the host is collapsed.
                     await Dispatcher.InvokeAsync(() => { }, DispatcherPriority.Background);
+                    if (!_webHostSuspended) return;
                 }
                 // The host is collapsed whether or not a frame was captured. When the capture
                 // returns null, nothing covers the column while it is suspended.
