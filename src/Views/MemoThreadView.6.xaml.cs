@@ -638,6 +638,9 @@ public partial class MemoThreadView : UserControl
                 _bubbleStickyTarget = hitSticky;
                 hitSticky.SetDropHighlight(true);
             }
+            _bubbleDropTarget = null;
+            _bubbleDropRoom = null;
+            _bubbleDropDay = null;
             // Sticky notes show their own highlight, so the shared one is cleared.
             CrossDrag.ClearHighlight();
             return;
