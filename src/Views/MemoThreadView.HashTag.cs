@@ -154,8 +154,11 @@ public partial class MemoThreadView
         if (DataContext is not IRoomVm vm) return;
         _selectedTagIds.Clear();
         vm.NewMemoTagIds = null;
-        SelectedTagsArea.Children.Clear();
-        SelectedTagsArea.Visibility = Visibility.Collapsed;
+        foreach (var area in new[] { SelectedTagsArea, SelectedTagsAreaCode, SelectedTagsAreaSheet, SelectedTagsAreaTodo })
+        {
+            area.Children.Clear();
+            area.Visibility = Visibility.Collapsed;
+        }
         UpdateInputBoxTopSpacing();
     }
 
