@@ -328,6 +328,7 @@ public partial class MemoThreadView
                 vm.NewMemoText = GetMarkupFromDocument(InputBox);
                 _suppressSync = false;
             }
+            SetCodeInputText("", raiseEvents: false);
         }
         UpdateCodeLanguageLabel();
         UpdateOuterSelectedTagsVisibility();
