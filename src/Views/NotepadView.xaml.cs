@@ -114,9 +114,10 @@ public partial class NotepadView : UserControl
         // Must run before _currentRoomId changes, or a pending edit from the previous room would
         // be saved under the new room.
         FlushPendingSave();                       // 이전 방 작성분 저장
-        _currentRoomId = roomId;
+        _currentRoomId = null;
 
         var rtf = await ((App)Application.Current).Supabase.LoadNotepadContentAsync(roomId);
+        _currentRoomId = roomId;
 
         // SetRtf raises TextChanged; _loading stops that from being saved back as an edit.
         _loading = true;
@@ -319,15 +320,26 @@ public partial class NotepadView : UserControl
         }
     }
 
-    private void SaveNow()
+    private async void SaveNow()
     {
         if (_currentRoomId == null) return;
 
         var rtf = GetRtf();
-        ((App)Application.Current).Supabase.SaveNotepadContentAsync(_currentRoomId, rtf);
+        var saveTask = ((App)Application.Current).Supabase.SaveNotepadContentAsync(_currentRoomId, rtf);
         // Reconciliation runs on every save, so removing an image deletes its attachment and
         // stored file once the debounce fires.
         ReconcileImageDeletions();
+
+        try
+        {
+            await saveTask;
+        }
+        catch
+        {
+            SaveStatus.Text = "저장 실패";
+            SaveStatus.Opacity = 1;
+            return;
+        }
 
         SaveStatus.Text = "저장됨";
         // Each save creates its own hide timer, which stops itself after the first tick.
@@ -927,10 +939,10 @@ public partial class NotepadView : UserControl
         if (e.Key == Key.Enter)
         {
             var p = Editor.CaretPosition?.Paragraph;
-            // Enter in a paragraph larger than 14 (a heading or enlarged text) does not break the
-            // line; it turns that paragraph back into body size and weight. The 14 matches body
-            // text in ApplyHeading and the XAML.
-            if (p != null && p.FontSize > 14)
+            // Enter in an empty paragraph larger than 14 (a heading or enlarged text) does not
+            // break the line; it turns that paragraph back into body size and weight. The 14
+            // matches body text in ApplyHeading and the XAML.
+            if (p != null && p.FontSize > 14 && new TextRange(p.ContentStart, p.ContentEnd).IsEmpty)
             {
                 p.FontSize = 14;
                 p.FontWeight = FontWeights.Normal;
