@@ -839,7 +839,7 @@ public partial class ParserPanelView : UserControl
             {
                 // A boundary counts as two characters to match the line break in the flattened
                 // text. An anchor falling on the boundary resolves to the pointer before it.
-                if (ctx == TextPointerContext.ElementStart && p.Parent is Paragraph)
+                if (ctx == TextPointerContext.ElementEnd && p.Parent is Paragraph)
                 {
                     pos += 2;
                     while (ai < anchors.Count && anchors[ai] <= pos) { ai++; ptrs.Add(p); }
@@ -1171,7 +1171,17 @@ public partial class ParserPanelView : UserControl
         // DELETE send neither.
         if (method is "POST" or "PUT" or "PATCH")
         {
-            req.Content = new StringContent(RestBodyInput.Text ?? "", Encoding.UTF8, contentType ?? "application/json");
+            req.Content = new StringContent(RestBodyInput.Text ?? "", Encoding.UTF8, "application/json");
+            if (contentType != null && System.Net.Http.Headers.MediaTypeHeaderValue.TryParse(contentType, out var mediaType))
+            {
+                mediaType.CharSet ??= "utf-8";
+                req.Content.Headers.ContentType = mediaType;
+            }
+            else if (contentType != null)
+            {
+                req.Content.Headers.Remove("Content-Type");
+                req.Content.Headers.TryAddWithoutValidation("Content-Type", contentType);
+            }
             foreach (var (k, v) in deferred)
                 req.Content.Headers.TryAddWithoutValidation(k, v);
         }
