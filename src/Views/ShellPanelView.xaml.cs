@@ -309,11 +309,15 @@ namespace TalkRemind_WPF.Views
                     {
                         int i = _items.IndexOf(src);
                         if (i < 0) return System.Threading.Tasks.Task.CompletedTask;
-                        // Keeps the target inside the list. With 5 items, newIdx 7 becomes 4 and
-                        // -1 becomes 0.
-                        int clamped = System.Math.Clamp(newIdx, 0, System.Math.Max(0, _items.Count - 1));
-                        if (clamped == i) return System.Threading.Tasks.Task.CompletedTask;
-                        _items.Move(i, clamped);
+                        // Keeps the target inside the visible list. With 5 visible items, newIdx 7
+                        // becomes 4 and -1 becomes 0. The visible item at that index gives the
+                        // position in the full list.
+                        var visible = _items.Where(Match).ToList();
+                        int clamped = System.Math.Clamp(newIdx, 0, System.Math.Max(0, visible.Count - 1));
+                        if (clamped >= visible.Count) return System.Threading.Tasks.Task.CompletedTask;
+                        int target = _items.IndexOf(visible[clamped]);
+                        if (target < 0 || target == i) return System.Threading.Tasks.Task.CompletedTask;
+                        _items.Move(i, target);
                         return System.Threading.Tasks.Task.CompletedTask;
                     },
                     sourceCard: sourceCard);
