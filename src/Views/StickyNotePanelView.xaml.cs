@@ -408,7 +408,19 @@ public partial class StickyNotePanelView : UserControl
                     _isLoading = true;
                     try
                     {
-                        await _vm.ReorderNoteCommand.ExecuteAsync((src, newIdx));
+                        // newIdx counts only the visible cards, so it is mapped onto the full note list.
+                        var all = _vm.Notes.ToList();
+                        var rest = all.Where(n => n.Id != src.Id).ToList();
+                        var visible = rest
+                            .Where(n => NoteList.Children.OfType<Border>()
+                                .Any(c => c.Tag is Models.StickyNote vn && vn.Id == n.Id))
+                            .ToList();
+                        int fullIdx = newIdx < visible.Count
+                            ? rest.IndexOf(visible[newIdx])
+                            : visible.Count > 0
+                                ? rest.IndexOf(visible[^1]) + 1
+                                : all.FindIndex(n => n.Id == src.Id);
+                        await _vm.ReorderNoteCommand.ExecuteAsync((src, fullIdx));
                         // 지금 VM 순서로 카드 재배치
                         var ordered = _vm.Notes
                             .Select(n => NoteList.Children.OfType<Border>()
