@@ -1769,13 +1769,24 @@ public partial class StoragePanelView : UserControl
         _selectedIds.ExceptWith(ids);
         RenderFiles();
 
-        // Items are deleted one after another. Storage and message failures are swallowed, and the
-        // item leaves the local list regardless.
+        // Items are deleted one after another. An item whose storage or message call fails stays in
+        // the local list and is reported once the loop ends.
+        var failedNames = new List<string>();
         foreach (var item in list)
         {
-            try { await R2UploadService.DeleteAsync(item.Att.Url); } catch { }
-            // The message is overwritten with "--" rather than removed.
-            try { await app.Supabase.UpdateMemoContentAsync(item.MessageId, "--", true); } catch { }
+            try
+            {
+                await R2UploadService.DeleteAsync(item.Att.Url);
+                // The message is overwritten with "--" rather than removed.
+                await app.Supabase.UpdateMemoContentAsync(item.MessageId, "--", true);
+            }
+            catch
+            {
+                _deletingIds.Remove(item.MessageId);
+                ids.Remove(item.MessageId);
+                failedNames.Add(item.Att.Name);
+                continue;
+            }
             _deletingIds.Remove(item.MessageId);
             _all.RemoveAll(f => f.MessageId == item.MessageId);
         }
@@ -1797,6 +1808,9 @@ public partial class StoragePanelView : UserControl
         await UpdateStorageUsageAsync();
         // Removes the deleted messages from the chat views held by the main view model.
         app.MainVm?.RemoveMessagesById(ids);
+
+        if (failedNames.Count > 0)
+            ConfirmDialog.Alert("오류", "삭제 실패: " + string.Join(", ", failedNames), "확인", "IconTriangleAlert");
 
         return true;
     }
