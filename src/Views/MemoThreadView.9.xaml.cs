@@ -66,10 +66,16 @@ namespace TalkRemind_WPF.Views
 
                 var url = m.Value;
                 var href = InlineUrlBehavior.ToHref(url);
+                if (!Uri.TryCreate(href, UriKind.Absolute, out var navUri))
+                {
+                    tb.Inlines.Add(new Run(url));
+                    lastIndex = m.Index + m.Length;
+                    continue;
+                }
 
                 var hyperlink = new Hyperlink(new Run(url))
                 {
-                    NavigateUri = new Uri(href),
+                    NavigateUri = navUri,
                     ToolTip = href,
                 };
                 // A resource reference rather than a fixed brush lets the link colour follow a
