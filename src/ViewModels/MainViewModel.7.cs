@@ -95,9 +95,9 @@ public partial class MainViewModel : ObservableObject, IRoomVm
             var existing = new HashSet<string>(MemoMessages.Select(m => m.Id));
             var older = BuildMemosFromRows(page!, key).Where(m => !existing.Contains(m.Id)).ToList();
 
-            // A full page means more may exist. With MemoPageSize 50, a page of 50 keeps paging on
-            // and a page of 49 ends it.
-            _hasMoreOlder = page!.Count == MemoPageSize;
+            // A full page means more may exist. With MemoPageSize 50, a page of 50 or more (rows
+            // tied to the cursor come on top) keeps paging on and a page of 49 ends it.
+            _hasMoreOlder = page!.Count >= MemoPageSize;
             // A page made only of already-listed memos also ends paging, even if it was full.
             if (older.Count == 0) { _hasMoreOlder = false; _isLoadingOlder = false; OnPropertyChanged(nameof(HasMoreOlder)); return; }
 

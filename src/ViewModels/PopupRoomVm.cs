@@ -314,9 +314,9 @@ namespace TalkRemind_WPF.ViewModels
                 var existing = new HashSet<string>(MemoMessages.Select(m => m.Id));
                 var newMsgs = MainViewModel.BuildMemosFromRows(page, key).Where(m => !existing.Contains(m.Id)).ToList();
 
-                // A full page (50 rows) means older memos may still exist. A shorter page, such as
-                // 37 rows, ends paging.
-                _hasMoreOlder = page.Count == MemoPageSize;
+                // A full page (50 rows, or more with rows tied to the cursor) means older memos may
+                // still exist. A shorter page, such as 37 rows, ends paging.
+                _hasMoreOlder = page.Count >= MemoPageSize;
                 // If every row in the page was already loaded, or the page was empty, paging stops
                 // so the same cursor is not queried again.
                 if (newMsgs.Count == 0) { _hasMoreOlder = false; _isLoadingOlder = false; OnPropertyChanged(nameof(HasMoreOlder)); return; }
