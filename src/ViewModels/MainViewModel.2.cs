@@ -271,7 +271,7 @@ namespace TalkRemind_WPF.ViewModels
                 var encrypted = CryptoService.Encrypt(key, m.Content);
                 var row = await _supabase.AddMemoAsync(m.ThreadRoomId, encrypted, false, m.IsAttachment, m.Attachment?.Size ?? 0, m.TagIds, m.ParentId);
                 ConnectivityService.Instance.ReportSuccess();
-                await _supabase.TouchThreadRoomAsync(m.ThreadRoomId);
+                try { await _supabase.TouchThreadRoomAsync(m.ThreadRoomId); } catch { }
                 // The count rises only after the server has accepted the memo.
                 ApplyTagCountDelta(m, +1);
 

@@ -611,7 +611,7 @@ namespace TalkRemind_WPF.ViewModels
                 if (string.IsNullOrEmpty(row.CreatedAt))
                     row.CreatedAt = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ss.ffffffZ");
                 ConnectivityService.Instance.ReportSuccess();
-                await _supabase.TouchThreadRoomAsync(_room.Id);
+                try { await _supabase.TouchThreadRoomAsync(_room.Id); } catch { }
             }
             catch (Exception ex)
             {
@@ -674,7 +674,7 @@ namespace TalkRemind_WPF.ViewModels
                 if (string.IsNullOrEmpty(row.CreatedAt))
                     row.CreatedAt = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ss.ffffffZ");
                 ConnectivityService.Instance.ReportSuccess();
-                await _supabase.TouchThreadRoomAsync(_room.Id);
+                try { await _supabase.TouchThreadRoomAsync(_room.Id); } catch { }
 
                 // 임시 항목을 실제 저장된 행으로 교체한다.
                 var idx = MemoMessages.IndexOf(m);

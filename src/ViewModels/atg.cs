@@ -180,7 +180,7 @@ namespace TalkRemind_WPF.ViewModels
                 row = await this._supabase.AddMemoAsync(room.Id, encrypted, false, hasFile, fileSize, tagIds, parentId);
                 TalkRemind_WPF.ViewModels.MainViewModel.SendDiag("  AddMemoAsync returned row.id=" + row.Id);
                 TalkRemind_WPF.Services.ConnectivityService.Instance.ReportSuccess();
-                await this._supabase.TouchThreadRoomAsync(room.Id);
+                try { await this._supabase.TouchThreadRoomAsync(room.Id); } catch { }
                 this.ApplyTagCountDelta(tempMsg, 1);
             }
             catch (System.Exception ex)
