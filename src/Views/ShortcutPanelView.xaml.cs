@@ -240,9 +240,10 @@ namespace TalkRemind_WPF.Views
                         int old = _items.IndexOf(src);
                         // The source may have been removed from the list since the drag began.
                         if (old < 0) return Task.CompletedTask;
-                        // Keeps the index inside the list, e.g. newIdx 7 with 5 items becomes 4.
-                        int target = Math.Clamp(newIdx, 0, Math.Max(0, _items.Count - 1));
-                        if (target == old) return Task.CompletedTask;
+                        // newIdx counts only the shown cards, so the card shown at that index
+                        // gives the position in the full list. 7 with 5 cards becomes 4.
+                        int target = _items.IndexOf(cards[Math.Clamp(newIdx, 0, cards.Count - 1)].Shortcut);
+                        if (target < 0 || target == old) return Task.CompletedTask;
                         _items.Move(old, target);
                         return Task.CompletedTask;
                     },
