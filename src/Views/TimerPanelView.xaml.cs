@@ -194,7 +194,10 @@ namespace TalkRemind_WPF.Views
                     dragged,
                     (src, newIdx, _) =>
                     {
-                        MultiTimerService.Reorder(src, newIdx);
+                        // newIdx counts only the shown cards, so the card shown at that index
+                        // gives the position in the full list.
+                        var at = MultiTimerService.Items.IndexOf(cards[System.Math.Clamp(newIdx, 0, cards.Count - 1)].Card);
+                        if (at >= 0) MultiTimerService.Reorder(src, at);
                         return System.Threading.Tasks.Task.CompletedTask;
                     },
                     sourceCard: sourceCard);
