@@ -239,6 +239,7 @@ namespace TalkRemind_WPF.Views
             {
                 // The browser host captures, covers, THEN drops its own content.
                 await BrowserHost.SuspendContentAsync();
+                if (!_webHostSuspended) BrowserHost.ResumeContent();
             }
         }
 
