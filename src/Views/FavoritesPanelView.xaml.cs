@@ -312,8 +312,11 @@ namespace TalkRemind_WPF.Views
                     {
                         int oldIdx = _items.IndexOf(src);
                         if (oldIdx < 0) return Task.CompletedTask;
-                        // Clamp the target into the list. With 5 items, a newIdx of 7 becomes 4.
-                        int target = Math.Clamp(newIdx, 0, Math.Max(0, _items.Count - 1));
+                        // Clamp the target into the visible list. With 5 visible items, a newIdx
+                        // of 7 becomes 4. The visible item there gives the full-list position.
+                        var visible = _view.Cast<ThreadRoom>().ToList();
+                        if (visible.Count == 0) return Task.CompletedTask;
+                        int target = _items.IndexOf(visible[Math.Clamp(newIdx, 0, visible.Count - 1)]);
                         if (target == oldIdx) return Task.CompletedTask;
                         _items.Move(oldIdx, target);
                         return Task.CompletedTask;
