@@ -2568,14 +2568,9 @@ namespace TalkRemind_WPF.Services
 
         public async Task SaveNotepadContentAsync(string roomId, string contentJson)
         {
-            try
-            {
-                var row = new NotepadContentRow { RoomId = roomId, Content = contentJson };
-                // Errors are swallowed, so callers cannot tell a failed save from a successful
-                // one.
-                await _client.From<NotepadContentRow>().Upsert(row);
-            }
-            catch { }
+            var row = new NotepadContentRow { RoomId = roomId, Content = contentJson };
+            // Errors reach the caller, so a failed save can be shown.
+            await _client.From<NotepadContentRow>().Upsert(row);
         }
 
         // ── sticky_notes ───────────────────────

@@ -541,7 +541,7 @@ namespace TalkRemind_WPF.Views
             // Imported content is saved only after the room exists, because it is keyed by the
             // room id.
             if (importedRtf != null)
-                await ((App)Application.Current).Supabase.SaveNotepadContentAsync(room.Id, importedRtf);
+                try { await ((App)Application.Current).Supabase.SaveNotepadContentAsync(room.Id, importedRtf); } catch { }
 
             RebuildThreadList();
             Vm.SelectedThreadRoom = room;
