@@ -8,7 +8,6 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
-using OriginalSchedule = TalkRemind_WPF.Models.Event;
 using CommunityToolkit.Mvvm.Input;
 using Supabase.Realtime.Interfaces;
 using TalkRemind_WPF.Models;
@@ -210,7 +209,7 @@ namespace TalkRemind_WPF.ViewModels
         public ObservableCollection<TrashItem> FilteredTrashItems { get; } = new();
         private readonly List<IRealtimeChannel> _realtimeChannels = new();
         private Dictionary<string, int> _favoriteOrder = new();
-        private List<OriginalSchedule> _lastTodayEvents = new();
+        private List<Event> _lastTodayEvents = new();
         private string _todayScheduleText = "";
         private Visibility _todayScheduleBarVisibility = Visibility.Collapsed;
         public ObservableCollection<TagMonitorEntry> TagMonitorEntries { get; } = new();
