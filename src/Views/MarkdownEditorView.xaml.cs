@@ -543,7 +543,7 @@ namespace TalkRemind_WPF.Views
             // the reload.
             foreach (var f in _mdFiles) f.IsSelected = string.Equals(f.FilePath, path, StringComparison.OrdinalIgnoreCase);
             MdOpenFile(path);
-            MdHost.Focus2();
+            MdHost.FocusEditor();
         }
 
         private void MdOpenFolder_Click(object sender, RoutedEventArgs e)
@@ -738,7 +738,7 @@ namespace TalkRemind_WPF.Views
             if (_mdAiBusy && !force) return;
             MdAiBtn.Tag = null;
             MdAnimateBarClose(MdAiBar);
-            if (!force && _mdCurrentFilePath != null) MdHost.Focus2();
+            if (!force && _mdCurrentFilePath != null) MdHost.FocusEditor();
         }
 
         private void MdAiBox_KeyDown(object sender, KeyEventArgs e)
@@ -813,7 +813,7 @@ namespace TalkRemind_WPF.Views
                 // the close is not user-driven.
                 await Task.Delay(900);
                 MdCloseAiBar(force: true);
-                MdHost.Focus2();
+                MdHost.FocusEditor();
             }
         }
 
@@ -994,7 +994,7 @@ namespace TalkRemind_WPF.Views
             MdDiffRuler.Children.Clear();
             _mdDiffRows = new List<MdDiffRow>();
             MdDiffBtn.Tag = null;
-            if (_mdCurrentFilePath != null) MdHost.Focus2();
+            if (_mdCurrentFilePath != null) MdHost.FocusEditor();
         }
 
         /// <summary>

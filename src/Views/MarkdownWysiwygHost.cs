@@ -127,7 +127,7 @@ public class MarkdownWysiwygHost : UserControl, IDisposable
     /// <summary>The current text becomes the baseline (after a save).</summary>
     public void MarkClean() => _baseline = _box.Text;
 
-    public void Focus2()
+    public void FocusEditor()
     {
         _box.Focus();
         Keyboard.Focus(_box);
