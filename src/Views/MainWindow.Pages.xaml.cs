@@ -32,7 +32,7 @@ public partial class MainWindow : Window
         await MemoThread.SuspendWebHostWithSnapshotAsync();
         ApplyFixedOverlayPanelWidths();
         StickyNoteDim.Visibility              = Visibility.Visible;
-        ((UIElement)StickyNoteOverlayViewport).Visibility = Visibility.Visible;
+        StickyNoteOverlayViewport.Visibility = Visibility.Visible;
         StickyNoteDim.Opacity                 = 1;
         // Forces measurement so ApplyCornerClip sees real sizes and does not drop the clip for
         // zero width.
@@ -51,7 +51,7 @@ public partial class MainWindow : Window
         // The flag is cleared before the animation, so a second close, such as another dim click
         // during the slide-out, returns early.
         _stickyNoteOpen = false;
-        ((FrameworkElement)StickyNoteBtn).Tag = null;
+        StickyNoteBtn.Tag = null;
         await AnimateOverlayCloseAsync(StickyNotePanelBorder, _stickyNoteT);
         // Collapsing waits until the animation ends so the slide-out stays visible. ResumeWebHost
         // pairs with the suspend done on open.
@@ -84,8 +84,8 @@ public partial class MainWindow : Window
     {
         await CloseOtherRailPanelsAsync("storage");
         MemoThread.SuspendWebHost();
-        ((FrameworkElement)StorageBtn).Tag = "active";
-        ((UIElement)StoragePage).RenderTransform = _storagePageT;
+        StorageBtn.Tag = "active";
+        StoragePage.RenderTransform = _storagePageT;
         StoragePageViewport.Visibility = Visibility.Visible;
         StoragePageViewport.UpdateLayout();
         ApplyPageCornerClip(StoragePage);
@@ -102,7 +102,7 @@ public partial class MainWindow : Window
 
     private async Task CloseStoragePageAsync()
     {
-        ((FrameworkElement)StorageBtn).Tag = null;
+        StorageBtn.Tag = null;
         var w = StoragePage.ActualWidth > 0 ? StoragePage.ActualWidth : 800;
         var ease = new CubicEase { EasingMode = EasingMode.EaseIn };
         await SlideXSnappedAsync(_storagePageT, 0, w, 170, ease, StoragePage);
@@ -142,8 +142,8 @@ public partial class MainWindow : Window
     {
         await CloseOtherRailPanelsAsync("parser");
         MemoThread.SuspendWebHost();
-        ((FrameworkElement)ParserBtn).Tag = "active";
-        ((UIElement)ParserPage).RenderTransform = _parserPageT;
+        ParserBtn.Tag = "active";
+        ParserPage.RenderTransform = _parserPageT;
         ParserPageViewport.Visibility = Visibility.Visible;
         ParserPageViewport.UpdateLayout();
         ApplyPageCornerClip(ParserPage);
@@ -155,7 +155,7 @@ public partial class MainWindow : Window
 
     private async Task CloseParserPageAsync()
     {
-        ((FrameworkElement)ParserBtn).Tag = null;
+        ParserBtn.Tag = null;
         var w = ParserPage.ActualWidth > 0 ? ParserPage.ActualWidth : 800;
         var ease = new CubicEase { EasingMode = EasingMode.EaseIn };
         // This duration works out to 170 ms, the same as the literal used by storage and admin.
@@ -183,8 +183,8 @@ public partial class MainWindow : Window
     {
         await CloseOtherRailPanelsAsync("toolbox");
         MemoThread.SuspendWebHost();
-        ((FrameworkElement)ToolboxBtn).Tag = "active";
-        ((UIElement)ToolboxPage).RenderTransform = _toolboxPageT;
+        ToolboxBtn.Tag = "active";
+        ToolboxPage.RenderTransform = _toolboxPageT;
         ToolboxPageViewport.Visibility = Visibility.Visible;
         ToolboxPageViewport.UpdateLayout();
         ApplyPageCornerClip(ToolboxPage);
@@ -195,7 +195,7 @@ public partial class MainWindow : Window
 
     private async Task CloseToolboxPageAsync()
     {
-        ((FrameworkElement)ToolboxBtn).Tag = null;
+        ToolboxBtn.Tag = null;
         var w = ToolboxPage.ActualWidth > 0 ? ToolboxPage.ActualWidth : 800;
         var ease = new CubicEase { EasingMode = EasingMode.EaseIn };
         await SlideXSnappedAsync(_toolboxPageT, 0, w, new Duration(TimeSpan.FromMilliseconds(170)).TimeSpan.TotalMilliseconds, ease, ToolboxPage);
@@ -218,8 +218,8 @@ public partial class MainWindow : Window
     {
         await CloseOtherRailPanelsAsync("markdown");
         MemoThread.SuspendWebHost();
-        ((FrameworkElement)MarkdownBtn).Tag = "active";
-        ((UIElement)MarkdownPage).RenderTransform = _markdownPageT;
+        MarkdownBtn.Tag = "active";
+        MarkdownPage.RenderTransform = _markdownPageT;
         MarkdownPageViewport.Visibility = Visibility.Visible;
         MarkdownPageViewport.UpdateLayout();
         ApplyPageCornerClip(MarkdownPage);
@@ -235,7 +235,7 @@ public partial class MainWindow : Window
 
     private async Task CloseMarkdownPageAsync()
     {
-        ((FrameworkElement)MarkdownBtn).Tag = null;
+        MarkdownBtn.Tag = null;
         // Watching stops before the slide-out starts, and PrepareCloseAsync finishes before the
         // page moves.
         MarkdownPanel.StopWatching();
@@ -275,8 +275,8 @@ public partial class MainWindow : Window
     {
         await CloseOtherRailPanelsAsync("adminpanel");
         MemoThread.SuspendWebHost();
-        ((FrameworkElement)AdminPanelBtn).Tag = "active";
-        ((UIElement)AdminPage).RenderTransform = _adminPageT;
+        AdminPanelBtn.Tag = "active";
+        AdminPage.RenderTransform = _adminPageT;
         AdminPageViewport.Visibility = Visibility.Visible;
         AdminPageViewport.UpdateLayout();
         ApplyPageCornerClip(AdminPage);
@@ -290,7 +290,7 @@ public partial class MainWindow : Window
 
     private async Task CloseAdminPageAsync()
     {
-        ((FrameworkElement)AdminPanelBtn).Tag = null;
+        AdminPanelBtn.Tag = null;
         // The panel is unloaded before the slide-out begins.
         await AdminPanel.UnloadAsync();
         var w = AdminPage.ActualWidth > 0 ? AdminPage.ActualWidth : 800;
@@ -314,8 +314,8 @@ public partial class MainWindow : Window
     {
         await CloseOtherRailPanelsAsync("devrequest");
         MemoThread.SuspendWebHost();
-        ((FrameworkElement)DevRequestBtn).Tag = "active";
-        ((UIElement)DevRequestPage).RenderTransform = _devRequestPageT;
+        DevRequestBtn.Tag = "active";
+        DevRequestPage.RenderTransform = _devRequestPageT;
         DevRequestPageViewport.Visibility = Visibility.Visible;
         DevRequestPageViewport.UpdateLayout();
         ApplyPageCornerClip(DevRequestPage);
@@ -329,7 +329,7 @@ public partial class MainWindow : Window
 
     private async Task CloseDevRequestPageAsync()
     {
-        ((FrameworkElement)DevRequestBtn).Tag = null;
+        DevRequestBtn.Tag = null;
         await DevRequestPanel.UnloadAsync();
         var w = DevRequestPage.ActualWidth > 0 ? DevRequestPage.ActualWidth : 800;
         var ease = new CubicEase { EasingMode = EasingMode.EaseIn };
@@ -347,7 +347,7 @@ public partial class MainWindow : Window
         // Same end state as CloseParserPageAsync without the slide. It still resumes the web host
         // to balance the suspend done on open.
         _parserOpen = false;
-        ((FrameworkElement)ParserBtn).Tag = null;
+        ParserBtn.Tag = null;
         ParserPageViewport.Visibility = Visibility.Collapsed;
         _parserPageT.X = 0;
         MemoThread.ResumeWebHost();
@@ -467,7 +467,7 @@ public partial class MainWindow : Window
 
         MemoThread.ResumeWebHost();
         _trashWindow = null;
-        ((FrameworkElement)TrashBtn).Tag = null;
+        TrashBtn.Tag = null;
         Vm.IsTrashMode = false;
         // The flag is reset here rather than in CloseTrashPageAsync, so every way of closing the
         // window leaves the toggle ready to open again.
@@ -519,7 +519,7 @@ public partial class MainWindow : Window
         SettingsHost.Children.Add(view);
         SettingsHost.Visibility      = Visibility.Visible;
         TitleBarWidgets.Visibility   = Visibility.Collapsed;
-        ((FrameworkElement)SettingsBtn).Tag = "active";
+        SettingsBtn.Tag = "active";
 
         // 첫 클릭 ClickDown 중에 레이어 교체가 일어나도 마우스업이
         // 제목줄/윈도우 드래그로 새지 않도록 설정 화면으로 포커스를 넘긴다.
@@ -534,7 +534,7 @@ public partial class MainWindow : Window
         SettingsHost.Children.Remove(_settingsView);
         _settingsView              = null;
         _settingsOpen              = false;
-        ((FrameworkElement)SettingsBtn).Tag = null;
+        SettingsBtn.Tag = null;
         SettingsHost.Visibility    = Visibility.Collapsed;
         TitleBarWidgets.Visibility = Visibility.Visible;
         // The view model rereads settings only after the dialog's save has been flushed.
