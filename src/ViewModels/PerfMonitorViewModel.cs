@@ -46,7 +46,7 @@ namespace TalkRemind_WPF.ViewModels
         /// </summary>
         private void OnSnapshot(TalkRemind_WPF.Models.PerfSnapshot snap)
         {
-            ((System.Windows.Threading.DispatcherObject)System.Windows.Application.Current).Dispatcher.InvokeAsync(() =>
+            System.Windows.Application.Current.Dispatcher.InvokeAsync(() =>
                 {
                     this.CpuPercent = snap.CpuPercent;
                     this.MemoryUsedMb = snap.MemoryUsedMb;
