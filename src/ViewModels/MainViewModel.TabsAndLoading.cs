@@ -142,8 +142,7 @@ public partial class MainViewModel : ObservableObject, IRoomVm
     public async Task LoadAllDataAsync()
     {
         // DB load (no UI property changes)
-        var projectsRaw = await _supabase.LoadProjectsAsync();
-        var projects = projectsRaw;
+        var projects = await _supabase.LoadProjectsAsync();
         await MigrateLocalColorsAsync(projects);
         var folders = await _supabase.LoadFoldersAsync();
         var threads = await _supabase.LoadThreadRoomsAsync();
