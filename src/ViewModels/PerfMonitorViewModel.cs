@@ -56,12 +56,12 @@ namespace TalkRemind_WPF.ViewModels
                     this.MemHistory.Add(snap.MemoryUsedMb);
                     // History is capped at 60 samples and the oldest is dropped first. Each
                     // snapshot adds one value, so at most one removal runs per call.
-                    while (this.CpuHistory.Count > 60)
+                    while (this.CpuHistory.Count > MaxHistory)
                     {
                         this.CpuHistory.RemoveAt(0);
                     }
 
-                    while (this.MemHistory.Count > 60)
+                    while (this.MemHistory.Count > MaxHistory)
                     {
                         this.MemHistory.RemoveAt(0);
                     }
