@@ -355,7 +355,7 @@ namespace TalkRemind_WPF.Views
         private void FavoritesResizeThumb_DragDelta(object sender, DragDeltaEventArgs e)
         {
             // 즐겨찾기·Shell 패널은 같은 폭을 공유합니다.
-            double width = GetOverlayWidth(FavoritesPanelBorder, 320) + e.HorizontalChange;
+            double width = GetOverlayWidth(FavoritesPanelBorder, OverlayPanelFixedWidth) + e.HorizontalChange;
             width = ClampOverlayWidth(FavoritesPanelBorder, width);
             FavoritesPanelBorder.Width = width;
             ShellPanelBorder.Width = width;
@@ -363,14 +363,14 @@ namespace TalkRemind_WPF.Views
 
         private void FolderResizeThumb_DragDelta(object sender, DragDeltaEventArgs e)
         {
-            double width = GetOverlayWidth(FolderPanelBorder, 320) + e.HorizontalChange;
+            double width = GetOverlayWidth(FolderPanelBorder, OverlayPanelFixedWidth) + e.HorizontalChange;
             width = ClampOverlayWidth(FolderPanelBorder, width);
             FolderPanelBorder.Width = width;
         }
 
         private void ShellResizeThumb_DragDelta(object sender, DragDeltaEventArgs e)
         {
-            double width = GetOverlayWidth(ShellPanelBorder, 320) + e.HorizontalChange;
+            double width = GetOverlayWidth(ShellPanelBorder, OverlayPanelFixedWidth) + e.HorizontalChange;
             width = ClampOverlayWidth(ShellPanelBorder, width);
             ShellPanelBorder.Width = width;
             FavoritesPanelBorder.Width = width;
