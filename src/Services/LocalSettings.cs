@@ -24,7 +24,7 @@ namespace TalkRemind_WPF.Services
             public double? FontSize { get; set; }
         }
 
-        /// <summary>#6(v1.7.125): 팝업 창(파서/로컬채팅) 위치·크기·글꼴 — 닫혔다 열려도 기억.</summary>
+        /// <summary>팝업 창(파서/로컬채팅) 위치·크기·글꼴 — 닫혔다 열려도 기억.</summary>
         public class PopupWindowState
         {
             /// <summary>
@@ -38,7 +38,7 @@ namespace TalkRemind_WPF.Services
             public double Height { get; set; } = 740;
             public double FontSize { get; set; } = 14;
             public bool WasOpen { get; set; }                 // 마지막으로 화면에 있었는지(복원 대상)
-            public bool Topmost { get; set; }                 // #7(v1.7.134): 항상 위 상태
+            public bool Topmost { get; set; }                 // 항상 위 상태
         }
 
         /// <summary>
@@ -68,11 +68,11 @@ namespace TalkRemind_WPF.Services
         /// </summary>
         public int EventNotificationLeadMinutes { get; set; }  // 일정 시작 N분 전 미리 알림(0이면 시작 시각에)
         public bool CalendarOpen { get; set; }               // 재시작 시 자동으로 열려있던 상태
-        public bool CalendarListMode { get; set; }          // 캘린더 목록(일정) 모드 켜짐 상태 (#3 v1.7.107)
+        public bool CalendarListMode { get; set; }          // 캘린더 목록(일정) 모드 켜짐 상태
         /// <summary>
         /// Values outside 0–5 are not rejected here.
         /// </summary>
-        public int CalendarPeriodPreset { get; set; }      // 목록 기간: 0=1일 1=3일 2=1주 3=1달 4=1분기 5=전체 (#7 v1.7.116)
+        public int CalendarPeriodPreset { get; set; }      // 목록 기간: 0=1일 1=3일 2=1주 3=1달 4=1분기 5=전체
         public double CalendarListRatio { get; set; }
         public bool LargeFont { get; set; }
         public int ShortcutLaunchMonitor { get; set; }      // 단축키 실행 위치 (0=창이 있는 모니터, N=N번 모니터), 이 기기만
@@ -234,7 +234,7 @@ namespace TalkRemind_WPF.Services
         public string WeatherRegionName { get; set; } = "";
         // 메시지 모니터링 — 모니터할 로컬 방 id 목록
         public List<string> MonitorTagIds { get; set; } = new();
-        // 팝업 창(파서/로컬채팅) 상태 — 복원 대상(#6)
+        // 팝업 창(파서/로컬채팅) 상태 — 복원 대상
         public Dictionary<string, PopupWindowState> PopupWindows { get; set; } = new();
         // 열려 있던 팝업 방 목록
         public List<string> OpenPopupRoomIds { get; set; } = new();

@@ -143,7 +143,7 @@ public partial class MainViewModel : ObservableObject, IRoomVm
     /// </summary>
     public bool ShowUrgentBanner => IsUrgentUpdate && !IsUpdating && !_urgentBannerDismissed;
 
-    // 긴급 공지 배너 닫힘 — 영구가 아닌 임시(77D3). 1분 지나면 배너가 다시 뜬다(타이머).
+    // 긴급 공지 배너 닫힘 — 영구가 아닌 임시. 1분 지나면 배너가 다시 뜬다(타이머).
     private bool _urgentBannerDismissed;
     private DispatcherTimer? _urgentBannerTimer;
     [ObservableProperty] private MemoMessage? pinnedMessage;
@@ -168,7 +168,7 @@ public partial class MainViewModel : ObservableObject, IRoomVm
         _urgentBannerTimer.Start();
     }
 
-    // C9: 페이스트 첨부 파일 — 배지 모델 PendingFileEntry로 승격 (ObservableCollection 재사용)
+    // 페이스트 첨부 파일 — 배지 모델 PendingFileEntry로 승격 (ObservableCollection 재사용)
     public bool HasPendingFile => PendingFiles.Count > 0;
     public bool HasPendingImages => PendingFiles.Any(f => f.IsImage);
 
@@ -333,7 +333,7 @@ public partial class MainViewModel : ObservableObject, IRoomVm
         else { TodayScheduleBarVisibility = Visibility.Collapsed; TodayScheduleText = ""; }
     }
 
-    // F7: 태그 모니터 바
+    // 태그 모니터 바
     public Visibility TagMonitorBarVisibility =>
         SettingsService.LoadShowTagMonitorBar() ? Visibility.Visible : Visibility.Collapsed;
 

@@ -423,7 +423,7 @@ namespace TalkRemind_WPF.Views
             => Math.Clamp(width, panelBorder.MinWidth, panelBorder.MaxWidth);
 
         // ════════════════════════════════════════════════════════
-        // ①-B  달력 전체 페이지 (오른쪽에서 슬라이드)
+        // 달력 전체 페이지 (오른쪽에서 슬라이드)
         // ════════════════════════════════════════════════════════
         private async Task ToggleCalendarAsync(bool persist = true)
         {
