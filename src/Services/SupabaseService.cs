@@ -251,18 +251,25 @@ namespace TalkRemind_WPF.Services
 
         public async Task ClearPinKeyAsync()
         {
+            await PatchRestAsync($"profiles?id=eq.{_userId}", "{\"pin_key\":null}");
+            // Cleared locally only after `EnsureSuccessStatusCode` passes, so `HasPin` keeps
+            // reflecting the server on failure.
+            _pinKey = null;
+        }
+
+        /// <summary>
+        /// Sends the JSON as a raw PATCH to the REST path, so a column can be written as an
+        /// explicit null, which the generated update builder would not send.
+        /// </summary>
+        private async Task PatchRestAsync(string pathAndQuery, string json)
+        {
             var token = _client.Auth.CurrentSession?.AccessToken ?? _anonKey;
             using var http = new System.Net.Http.HttpClient();
             http.DefaultRequestHeaders.Add("apikey", _anonKey);
             http.DefaultRequestHeaders.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", token);
-            // Sent as raw JSON so pin_key is written as an explicit null, which the generated
-            // update builder would not send.
-            var content = new System.Net.Http.StringContent("{\"pin_key\":null}", Encoding.UTF8, "application/json");
-            var resp = await http.PatchAsync($"{_url}/rest/v1/profiles?id=eq.{_userId}", content);
+            var content = new System.Net.Http.StringContent(json, Encoding.UTF8, "application/json");
+            var resp = await http.PatchAsync($"{_url}/rest/v1/{pathAndQuery}", content);
             resp.EnsureSuccessStatusCode();
-            // Cleared locally only after `EnsureSuccessStatusCode` passes, so `HasPin` keeps
-            // reflecting the server on failure.
-            _pinKey = null;
         }
 
         public async Task<Supabase.Gotrue.Session> LoginAsync(string email, string password)
@@ -1859,13 +1866,7 @@ namespace TalkRemind_WPF.Services
             // Null, empty or whitespace input stores a null display name instead of "".
             if (string.IsNullOrEmpty(trimmed))
             {
-                var token = _client.Auth.CurrentSession?.AccessToken ?? _anonKey;
-                using var http = new System.Net.Http.HttpClient();
-                http.DefaultRequestHeaders.Add("apikey", _anonKey);
-                http.DefaultRequestHeaders.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", token);
-                var content = new System.Net.Http.StringContent("{\"display_name\":null}", Encoding.UTF8, "application/json");
-                var resp = await http.PatchAsync($"{_url}/rest/v1/group_members?group_id=eq.{groupId}&user_id=eq.{_userId}", content);
-                resp.EnsureSuccessStatusCode();
+                await PatchRestAsync($"group_members?group_id=eq.{groupId}&user_id=eq.{_userId}", "{\"display_name\":null}");
             }
             else
             {
