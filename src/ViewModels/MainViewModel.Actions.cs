@@ -168,13 +168,11 @@ public partial class MainViewModel
 
         var enc = CryptoService.Encrypt(key, content);
         MemoMessageRow row;
-        bool rowSaved = false;
         try
         {
             row = await _supabase.AddMemoAsync(room.Id, enc, false, true, fileSize, tagIds, parentId);
-            rowSaved = true;
             SendDiag($"  AddMemoAsync returned row.id={row.Id}");
-            await _supabase.TouchThreadRoomAsync(room.Id);
+            try { await _supabase.TouchThreadRoomAsync(room.Id); } catch { }
             // Tag counts grow only after the insert succeeds. The new memo is unchecked, and the
             // counts in this file move only for unchecked memos.
             ApplyTagCountDelta(tempMsg, +1);
@@ -182,12 +180,9 @@ public partial class MainViewModel
         catch (System.Exception ex)
         {
             SendDiag($"  AddMemoAsync FAILED: {ex.Message}");
-            if (!rowSaved)
-            {
-                DeleteR2IfAttachment(content);
-                Application.Current.Dispatcher.Invoke(() =>
-                    ConfirmDialog.Alert("업로드 오류", $"'{fileName}' 메시지 저장에 실패했습니다.\n{ex.Message}", iconKey: "IconPaperclip"));
-            }
+            DeleteR2IfAttachment(content);
+            Application.Current.Dispatcher.Invoke(() =>
+                ConfirmDialog.Alert("업로드 오류", $"'{fileName}' 메시지 저장에 실패했습니다.\n{ex.Message}", iconKey: "IconPaperclip"));
             RemovePendingUpload(room.Id, tempMsg);
             MemoMessages.Remove(tempMsg);
             RebuildDisplayList();
