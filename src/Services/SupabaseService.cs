@@ -114,17 +114,19 @@ namespace TalkRemind_WPF.Services
         public string UserEmail => _client?.Auth.CurrentUser?.Email;
 
         // Admin-only accounts whose uploads aren't charged against the
-        // per-user limit (email local-part === "uploadadmin").
+        // per-user limit (ID "uploadadmin", i.e. the address "uploadadmin@tellator.local").
         public bool IsUploadLimitExempt
         {
             get
             {
                 var email = UserEmail;
                 var at = email?.IndexOf('@') ?? -1;
-                // Matches only when '@' is at index 1 or later and the part before it equals
-                // "uploadadmin" ignoring case. "UploadAdmin@host" matches. A value starting with
-                // '@' gives at = 0 and no email gives -1, and both return false.
-                return at > 0 && string.Equals(email.Substring(0, at), "uploadadmin", StringComparison.OrdinalIgnoreCase);
+                // Matches only when '@' is at index 1 or later, the part before it equals
+                // "uploadadmin" and the part after it is the app's own sign-up domain, both ignoring
+                // case. "UploadAdmin@tellator.local" matches; "uploadadmin@other.host" does not. A
+                // value starting with '@' gives at = 0 and no email gives -1, and both return false.
+                return at > 0 && string.Equals(email.Substring(0, at), "uploadadmin", StringComparison.OrdinalIgnoreCase)
+                    && string.Equals(email.Substring(at + 1), "tellator.local", StringComparison.OrdinalIgnoreCase);
             }
         }
 

@@ -1,7 +1,7 @@
 // Stand-in for the attachment object store (the app's R2UploadService talks to it).
 // Files live on disk under ObjectStore:Root (default <temp>/standin-objects), one folder per user.
 //   POST   /storage/upload?room=&name=   body = file, Bearer token → {"url"}; over the per-user quota → 413
-//          (not for an "uploadadmin" account, which the app exempts)
+//          (not for the "uploadadmin" account, which the app exempts)
 //   POST   /storage/presign {"url"}      Bearer token (owner) → {"url": object url + ?exp=<unix>&sig=<hmac>}
 //   GET    /storage/o/{user}/{room}/{file}  plain url: served; signed url: served until exp
 //   DELETE /storage/o/{user}/{room}/{file}  Bearer token (owner) → 204
@@ -39,7 +39,7 @@ public static class ObjectStoreRoutes
             var key = $"{user}/{room}/{Guid.NewGuid():N}{ext}";
             var path = Path.Combine(Root, key);
             Directory.CreateDirectory(Path.GetDirectoryName(path)!);
-            // The app exempts accounts whose ID is "uploadadmin" from its limits; the store does the same.
+            // The app exempts the account whose ID is "uploadadmin" from its limits; the store does the same.
             var exempt = await IsUploadLimitExemptAsync(user);
             // One file can't be larger than the whole quota (Kestrel answers 413 past this).
             if (ctx.Features.Get<IHttpMaxRequestBodySizeFeature>() is { IsReadOnly: false } limit) limit.MaxRequestBodySize = exempt ? null : QuotaBytes;
@@ -92,12 +92,13 @@ public static class ObjectStoreRoutes
         });
     }
 
-    /// <summary>The app's rule (SupabaseService.IsUploadLimitExempt): the e-mail's local part is "uploadadmin", any case.</summary>
+    /// <summary>The app's rule (SupabaseService.IsUploadLimitExempt): the e-mail is "uploadadmin@tellator.local", any case.</summary>
     private static async Task<bool> IsUploadLimitExemptAsync(string user)
     {
         var email = await Auth.EmailAsync(user);
         var at = email?.IndexOf('@') ?? -1;
-        return at > 0 && string.Equals(email![..at], "uploadadmin", StringComparison.OrdinalIgnoreCase);
+        return at > 0 && string.Equals(email![..at], "uploadadmin", StringComparison.OrdinalIgnoreCase)
+            && string.Equals(email[(at + 1)..], "tellator.local", StringComparison.OrdinalIgnoreCase);
     }
 
     private static string ObjectUrl(HttpContext ctx, string key) =>

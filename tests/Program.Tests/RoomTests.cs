@@ -109,6 +109,12 @@ public class RoomBackendTests(BackendFixture fx)
             Assert.True(exempt.IsUploadLimitExempt);
             await R2UploadService.UploadAsync(file, room.Id, "application/octet-stream");
             await R2UploadService.UploadAsync(file, room.Id, "application/octet-stream");
+            // The same ID on another domain is charged like any other account.
+            var outsider = await fx.NewUserAsync("uploadadmin@example.com");
+            TestApp.Supabase = outsider;
+            Assert.False(outsider.IsUploadLimitExempt);
+            await R2UploadService.UploadAsync(file, room.Id, "application/octet-stream");
+            await Assert.ThrowsAsync<StorageQuotaExceededException>(() => R2UploadService.UploadAsync(file, room.Id, "application/octet-stream"));
             TestApp.Supabase = owner;
         }
         finally { StandIn.ObjectStoreRoutes.QuotaBytes = quota; }
