@@ -1,6 +1,8 @@
 using System;
 using System.IO;
 using System.Net.Http;
+using System.Security.Cryptography;
+using System.Text;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
@@ -50,9 +52,7 @@ namespace TalkRemind_WPF.Behaviors
             try
             {
                 Directory.CreateDirectory(CacheDir);
-                // The cache key is only the URL's last segment, so any two URLs ending in the same
-                // name share one cached file.
-                var cachePath = Path.Combine(CacheDir, Path.GetFileName(new Uri(url).AbsolutePath));
+                var cachePath = Path.Combine(CacheDir, CacheFileName(new Uri(url)));
                 if (!File.Exists(cachePath))
                 {
                     var bytes = await _http.GetByteArrayAsync(url);
@@ -82,6 +82,15 @@ namespace TalkRemind_WPF.Behaviors
             catch { }
         }
 
+        /// <summary>
+        /// The cached file's name: a hash of the URL without its query, so two URLs that only end
+        /// in the same name get separate files, and a link signed again reuses its file. The
+        /// extension is kept. ImageViewerDialog looks up the same folder by this name.
+        /// </summary>
+        internal static string CacheFileName(Uri uri)
+            => Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(uri.GetLeftPart(UriPartial.Path))))
+               + Path.GetExtension(uri.AbsolutePath);
+
         private static readonly HttpClient _http = new();
         const int DecodeWidth = 560;
         private static readonly string CacheDir = Path.Combine(
@@ -107,7 +116,7 @@ namespace TalkRemind_WPF.Behaviors
             try
             {
                 Directory.CreateDirectory(CacheDir);
-                var cachePath = Path.Combine(CacheDir, Path.GetFileName(new Uri(url).AbsolutePath));
+                var cachePath = Path.Combine(CacheDir, CacheFileName(new Uri(url)));
                 if (!File.Exists(cachePath))
                 {
                     var bytes = await _http.GetByteArrayAsync(url);

@@ -96,9 +96,10 @@ public partial class ImageViewerDialog : Window
         _url = _urls[index];
         if (Uri.TryCreate(_url, UriKind.Absolute, out var uri))
         {
-            // AbsolutePath excludes the query string, so the name comes from the path alone.
+            // AbsolutePath excludes the query string, so the name comes from the path alone. The
+            // cached file is named as CachedImage names it.
             _fileName  = Path.GetFileName(uri.AbsolutePath);
-            _cachePath = Path.Combine(CacheDir, _fileName);
+            _cachePath = Path.Combine(CacheDir, Behaviors.CachedImage.CacheFileName(uri));
             FileNameText.Text = _fileName;
         }
     }
