@@ -143,6 +143,12 @@ namespace TalkRemind_WPF.Views
                 await CloseToolboxPageAsync();
             }
 
+            if (_markdownOpen)
+            {
+                _markdownOpen = false;
+                await CloseMarkdownPageAsync();
+            }
+
             if (_calendarOpen)
                 await ToggleCalendarAsync(persist: true);
 
