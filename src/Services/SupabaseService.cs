@@ -119,14 +119,9 @@ namespace TalkRemind_WPF.Services
         {
             get
             {
-                var email = UserEmail;
-                var at = email?.IndexOf('@') ?? -1;
-                // Matches only when '@' is at index 1 or later, the part before it equals
-                // "uploadadmin" and the part after it is the app's own sign-up domain, both ignoring
-                // case. "UploadAdmin@tellator.local" matches; "uploadadmin@other.host" does not. A
-                // value starting with '@' gives at = 0 and no email gives -1, and both return false.
-                return at > 0 && string.Equals(email.Substring(0, at), "uploadadmin", StringComparison.OrdinalIgnoreCase)
-                    && string.Equals(email.Substring(at + 1), "tellator.local", StringComparison.OrdinalIgnoreCase);
+                // The whole address is compared, ignoring case: "UploadAdmin@tellator.local" matches,
+                // while the same local part on another domain and no email both return false.
+                return string.Equals(UserEmail, "uploadadmin@tellator.local", StringComparison.OrdinalIgnoreCase);
             }
         }
 

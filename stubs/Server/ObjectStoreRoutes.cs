@@ -93,13 +93,8 @@ public static class ObjectStoreRoutes
     }
 
     /// <summary>The app's rule (SupabaseService.IsUploadLimitExempt): the e-mail is "uploadadmin@tellator.local", any case.</summary>
-    private static async Task<bool> IsUploadLimitExemptAsync(string user)
-    {
-        var email = await Auth.EmailAsync(user);
-        var at = email?.IndexOf('@') ?? -1;
-        return at > 0 && string.Equals(email![..at], "uploadadmin", StringComparison.OrdinalIgnoreCase)
-            && string.Equals(email[(at + 1)..], "tellator.local", StringComparison.OrdinalIgnoreCase);
-    }
+    private static async Task<bool> IsUploadLimitExemptAsync(string user) =>
+        string.Equals(await Auth.EmailAsync(user), "uploadadmin@tellator.local", StringComparison.OrdinalIgnoreCase);
 
     private static string ObjectUrl(HttpContext ctx, string key) =>
         $"{ctx.Request.Scheme}://{ctx.Request.Host}{ctx.Request.PathBase}/storage/o/{key}";
